@@ -30,18 +30,3 @@ public enum SparkleCastMode
     FadeDown,
 }
 
-/// <summary>
-/// One lights-lane piece's character.
-/// </summary>
-public enum LightsPieceKind
-{
-    ModuleLights,
-    ModuleFx,
-    PeacockFx,
-    Gradient,
-    Peacock,
-    Spout,
-    Helix,
-    Doves,
-    AutoMix,
-}

@@ -9,9 +9,7 @@
  * entry only when something changed.
  */
 using ZALNOLIN.Core.AdvancedSweeps;
-using ZALNOLIN.Core.Dmx;
 using ZALNOLIN.Core.Editing;
-using ZALNOLIN.Core.Import;
 using ZALNOLIN.Core.Model;
 
 namespace ZALNOLIN.Core.AiChoreography;

@@ -9,9 +9,6 @@
  */
 namespace ZALNOLIN.Core.AiChoreography;
 
-/// <summary>セグメントの種類。曲構成（イントロ/サビ/ブレイク…）に相当。</summary>
-public enum SectionKind { Intro, Verse, Build, Chorus, Breakdown, Outro }
-
 /// <summary>曲を構成する一区間（列単位、1 列 = 0.1 秒）。境界は novelty 検出で決まる。</summary>
 public sealed record MusicSection(
     int StartCol, int EndCol, SectionKind Kind,

@@ -468,11 +468,3 @@ public sealed class WaterCast
     }
 }
 
-/// <summary>
-/// Auto is the first member of each enum here, so a property that was never set reads as ZALNOLIN
-/// choosing.
-/// </summary>
-public enum DominoDirection { Auto, LeftToRight, RightToLeft, SplitOut, SplitIn }
-public enum ChorusMotion { Auto, Straight, Lr, Rl, PingPong }
-public enum ChorusDirection { Auto, Left, Right, PingPong }
-public enum ChorusCastEffect { Auto, Oscillating, Module, Pinwheel, Fan, Domino }

@@ -1,6 +1,5 @@
 /*
  * Row kinds for the Cockpit editor, written to JSON by name through the string enum converter.
- * Also holds the retime scope, which picks which lanes of a cue a retime moves.
  */
 namespace ZALNOLIN.Core.Editing;
 
@@ -19,9 +18,3 @@ public enum ClipRowKind
     /// </summary>
     LightingEffects,
 }
-
-/// <summary>
-/// Retime scope: which of a cue's rows a retime gesture moves — both, the water
-/// lane only, or the lighting lane only.
-/// </summary>
-public enum RetimeScope { All, Water, Lights }
