@@ -1268,13 +1268,13 @@ public sealed class AdminApiClient : IDisposable
         // Checked before the general failure test. Success false with exists true returns the
         // folder and the server's has list, with Complete false and Missing empty.
         if (parsed is { Success: false, Exists: true })
-            return new ProductionImportResult(parsed.Folder ?? "", Exists: true, false, [], parsed.Has ?? []);
+            return new ProductionImportResult(parsed.Folder ?? "", AlreadyExists: true, false, [], parsed.Has ?? []);
         // Any other success false, or a body of literal null, throws with the server's error or a
         // status-code fallback. This path never sets the 403 flag.
         if (parsed is null || !parsed.Success)
             throw new SongLibraryException(parsed?.Error ?? $"import-production-song.php failed ({(int)response.StatusCode})");
         // On success, Has is empty and Missing lists the kinds the server still lacks.
-        return new ProductionImportResult(parsed.Folder ?? "", Exists: false, parsed.Complete, parsed.Missing ?? [], []);
+        return new ProductionImportResult(parsed.Folder ?? "", AlreadyExists: false, parsed.Complete, parsed.Missing ?? [], []);
     }
 
     /// <summary>A submission's feedback history.</summary>
