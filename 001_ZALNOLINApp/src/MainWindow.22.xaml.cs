@@ -47,7 +47,7 @@ public partial class MainWindow : Window
         {
             // The using declaration disposes the client when the try block exits, whether the
             // fetch succeeded or threw.
-            using var client = new SongLibraryClient(_appSettings.SongLibraryApiKey, null, null, null);
+            using var client = new SongLibraryClient(_appSettings.SongLibraryApiKey, null, null);
             catalog = await client.GetCatalogAsync();
         }
         catch (Exception ex)
