@@ -198,6 +198,29 @@
 	    private static string? NullIfEmpty(string? s) => string.IsNullOrEmpty(s) ? null : s;
 
 	    /// <summary>
+	    /// The legacy sweep command for a column where the Speed, Direction or Distance row is set;
+	    /// a row not set here carries forward from earlier columns, else speed 4, T and S.
+	    /// </summary>
+	    private List<string> GenerateSweepsCommand(int col)
+	    {
+	        var commands = new List<string>();
+	        int? speed = _show.GetCell("Speed", col)?.SweepSpeed;
+	        string? direction = NullIfEmpty(_show.GetCell("Direction", col)?.SweepDirection);
+	        string? distance = NullIfEmpty(_show.GetCell("Distance", col)?.SweepDistance);
+	        if (speed is null && direction is null && distance is null)
+	            return commands;
+
+	        speed ??= _show.LastSweepSpeedAtOrBefore(col) ?? 4;
+	        direction ??= NullIfEmpty(_show.LastSweepDirectionAtOrBefore(col)) ?? "T";
+	        distance ??= NullIfEmpty(_show.LastSweepDistanceAtOrBefore(col)) ?? "S";
+	        if (CtlTables.SweepsCommands.TryGetValue(direction, out var table)
+	            && CtlTables.SpeedNames.TryGetValue(speed.Value.ToString(), out var name)
+	            && table.TryGetValue(name, out var cmd))
+	            commands.Add(distance == "L" ? cmd.L : cmd.S);
+	        return commands;
+	    }
+
+	    /// <summary>
 	    /// Builds the optional timer command, one pulsate command per action with a positive
 	    /// Pulsate, then the module commands for Action1 followed by Action2.
 	    /// </summary>

@@ -123,13 +123,13 @@ public sealed class AdvancedSweepBlock
             {
                 // The else-if chain reports only the first failing sweep-time rule.
                 if (!SweepLeg.IsValid(LegTenths)) errors.Add($"{Effect} needs a sweep time of {0.5:0.0}-{9.9:0.0} s.");
-                else if (Width != SweepWidth.Unspecified && LegTenths < SweepLeg.MinTenthsFor(Width))
+                else if (Width != SweepWidth.Off && LegTenths < SweepLeg.MinTenthsFor(Width))
                     errors.Add($"{SweepNames.DistanceName(Width)} sweeps take at least {SweepLeg.MinTenthsFor(Width) / 10.0:0.0} s.");
                 else if (Effect == SweepEffect.Pinwheel && LegTenths < 10) errors.Add($"A pinwheel sweep takes at least {1.0:0.0} s.");
             }
             else if (LegTenths != 0) errors.Add($"{Effect} is time-driven and does not use a sweep time.");
         }
-        if (SweepEffectTraits.UsesWidth(Effect) && Width == SweepWidth.Unspecified) errors.Add($"{Effect} needs a width (Super Short to Wide).");
+        if (SweepEffectTraits.UsesWidth(Effect) && Width == SweepWidth.Off) errors.Add($"{Effect} needs a width (Super Short to Wide).");
         if (!Enum.IsDefined(Width)) errors.Add($"Unknown width {(int)Width}.");
         if (SweepEffectTraits.UsesPosition(Effect))
         {
@@ -197,7 +197,7 @@ public sealed class AdvancedSweepBlock
             errors.Add("A swoop moves only the left and right valves of a module.");
         // The unsigned cast selects Domino and the effect numbered right after it; effects below
         // Domino wrap to large values and fail the test.
-        if ((uint)(Effect - SweepEffect.Domino) <= 1 && Width != SweepWidth.Unspecified) errors.Add($"{Effect} has no distance.");
+        if ((uint)(Effect - SweepEffect.Domino) <= 1 && Width != SweepWidth.Off) errors.Add($"{Effect} has no distance.");
         if (DrawOn is < 0 or > 6) errors.Add($"Draw-on is 0-{6} eighths.");
         // A side-split fan has no valve 11 - the gap between the halves
         if (Effect == SweepEffect.Fan && Variant is 2 or 3 && Valves.Contains(11))

@@ -76,10 +76,9 @@ public static class AdvancedSweepsCtlEncoder
                 block.Width, block.Spacing, block.DrawOn));
         }
         else if (block.Effect is SweepEffect.Domino or
-            SweepEffect.ExpandingCircle)
+            SweepEffect.Spotlight)
         {
-            // Width and position are not used by DOMINO and EXPANDING
-            // CIRCLE.
+            // Width and position are not used by DOMINO and SPOTLIGHT.
             tokens.Add(AdvancedSweepsCtl.ParamsToken(SweepWidth.Off, 0, 0));
         }
         else if (SweepEffectTraits.UsesWidth(block.Effect) ||

@@ -132,7 +132,7 @@ public sealed class EffectBuilderModel
         // Busy is fixed for the model's life: valves the other blocks hold over this run, each
         // block's claim stretched by its return-home cells, with a block missing from the
         // dictionary counting zero.
-        Busy = AdvancedSweepsValidator.BusyValves(_others, StartCol, EndCol, returnCellsOf: b => _returnCells.GetValueOrDefault(b.Id));
+        Busy = AdvancedSweepsValidator.BusyValves(_others, StartCol, EndCol, returnHomeCells: b => _returnCells.GetValueOrDefault(b.Id));
 
         if (editing is null)
         {
@@ -201,9 +201,9 @@ public sealed class EffectBuilderModel
         // effect.
         Effect = effect;
         Variant = 0;
-        // A used width keeps its value unless it is the zero value, which opens as Wave; an unused
+        // A used width keeps its value unless it is the zero value, which opens as Super Short; an unused
         // one returns to the zero value.
-        Width = SweepEffectTraits.UsesWidth(effect) ? Width == 0 ? SweepWidth.Wave : Width : default;
+        Width = SweepEffectTraits.UsesWidth(effect) ? Width == 0 ? SweepWidth.SuperShort : Width : default;
         // The current leg is kept only when legal for the new effect: a formation keeps 2-20
         // tenths, a cascade any valid fall, other leg users any positive value; otherwise they
         // open at 10, 10 and 30 tenths, and an effect with no leg gets 0. E.g. moving from a
@@ -314,7 +314,7 @@ public sealed class EffectBuilderModel
         if (Effect != SweepEffect.Fan) return;
         // Three per side for a side split, five otherwise; an out-of-range value is ignored.
         int max = SweepFan.IsSideSplit(Variant) ? 3 : 5;
-        if (arms is >= 1 and <= max) Arms = arms;
+        if (arms >= 1 && arms <= max) Arms = arms;
         // This runs even when the arm count was refused. EffectiveArms is given a temporary block
         // carrying just the variant and arm count, and if the result allows no cutoff, Cutoff is
         // set to 2.
@@ -511,7 +511,7 @@ public sealed class EffectBuilderModel
             // The style is read from the candidate as built; only the three styles listed here
             // have wider alternatives.
             FanStyle style = SweepFan.StyleOf(BuildBlock());
-            if (style is FanStyle.TwoToSix or FanStyle.ThreeToSix or FanStyle.ThreeToFive)
+            if (style is FanStyle.Full or FanStyle.TwoToSix or FanStyle.ThreeToFive)
             {
                 // Each wider style is offered at the same leg when its minimum duration is below
                 // the current style's; Check later swaps in that style's variant and valves.
@@ -642,9 +642,9 @@ public sealed class EffectBuilderModel
         if (candidate.PauseTenths is { } pause) block.PauseTenths = pause;
         if (candidate.Style is { } style)
         {
-            // A style candidate takes that style's variant, with left passed as true when the
+            // A style candidate takes that style's variant, with movingRight passed as true when the
             // current variant is 0, and that style's own valves in place of the selection.
-            block.Variant = SweepFan.VariantOf(style, left: Variant == 0);
+            block.Variant = SweepFan.VariantOf(style, movingRight: Variant == 0);
             block.Targets = SweepTarget.Cover(SweepFan.ValvesOf(style)).ToList();
         }
         return AdvancedSweepsEditing.Check(_show, block, _calibration, EditingId);

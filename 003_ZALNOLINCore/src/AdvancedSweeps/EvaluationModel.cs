@@ -29,5 +29,5 @@ public sealed partial record BuilderEvaluation(
 /// A speed adjustment's edits (spec §7.6): leg length, pause, fan style and the
 /// cells it requires.
 /// </summary>
-public sealed record SpeedAdjustment(int LegTenths, int? PauseTenths,
+public sealed record SpeedAdjustment(int LegTenths, int? PauseTenths = null,
                                      FanStyle? Style = null, int? RequiredCells = null);

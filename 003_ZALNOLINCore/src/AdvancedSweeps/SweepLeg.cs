@@ -30,13 +30,13 @@ public static class SweepLeg
     public static bool IsValid(int tenths) => tenths is >= MinTenths and <= MaxTenths;
 
     /// <summary>
-    /// The shortest leg for an effect of this width, in tenths: wave or sweep 0.5 s; wide wave
-    /// or wide sweep 1.5 s; any other width 1.0 s.
+    /// The shortest leg for an effect of this width, in tenths: super short or short 0.5 s; long
+    /// or wide 1.5 s; any other width 1.0 s.
     /// </summary>
     public static int MinTenthsFor(SweepWidth width) => width switch
     {
-        SweepWidth.Wave or SweepWidth.Sweep => 5,
-        SweepWidth.WideWave or SweepWidth.WideSweep => 15,
+        SweepWidth.SuperShort or SweepWidth.Short => 5,
+        SweepWidth.Long or SweepWidth.Wide => 15,
         _ => CardMinTenths,
     };
 

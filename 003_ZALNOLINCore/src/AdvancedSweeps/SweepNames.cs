@@ -116,10 +116,10 @@ public static class SweepNames
         return "Both";
     }
 
-    /// <summary>Display name for a width; empty for Full.</summary>
+    /// <summary>Display name for a width; empty for Off.</summary>
     public static string DistanceName(SweepWidth width) => width switch
     {
-        SweepWidth.Full => "",
+        SweepWidth.Off => "",
         SweepWidth.SuperShort => "Very Short",
         _ => width.ToString(),
     };
