@@ -1,7 +1,7 @@
 /*
  * Holds one show block's place on the column grid, its layer, effect and settings, and works out
  * how long it is and which columns it occupies. EndCol is inclusive, and Cells, EndMomentCol,
- * TailCells, OccupiedEndCol and ReleaseCol each build on it, so a traveling group-style block
+ * TailCells, OccupiedEndCol and ReleaseCol each build on it, so a traveling Wave-style block
  * holds its valves ten columns past its last one. Validate checks the settings one after another
  * and collects a message for each problem. It stops early only on an undefined effect, because the
  * checks for each effect depend on knowing which effect it is.
@@ -27,15 +27,15 @@ public sealed class Wave2Block
     public int StartCol { get; set; }
     /// <summary>
     /// Inclusive. For example, StartCol 10 and EndCol 19 give Cells 10, LengthSeconds 1.0 and
-    /// EndMomentCol 20. A traveling group-style block there has OccupiedEndCol 29 and ReleaseCol
+    /// EndMomentCol 20. A traveling Wave-style block there has OccupiedEndCol 29 and ReleaseCol
     /// 30, and ReleaseCol is where Wave2Compositor.Compose ends the block.
     /// </summary>
     public int EndCol { get; set; }
 
     public Wave2Effect Effect { get; set; } = Wave2Effect.On;
 
-    /// <summary>The modules the show uses, a bit each. <see cref="Wave2Limits.AllModules"/> is all of them.</summary>
-    public int ModuleMask { get; set; } = Wave2Limits.AllModules;
+    /// <summary>The modules the show uses, a bit each. <see cref="Wave2Geometry.AllModulesMask"/> is all of them.</summary>
+    public int ModuleMask { get; set; } = Wave2Geometry.AllModulesMask;
 
     public Wave2Build Build { get; set; } = Wave2Build.Group;
 
@@ -54,12 +54,12 @@ public sealed class Wave2Block
     public int SpeedTenths { get; set; }
 
     /// <summary>
-    /// Only Skip may use a direction other than Outward.
+    /// Only Skip may use a direction other than Left.
     /// </summary>
     public Wave2Direction Direction { get; set; }
 
     /// <summary>
-    /// In Wave2Compositor.Compose, None makes the block's ops write the valve's held state
+    /// In Wave2Compositor.Compose, Overwrite makes the block's ops write the valve's held state
     /// directly. Any other value makes them overlays, which outrank the held state by layer and are
     /// removed when the block ends.
     /// </summary>
@@ -105,7 +105,7 @@ public sealed class Wave2Block
 
     /// <summary>Extra held columns after the last one: ten for a traveling block in the
     /// group style, none otherwise.</summary>
-    public int TailCells => Wave2EffectTraits.IsTraveling(Effect) && Style == Wave2Style.Group ? 10 : 0;
+    public int TailCells => Wave2EffectTraits.IsTraveling(Effect) && Style == Wave2Style.Wave ? 10 : 0;
 
     /// <summary>Last hardware column that can still be occupied by this block.</summary>
     public int OccupiedEndCol => EndCol + TailCells;
@@ -137,14 +137,14 @@ public sealed class Wave2Block
         // once, and an empty list means the block passed.
         var problems = new List<string>();
 
-        if (Layer is < 1 or > Wave2Limits.MaximumLayers)
-            problems.Add($"Layer must be 1-{Wave2Limits.MaximumLayers}.");
+        if (Layer is < 1 or > Wave2Limits.Layers)
+            problems.Add($"Layer must be 1-{Wave2Limits.Layers}.");
         if (StartCol < 0)
             problems.Add("The block starts before the beginning of the show.");
         // This also catches an EndCol before StartCol: StartCol 8 with EndCol 6 gives Cells -1.
         if (Cells < 1)
             problems.Add("The block must cover at least one cell.");
-        if (ModuleMask is < 1 or > Wave2Limits.AllModules)
+        if (ModuleMask is < 1 or > Wave2Geometry.AllModulesMask)
             problems.Add("Select at least one module.");
 
         // A range picks valves directly, so the module-based options (protection, Module build,
@@ -154,17 +154,17 @@ public sealed class Wave2Block
         {
             // The bounds are checked only once the width is acceptable, so a bad range yields one
             // message about it, not two.
-            if (RangeWidth is < Wave2Limits.MinimumRangeWidth or > Wave2Limits.MaximumRangeWidth)
-                problems.Add($"A range is {Wave2Limits.MinimumRangeWidth}-{Wave2Limits.MaximumRangeWidth} valves wide.");
+            if (RangeWidth is < Wave2Limits.MinRangeWidth or > Wave2Limits.MaxRangeWidth)
+                problems.Add($"A range is {Wave2Limits.MinRangeWidth}-{Wave2Limits.MaxRangeWidth} valves wide.");
             else if (RangeStart < 0 || RangeStart + RangeWidth > 50)
                 problems.Add("A range cannot go past valve 1 or valve 50.");
-            if (Protection != Wave2Protection.None)
+            if (Protection != Wave2Protection.Overwrite)
                 problems.Add("A range has no layer protection.");
             if (Build == Wave2Build.Module)
                 problems.Add("A range has no Module build.");
             if (Effect == Wave2Effect.Firework)
                 problems.Add("Firework works within whole modules.");
-            if (ModuleMask != Wave2Limits.AllModules)
+            if (ModuleMask != Wave2Geometry.AllModulesMask)
                 problems.Add("A range does not use modules.");
         }
         else if (RangeStart != 0)
@@ -184,8 +184,8 @@ public sealed class Wave2Block
         {
             if (Size != 0)
                 problems.Add($"{Wave2EffectTraits.DisplayName(Effect)} has no width.");
-            if (Cells > Wave2Limits.MaximumSpeedCells)
-                problems.Add($"{Wave2EffectTraits.DisplayName(Effect)} can be at most {Wave2Limits.MaximumSpeedCells / 10.0:0.0} s ({Wave2Limits.MaximumSpeedCells} cells) long.");
+            if (Cells > Wave2Limits.MaxTimeTenths)
+                problems.Add($"{Wave2EffectTraits.DisplayName(Effect)} can be at most {Wave2Limits.MaxTimeTenths / 10.0:0.0} s ({Wave2Limits.MaxTimeTenths} cells) long.");
             if (SpeedTenths != 0)
                 problems.Add($"{Wave2EffectTraits.DisplayName(Effect)} takes its speed from the block's length.");
         }
@@ -193,24 +193,24 @@ public sealed class Wave2Block
         {
             // A Skip block's length or its Pop It time stands in for a speed, so SpeedTenths must
             // be 0.
-            if (Size is < 2 or > Wave2Limits.MaximumSkipWidth)
-                problems.Add($"Skip moves {Wave2Limits.MinimumSkipWidth}-{Wave2Limits.MaximumSkipWidth} valves at a time.");
-            if (Cells > Wave2Limits.MaximumSpeedCells)
-                problems.Add($"Skip can be at most {Wave2Limits.MaximumSpeedCells / 10.0:0.0} s ({Wave2Limits.MaximumSpeedCells} cells) long.");
+            if (Size is < 2 or > Wave2Limits.MaxSkipSpacing)
+                problems.Add($"Skip moves {Wave2Limits.MinSkipSpacing}-{Wave2Limits.MaxSkipSpacing} valves at a time.");
+            if (Cells > Wave2Limits.MaxTimeTenths)
+                problems.Add($"Skip can be at most {Wave2Limits.MaxTimeTenths / 10.0:0.0} s ({Wave2Limits.MaxTimeTenths} cells) long.");
             if (SpeedTenths != 0)
                 problems.Add("Skip has no speed: Fill Time takes the block's length and Loop takes Pop It's time.");
             if (!Enum.IsDefined(Direction))
                 problems.Add($"Unknown direction {(int)Direction}.");
-            // The Pop It pairing is checked only for a defined Repeat. With Repeat None (Fill
+            // The Pop It pairing is checked only for a defined Repeat. With Repeat FillTime (Fill
             // Time) Pop It must be 0, and with any other repeat it must be set.
             if (!Enum.IsDefined(Repeat))
                 problems.Add($"Unknown repeat {(int)Repeat}.");
-            else if (Repeat == Wave2Repeat.None && PopTenths != 0)
+            else if (Repeat == Wave2Repeat.FillTime && PopTenths != 0)
                 problems.Add("Fill Time has no Pop It.");
-            else if (Repeat != Wave2Repeat.None && PopTenths == 0)
+            else if (Repeat != Wave2Repeat.FillTime && PopTenths == 0)
                 problems.Add($"{Repeat} needs a Pop It time.");
             // Skip spans every module, so it can be neither a range nor a partial module set.
-            if (IsRange || ModuleMask != Wave2Limits.AllModules)
+            if (IsRange || ModuleMask != Wave2Geometry.AllModulesMask)
                 problems.Add("Skip works on all modules.");
             if (Build != Wave2Build.Group)
                 problems.Add("Skip has no build type.");
@@ -218,13 +218,13 @@ public sealed class Wave2Block
         else if (Effect == Wave2Effect.Firework)
         {
             // For Firework, Size is the number of explosions set off at a time.
-            if (Size is < Wave2Limits.MinimumFireworkCount or > Wave2Limits.MaximumFireworkCount)
-                problems.Add($"Firework sets off {Wave2Limits.MinimumFireworkCount}-{Wave2Limits.MaximumFireworkCount} explosions at a time.");
+            if (Size is < Wave2Limits.MinExplosions or > Wave2Limits.MaxExplosions)
+                problems.Add($"Firework sets off {Wave2Limits.MinExplosions}-{Wave2Limits.MaxExplosions} explosions at a time.");
             if (SpeedTenths != 0)
                 problems.Add("Firework has no speed.");
-            if (Protection != Wave2Protection.None)
+            if (Protection != Wave2Protection.Overwrite)
                 problems.Add("Firework has no layer protection.");
-            if (Build is Wave2Build.Adjacent or Wave2Build.Alternate)
+            if (Build is Wave2Build.Odd or Wave2Build.Even)
                 problems.Add("Firework works within whole modules.");
         }
         else if (Effect == Wave2Effect.Random)
@@ -247,16 +247,16 @@ public sealed class Wave2Block
         }
 
         // These checks run after the branch for every effect, so any effect other than Skip must
-        // leave Direction at Outward and Repeat at None.
-        if (!Wave2EffectTraits.IsSkip(Effect) && Direction != Wave2Direction.Outward)
+        // leave Direction at Left and Repeat at FillTime.
+        if (!Wave2EffectTraits.IsSkip(Effect) && Direction != Wave2Direction.Left)
             problems.Add($"{Wave2EffectTraits.DisplayName(Effect)} has no direction.");
 
-        if (!Wave2EffectTraits.IsSkip(Effect) && Repeat != Wave2Repeat.None)
+        if (!Wave2EffectTraits.IsSkip(Effect) && Repeat != Wave2Repeat.FillTime)
             problems.Add($"{Wave2EffectTraits.DisplayName(Effect)} has no repeat setting.");
 
-        // Only traveling effects may use a style other than Group. The defined-value test that
+        // Only traveling effects may use a style other than Wave. The defined-value test that
         // follows is separate, so an undefined style on a non-traveling effect gets both messages.
-        if (!Wave2EffectTraits.IsTraveling(Effect) && Style != Wave2Style.Group)
+        if (!Wave2EffectTraits.IsTraveling(Effect) && Style != Wave2Style.Wave)
             problems.Add($"{Wave2EffectTraits.DisplayName(Effect)} has no style.");
         if (!Enum.IsDefined(Style))
             problems.Add($"Unknown style {(int)Style}.");
@@ -273,16 +273,16 @@ public sealed class Wave2Block
                 problems.Add("Pop It is 0.2, 0.3, 0.4, 0.5 or 1.0 s.");
             else if (!Wave2EffectTraits.CarriesPopIt(Effect))
                 problems.Add($"{Wave2EffectTraits.DisplayName(Effect)} has no Pop It.");
-            else if (Wave2EffectTraits.IsTraveling(Effect) && Style != Wave2Style.Group)
+            else if (Wave2EffectTraits.IsTraveling(Effect) && Style != Wave2Style.Wave)
                 problems.Add($"{Style} has no Pop It.");
         }
 
         // Static effects get these checks on top of whatever their branch above already checked.
         if (Wave2EffectTraits.IsStatic(Effect))
         {
-            if (Protection != Wave2Protection.None)
+            if (Protection != Wave2Protection.Overwrite)
                 problems.Add($"{Wave2EffectTraits.DisplayName(Effect)} has no layer protection.");
-            if (Build is Wave2Build.Adjacent or Wave2Build.Alternate)
+            if (Build is Wave2Build.Odd or Wave2Build.Even)
                 problems.Add($"{Wave2EffectTraits.DisplayName(Effect)} uses every valve of the selected modules.");
         }
 

@@ -68,14 +68,14 @@ public static class Wave2Compositor
 
         // held is the state unprotected blocks and legacy commands leave on a valve; overlays
         // are what protected blocks set on it, and the highest layer among them wins.
-        var held = new bool[Wave2Limits.ValveCount];
+        var held = new bool[Wave2Geometry.ValveCount];
         // Each valve holds at most one overlay per block, because an op removes that block's
         // earlier entry before adding a new one.
-        var overlays = Enumerable.Range(0, Wave2Limits.ValveCount).Select(_ => new List<(Wave2Block Block, bool Output)>()).ToArray();
+        var overlays = Enumerable.Range(0, Wave2Geometry.ValveCount).Select(_ => new List<(Wave2Block Block, bool Output)>()).ToArray();
         // Starts all false, which matches StateAt reporting false before a valve's first
         // transition.
-        var output = new bool[Wave2Limits.ValveCount];
-        var timeline = new List<Wave2Transition>[Wave2Limits.ValveCount];
+        var output = new bool[Wave2Geometry.ValveCount];
+        var timeline = new List<Wave2Transition>[Wave2Geometry.ValveCount];
 
         // Works out a valve's output and records a transition when it changes; a transition at
         // the same time replaces the one before it.
@@ -140,7 +140,7 @@ public static class Wave2Compositor
             // Only Op events reach this point, and those always carry a block.
             Wave2Op op = e.Op;
             int valve1 = op.Valve;
-            if (e.Block!.Protection == Wave2Protection.None)
+            if (e.Block!.Protection == Wave2Protection.Overwrite)
             {
                 // An unprotected block sets the held state directly.
                 held[valve1] = op.Kind == Wave2OpKind.On;

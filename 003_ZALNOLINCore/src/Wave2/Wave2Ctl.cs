@@ -96,7 +96,7 @@ public static class Wave2Ctl
 
     public static bool TryDecodeEffect(int data, out Wave2Effect effect, out int layer, out Wave2Protection protection)
     {
-        effect = Wave2Effect.NoEffect;
+        effect = default;
         layer = 0;
         protection = Wave2Protection.Overwrite;
         // Only values 0-127 are accepted, so protection can only come out as 0 or 1.

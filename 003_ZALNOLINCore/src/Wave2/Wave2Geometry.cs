@@ -1,7 +1,7 @@
 /*
  * Maps Wave2's 1-based modules to 0-based valve numbers and back, turns module sets into bitmasks,
  * and resolves a block's coverage into the ordered valve lists the planner walks. Lists returns a
- * single list except for a multi-module Pattern build, which gets one list per module.
+ * single list except for a multi-module Module build, which gets one list per module.
  */
 namespace ZALNOLIN.Core.Wave2;
 
@@ -79,13 +79,13 @@ public static class Wave2Geometry
         };
     }
 
-    /// <summary>All covered carriers, or a Pattern Build's ordered valve list per module.</summary>
+    /// <summary>All covered carriers, or a Module Build's ordered valve list per module.</summary>
     public static IReadOnlyList<int[]> Lists(int mask, Wave2Build build)
     {
         var modules = Modules(mask);
         if (modules.Count == 0) return Array.Empty<int[]>();
-        // A Pattern over a single module falls through and is treated like a plain full build.
-        if (build == Wave2Build.Pattern && modules.Count > 1)
+        // A Module build over a single module falls through and is treated like a plain full build.
+        if (build == Wave2Build.Module && modules.Count > 1)
             return modules.Select(Valves).ToList();
         // Module lists are joined in module order before thinning, so the alternation runs on
         // across module borders.

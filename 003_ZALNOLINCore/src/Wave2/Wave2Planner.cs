@@ -372,13 +372,13 @@ public static class Wave2Planner
         return result;
     }
 
-    /// <summary>Which module list a value came from: every list but a constructed Pattern.</summary>
+    /// <summary>Which module list a value came from: every list but a multi-module Module build.</summary>
     private static int ListId(Wave2Block block, int[] list)
     {
         var modules = Wave2Geometry.Modules(block.ModuleMask);
-        // Only a multi-module Pattern gets a seed per list, keyed by the module of its first
+        // Only a multi-module Module build gets a seed per list, keyed by the module of its first
         // valve, so each module shuffles on its own; every other list uses 0.
-        return block.Build != Wave2Build.Pattern || modules.Count <= 1
+        return block.Build != Wave2Build.Module || modules.Count <= 1
             ? 0 : Wave2Geometry.ModuleOf(list[0]);
     }
 }
