@@ -18,6 +18,7 @@ public enum LightFxKinds
     Scroll = 1 << 1,
     Bounce = 1 << 2,
     Sparkle = 1 << 3,
+    All = Gradient | Scroll | Bounce | Sparkle,
 }
 
 /// <summary>

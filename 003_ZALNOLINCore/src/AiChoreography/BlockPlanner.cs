@@ -170,7 +170,7 @@ internal static class BlockPlanner
                 continue;
             }
             // Blocks outside every wanted chorus-line range leave the water untouched.
-            if (!plan.ChorusLineWanted.Any(w => b.StartCol <= w.b && b.EndCol >= w.a)) continue;
+            if (!plan.ChorusLineWanted.Any(w => b.StartCol <= w.End && b.EndCol >= w.Start)) continue;
             // The guard runs from the block's start to Guard columns past its end, never beyond
             // lastCol, e.g. 200..260 gives 200..270.
             guards.Add((b.StartCol, Math.Min(lastCol, b.EndCol + Guard)));

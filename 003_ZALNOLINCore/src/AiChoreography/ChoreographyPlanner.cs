@@ -28,7 +28,7 @@ public static class ChoreographyPlanner
         // Extend mode only counts when an existing choreography with some content is supplied;
         // otherwise every layer below is planned fresh. The three per-layer flags then choose,
         // layer by layer, between enhancing and creating.
-        bool extend = options.Mode == ChoreographyMode.ExtendExisting
+        bool extend = options.Mode == ChoreographyMode.Enhance
                       && existing is not null && existing.HasAny;
         bool waterStands = extend && existing!.HasWater;
         bool lightsStand = extend && existing!.HasLights;
@@ -88,7 +88,7 @@ public static class ChoreographyPlanner
             // Busy intervals are cut out of the water events only after those events are in
             // plan.Water. Cut works on the plan's list, not on the planner's events.
             if (options.Water)
-                foreach (var iv in busy) SweepsGuard.Cut(plan.Water, iv.Start, iv.End);
+                foreach (var iv in busy) SweepsGuard.Cut(plan.Water, iv.Item1, iv.Item2);
             if (options.Water && options.SweepMotion) plan.Sweeps.AddRange(waterPlanner.Sweeps);
             scenes = waterPlanner.Scenes;
             spans = waterPlanner.Spans;

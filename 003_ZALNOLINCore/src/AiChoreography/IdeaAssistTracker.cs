@@ -156,7 +156,7 @@ public static class IdeaAssistTracker
             // 45 removes a span of 40–59.
             if (ch.Col < first || ch.Col > last || !Editing.RearrangeEditing.IsLightsRow(ch.RowLabel)) continue;
             if (Signature(ch.RowLabel, ch.After) == 0) continue;
-            data.PlaceholderSpans.RemoveAll(s => ch.Col >= s.From && ch.Col <= s.To);
+            data.PlaceholderSpans.RemoveAll(s => ch.Col >= s.First && ch.Col <= s.Last);
         }
         // Unlike cells, every block passed in is recorded, whether or not its content changed.
         foreach (var b in wave2 ?? new Wave2.Wave2Block[0]) Block(b.Id, Signature(b));
@@ -350,7 +350,7 @@ public static class IdeaAssistTracker
         var written = new Dictionary<int, double>();
         var standing = new Dictionary<int, double>();
         // [P-2026.187] Per row, the columns the user has written into, so a cell's run ends at the next of them.
-        var byRow = data.Cells.Keys.GroupBy(k => k.Row).ToDictionary(g => g.Key, g => g.Select(k => k.Col).Order().ToArray());
+        var byRow = data.Cells.Keys.GroupBy(k => k.Item1).ToDictionary(g => g.Key, g => g.Select(k => k.Item2).Order().ToArray());
         // The next column after col in a sorted array, or fallback when there is none.
         int NextAfter(int[] sorted, int col, int fallback)
         {
@@ -449,7 +449,7 @@ public static class IdeaAssistTracker
         foreach (var b in show.AdvancedSweeps?.Blocks ?? [])
             RingBlock(b.Id, b.StartCol, b.EndCol, Signature(b));
         // Only placeholders that are no longer intact take columns away.
-        var placeholders = data.PlaceholderSpans.Where(s => !PlaceholderIntact(show, s.From, s.To)).ToList();
+        var placeholders = data.PlaceholderSpans.Where(s => !PlaceholderIntact(show, s.First, s.Last)).ToList();
         var result = new Dictionary<int, double>();
         foreach (var (slice, covered) in written)
         {

@@ -20,7 +20,7 @@ public static class RingSides
     {
         foreach (var (unit, side) in sides)
         {
-            if (side == RingSide.None) continue;
+            if (side == RingSide.Auto) continue;
             var rowA = unit + SideA;
             var rowB = unit + SideB;
             // ToDictionary throws if one row holds two notes in the same column.

@@ -40,7 +40,7 @@ public static class StageRunner
             PersonalStyleProfile? personal = null, int? lightSeed = null)
    {
       // The base options always turn off syncFx and ledPixels, whatever the cast holds.
-      var options = cast.ToOptions(seed, creativity, syncFx: false, ledPixels: false);
+      var options = cast.ToOptions(seed, creativity, lights: false, rework: false);
       options.Personal = personal;
       var plan = IdeaAssistRunner.Plan(wholeSong, existing, options, firstCol, lastCol, usesCyclone);
 
@@ -53,7 +53,7 @@ public static class StageRunner
       {
          // The second plan is built only to take its Lights and Fx lists, and everything else in
          // it is thrown away.
-         var lightsOptions = cast.ToOptions(lightUsedSeed, creativity, syncFx: false, ledPixels: false);
+         var lightsOptions = cast.ToOptions(lightUsedSeed, creativity, lights: false, rework: false);
          lightsOptions.Personal = personal;
          var lightsPlan = IdeaAssistRunner.Plan(wholeSong, existing, lightsOptions, firstCol, lastCol, usesCyclone);
          plan.Lights.Clear();

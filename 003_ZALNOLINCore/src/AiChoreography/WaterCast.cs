@@ -273,7 +273,7 @@ public sealed class WaterCast
     {
         // Light picks add no switches; the switch statement below also adds nothing for the Wave
         // or the Chorus Line, which have no case.
-        var picks = _members.Where(m => m is not (WaterCastMember.AllLights or WaterCastMember.AllLights2)).ToList();
+        var picks = _members.ToList();
         var units = new HashSet<string>();
         foreach (var m in picks) switch (m)
         {
@@ -324,7 +324,7 @@ public sealed class WaterCast
                 AllowWave2 = false,
                 AllowChorusLine = false,
                 UseWave2AndChorusLine = false,
-                Mode = rework ? ChoreographyMode.Rework : ChoreographyMode.Fresh,
+                Mode = rework ? ChoreographyMode.CreateNew : ChoreographyMode.Enhance,
                 ExtraClearRows = Lights.RowsToReplace(true),
             };
 
@@ -394,7 +394,7 @@ public sealed class WaterCast
             RequireWave = waves && !allWater,
             RequireChorusLine = chorus && !allWater,
             UseWave2AndChorusLine = waves || chorus,
-            Mode = rework ? ChoreographyMode.Rework : ChoreographyMode.Fresh,
+            Mode = rework ? ChoreographyMode.CreateNew : ChoreographyMode.Enhance,
             ChorusEffect = chorus ? ChorusSweepEffect(ChorusEffect) : null,
             ChorusDirection = chorus && ChorusEffect is ChorusCastEffect.Pinwheel or ChorusCastEffect.Fan
                 ? ChorusDirection : ChorusDirection.Auto,
