@@ -24,3 +24,6 @@ internal static class AudioLoadPolicy
             : throw new UnauthorizedAudioException(
                 "Only approved songs can be loaded. This song does not have the required DRM encryption."));
 }
+
+/// <summary>Thrown when a song may not be loaded because it is not an approved (encrypted) song.</summary>
+public sealed class UnauthorizedAudioException(string message) : Exception(message);

@@ -24,7 +24,6 @@ using ZALNOLIN.App.Persistence;
 using ZALNOLIN.App.Simulator;
 using ZALNOLIN.Core.AdvancedSweeps;
 using ZALNOLIN.Core.AiChoreography;
-using ZALNOLIN.Core.Project;
 using Vortice.Wpf;
 using WpfMedia = System.Windows.Media;
 

@@ -52,3 +52,12 @@ public sealed class DockBarSettings
         catch { }
     }
 }
+
+/// <summary>The window edge the dock bar strip sits on; Right is the default.</summary>
+public enum DockBarSide
+{
+    Right,
+    Left,
+    Top,
+    Bottom,
+}

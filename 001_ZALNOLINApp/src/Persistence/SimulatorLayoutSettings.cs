@@ -6,7 +6,6 @@
  * writes every public property back and swallows any failure, so a lost write only costs the
  * remembered layout.
  */
-using ZALNOLIN.App.Layout;
 using System;
 using System.IO;
 using System.Text.Json;
@@ -82,4 +81,11 @@ public sealed class SimulatorLayoutSettings
         }
         catch { }
     }
+}
+
+/// <summary>The side of the main window the simulator is docked on.</summary>
+public enum SimulatorSide
+{
+    Left,
+    Right,
 }

@@ -11,9 +11,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Media;
-using ZALNOLIN.App.Rendering.Spouts;
 using ZALNOLIN.Core.AdvancedSweeps;
-using ZALNOLIN.Core.Bands;
 using ZALNOLIN.Core.Model;
 
 namespace ZALNOLIN.App.Rendering;

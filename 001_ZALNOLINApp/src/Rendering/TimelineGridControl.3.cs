@@ -19,7 +19,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using ZALNOLIN.App.Audio;
-using ZALNOLIN.App.ImportExport;
 using ZALNOLIN.Core;
 using ZALNOLIN.Core.Editing;
 using ZALNOLIN.Core.Model;
