@@ -285,7 +285,7 @@ public partial class MainWindow
             var cyclone = show.UsesCyclone;
             // Existing choreography is captured only in KeepExisting mode; otherwise the planner
             // gets null.
-            var existing = options.Mode == ChoreographyMode.KeepExisting
+            var existing = options.Mode == ChoreographyMode.Enhance
                 ? ExistingChoreography.Capture(show)
                 : null;
             var plan = await Task.Run(() =>

@@ -59,7 +59,7 @@ public partial class AiChoreographyDialog : Window
 
     private ChoreographyOptions Current() => new()
     {
-        Mode = _hasExisting && ReplaceRadio.IsChecked == true ? ChoreographyMode.Replace : ChoreographyMode.Enhance,
+        Mode = _hasExisting && ReplaceRadio.IsChecked == true ? ChoreographyMode.CreateNew : ChoreographyMode.Enhance,
         Style = StyleList[Math.Max(0, StyleBox.SelectedIndex)].Id,
         Water = WaterBox.IsChecked == true,
         Lights = LightsBox.IsChecked == true,
@@ -88,7 +88,7 @@ public partial class AiChoreographyDialog : Window
 
         // Short-circuiting calls the caller's callback only when Create is possible and the mode
         // is Replace.
-        bool replacing = CreateButton.IsEnabled && o.Mode == ChoreographyMode.Replace && _wouldReplace(o);
+        bool replacing = CreateButton.IsEnabled && o.Mode == ChoreographyMode.CreateNew && _wouldReplace(o);
         bool enhancing = CreateButton.IsEnabled && _hasExisting && o.Mode == ChoreographyMode.Enhance;
         WarnBox.Visibility = replacing || enhancing ? Visibility.Visible : Visibility.Collapsed;
         WarnText.Text = replacing

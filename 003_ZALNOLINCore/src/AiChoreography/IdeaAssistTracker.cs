@@ -456,7 +456,7 @@ public static class IdeaAssistTracker
             int sliceFirst = slice * SliceCols;
             int sliceCols = Math.Min(SliceCols, total - sliceFirst);
             // [P-2026.185] The standing share counts only for the columns no broken placeholder covers.
-            double unfilled = placeholders.Sum(s => Math.Max(0, Math.Min(s.To, sliceFirst + sliceCols - 1) - Math.Max(s.From, sliceFirst) + 1));
+            double unfilled = placeholders.Sum(s => Math.Max(0, Math.Min(s.Last, sliceFirst + sliceCols - 1) - Math.Max(s.First, sliceFirst) + 1));
             // Standing divided by written is the weighted share of recorded work still standing,
             // scaled to columns. A share of 0.5 in a 20-column slice with 5 broken-placeholder
             // columns gives 0.5 × 15 = 7.5.
