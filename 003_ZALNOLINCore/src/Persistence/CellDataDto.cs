@@ -1,7 +1,7 @@
 /*
  * Settings stored for one cell. The wave, lighting-effects and chase families each have an
  * optional config object, nullable start and end ints and a start-marker flag. Further fields hold
- * gradient, color, water and sweep values.
+ * gradient, fade, color, water and sweep values.
  */
 namespace ZALNOLIN.Core.Persistence;
 
@@ -49,6 +49,16 @@ internal sealed class CellDataDto
     public GradientDataDto? GradientData { get; set; }
 
     public bool GradientStart { get; set; }
+
+    public string? FadeHex { get; set; }
+
+    public bool? FadeUp { get; set; }
+
+    public int? FadeStart { get; set; }
+
+    public int? FadeEnd { get; set; }
+
+    public bool FadeStartMarker { get; set; }
 
     public string? Color { get; set; }
 
