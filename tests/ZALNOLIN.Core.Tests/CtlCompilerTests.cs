@@ -1,3 +1,4 @@
+using Xunit;
 using ZALNOLIN.Core;
 using ZALNOLIN.Core.Model;
 
