@@ -76,6 +76,7 @@ public sealed class ShowReportSongRecord
     public string? Artist      { get; set; }
     public string? Status      { get; set; }
     public int?    ReleaseYear { get; set; }
+    public bool    InCatalog   => SongId is not null;
 }
 
 /// <summary>Result of stamping who/when last edited a show report.</summary>
