@@ -19,8 +19,6 @@ using System.Windows.Media.Imaging;
 using Velopack;
 using ZALNOLIN.Core;
 using ZALNOLIN.Core.Editing;
-using ZALNOLIN.Core.Import;
-using ZALNOLIN.Core.M3u;
 using ZALNOLIN.Core.Model;
 using ZALNOLIN.App.Dialogs;
 using ZALNOLIN.App.Persistence;

@@ -19,7 +19,6 @@ using System.Windows.Media.Imaging;
 using ZALNOLIN.App.Audio;
 using ZALNOLIN.App.Dialogs;
 using ZALNOLIN.Core.Editing;
-using static ZALNOLIN.Core.Timing;
 
 namespace ZALNOLIN.App;
 

@@ -18,17 +18,7 @@ using ZALNOLIN.App.Rendering;
 using ZALNOLIN.Core;
 using ZALNOLIN.Core.AdvancedSweeps;
 using ZALNOLIN.Core.Audio;
-using ZALNOLIN.Core.Beats;
-using ZALNOLIN.Core.Chart;
-using ZALNOLIN.Core.Export;
-using ZALNOLIN.Core.Lighting;
 using ZALNOLIN.Core.Model;
-using ZALNOLIN.Core.Playback;
-using ZALNOLIN.Core.Preferences;
-using ZALNOLIN.Core.Settings;
-using ZALNOLIN.Core.SongDatabase;
-using ZALNOLIN.Core.Tutorial;
-using ZALNOLIN.Core.Updates;
 using ZALNOLIN.Shared;
 
 namespace ZALNOLIN.App;

@@ -3,11 +3,7 @@
  * an elapsed time pick the column whose levels go to ApplyChaseLevelsToSimulator.
  */
 using ZALNOLIN.App.Controls;
-using ZALNOLIN.App.Models;
-using ZALNOLIN.App.Palette;
 using ZALNOLIN.Core;
-using ZALNOLIN.Core.Settings;
-using ZALNOLIN.PsCue;
 using ZALNOLIN.Shared;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;

@@ -17,19 +17,8 @@ using System.Windows.Media.Animation;
 using Microsoft.Web.WebView2.Core;
 using ZALNOLIN.Core.AdvancedSweeps;
 using ZALNOLIN.Core.Audio;
-using ZALNOLIN.Core.Analysis;
-using ZALNOLIN.Core.Full;
-using ZALNOLIN.Core.Generation;
-using ZALNOLIN.Core.ScoreStudio;
 using ZALNOLIN.Core.Wave2;
-using ZALNOLIN.App.RelayAccess;
-using ZALNOLIN.Core.Integration;
-using ZALNOLIN.Core.Media;
-using ZALNOLIN.Core.Sharing;
 using ZALNOLIN.Core.SongLibrary;
-using ZALNOLIN.Core.Training;
-using ZALNOLIN.Core.Vpk;
-using ZALNOLIN.Shared.Protocol;
 
 namespace ZALNOLIN.App;
 

@@ -22,7 +22,6 @@ using ZALNOLIN.App.Audio;
 using ZALNOLIN.App.Persistence;
 using ZALNOLIN.Core;
 using ZALNOLIN.Core.AiChoreography;
-using ZALNOLIN.Core.Fixtures;
 using ZALNOLIN.Core.FountainRelay;
 using ZALNOLIN.Core.Model;
 using ZALNOLIN.Core.Persistence;

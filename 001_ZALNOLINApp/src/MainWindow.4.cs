@@ -28,7 +28,6 @@ using Vortice.Wpf;
 using MathNet.Numerics.LinearAlgebra;
 using ZALNOLIN.Core;
 using ZALNOLIN.Shared;
-using ZALNOLIN.Shared.Timeline;
 using Brushes = System.Windows.Media.Brushes;
 using Button = System.Windows.Controls.Button;
 using ComboBox = System.Windows.Controls.ComboBox;
@@ -50,7 +49,6 @@ using SaveFileDialog = Microsoft.Win32.SaveFileDialog;
 using Timer = System.Threading.Timer;
 using TextBox = System.Windows.Controls.TextBox;
 
-using ColorScrubberGroup = ZALNOLIN.Shared.ChannelGroup;
 
 namespace ZALNOLIN.App
 {

@@ -4,25 +4,12 @@
  * current state at call time.
  */
 using ZALNOLIN.Core.Model;
-using ZALNOLIN.Core.Sim;
 using ZALNOLIN.Core.Wave2;
 using ZALNOLIN.Core.AiChoreography;
-using ZALNOLIN.App.Services;
-using ZALNOLIN.Core.Local;
 using ZALNOLIN.Core.Library;
-using ZALNOLIN.Core.Content;
-using ZALNOLIN.Core.Packaging;
-using ZALNOLIN.Core.Config;
 using ZALNOLIN.Core.SongLibrary;
-using ZALNOLIN.Core.Update;
 using ZALNOLIN.Core.Library;
-using ZALNOLIN.Core.SongFlow;
-using ZALNOLIN.Core.Codex;
 using ZALNOLIN.Core.AdvancedSweeps;
-using ZALNOLIN.Core.Training.Magpio;
-using ZALNOLIN.App.Characters;
-using ZALNOLIN.App.Properties;
-using ZALNOLIN.App.Preview;
 using ZALNOLIN.Core.SongLibrary;
 using Microsoft.Win32;
 using Microsoft.Web.WebView2.Core;

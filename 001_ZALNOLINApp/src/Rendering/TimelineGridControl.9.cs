@@ -16,7 +16,6 @@ using System.Windows.Media;
 using ZALNOLIN.Core;
 using ZALNOLIN.Core.Editing;
 using ZALNOLIN.Core.Model;
-using static ZALNOLIN.Core.LightingResolution;
 
 namespace ZALNOLIN.App.Rendering;
 
