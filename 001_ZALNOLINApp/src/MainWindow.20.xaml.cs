@@ -14,6 +14,7 @@ using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using System.Windows;
 using ZALNOLIN.App.Audio;
 using ZALNOLIN.App.Simulator;
 using ZALNOLIN.Core;
