@@ -107,6 +107,7 @@ public partial class MainWindow : Window
         void SelectElement(int index)
         {
             _simSelectedElementIndex = index;
+            dialog.SetExtraParams(_simElements[index].ExtraParams?.Select(p => (p.Label, (double)p.Get(), (double)p.Min, (double)p.Max)).ToList() ?? []);
             RefreshSimScaleLine();
             RefreshSimPositionLine();
             RefreshSimComponentLines();
@@ -135,7 +136,7 @@ public partial class MainWindow : Window
         {
             if (_simSelectedElementIndex >= 0
                 && _simElements[_simSelectedElementIndex].ExtraParams is { } ep)
-                ep.Setters[paramIndex]?.Invoke(value);
+                ep[paramIndex].Set?.Invoke((float)value);
             SaveSimulatorCalibration();
         };
         // Unchecking animate sets CenterElementForTesting, and checking it clears the flag again.
@@ -153,8 +154,8 @@ public partial class MainWindow : Window
                 dialog.SetElementScaleDisplay(ed.GetScale?.Invoke() ?? 1.0f);
                 dialog.SetElementPositionDisplay(ed.GetPosition?.Invoke() ?? 0f);
                 if (ed.ExtraParams is { } epr)
-                    for (int ei = 0; ei < epr.Setters.Length; ei++)
-                        dialog.SetExtraParamDisplay(ei, epr.Getters[ei]?.Invoke() ?? 0f);
+                    for (int ei = 0; ei < epr.Count; ei++)
+                        dialog.SetExtraParamDisplay(ei, epr[ei].Get?.Invoke() ?? 0f);
                 RefreshSimScaleLine();
                 RefreshSimPositionLine();
                 RefreshSimComponentLines();

@@ -37,6 +37,9 @@ namespace ZALNOLIN.App
 {
     public partial class MainWindow
     {
+        /// <summary>One extra calibration value of a simulator element: its getter, setter, default and range.</summary>
+        private sealed record SimExtraParam(string Label, Func<float> Get, Action<float> Set, float Default, float Min, float Max);
+
         /// <summary>
         /// Only the scale getter and setter are required. The position, height and animate pairs,
         /// the baseline getter and the extra parameters are nullable, so callers must null-check
