@@ -105,7 +105,7 @@ public sealed class Wave2Card : Border
     /// <summary>
     /// Placeholder until the Load call at the end of the constructor replaces it.
     /// </summary>
-    private Wave2Block _block = Wave2Block.Default(Wave2Effect.Right, 1, 0, 0);
+    private Wave2Block _block = Wave2Block.Default(Wave2Effect.LeftToRight, 1, 0, 0);
     /// <summary>
     /// Always kept in 1 to 3 by Load and SetLayer.
     /// </summary>
@@ -221,7 +221,7 @@ public sealed class Wave2Card : Border
             if (_block.IsRange) { Pushed(); return; }
             // Range mode disables Firework, so a firework block switches to the Right effect on
             // entry.
-            if (Wave2EffectTraits.IsFirework(_block.Effect)) _block.Effect = Wave2Effect.Right;
+            if (Wave2EffectTraits.IsFirework(_block.Effect)) _block.Effect = Wave2Effect.LeftToRight;
             _block.ModuleMask = 127;
             // Entry defaults: width 3 at start 23, which is valves 24 to 26, with the centre
             // recorded to match.
@@ -586,7 +586,7 @@ public sealed class Wave2Card : Border
         _editingId = existing?.Id;
         // Edits go to what Clone returns, and the Id is kept apart in `_editingId`. A null block
         // starts from the Right effect's defaults.
-        _block = existing?.Clone() ?? Wave2Block.Default(Wave2Effect.Right, _layer, 0, 0);
+        _block = existing?.Clone() ?? Wave2Block.Default(Wave2Effect.LeftToRight, _layer, 0, 0);
         // Forces the block onto the clamped layer, even if the passed block named another.
         _block.Layer = _layer;
         _applyText.Text = existing == null ? "Add Wave" : "Apply Changes";
@@ -1011,9 +1011,9 @@ public sealed class Wave2Card : Border
     private static readonly (Wave2Effect e, string s)[] EffectOptions =
     {
         (Wave2Effect.On, "On"), (Wave2Effect.Off, "Off"),
-        (Wave2Effect.Right, "Left → Right"), (Wave2Effect.Left, "Right → Left"),
-        (Wave2Effect.Both, "Both Directions"), (Wave2Effect.In, "Center Out"), (Wave2Effect.Out, "Sides In"),
-        (Wave2Effect.Randomize, "Shuffle"), (Wave2Effect.Firework, "Firework"), (Wave2Effect.Skip, "Skip")
+        (Wave2Effect.LeftToRight, "Left → Right"), (Wave2Effect.RightToLeft, "Right → Left"),
+        (Wave2Effect.BothDirections, "Both Directions"), (Wave2Effect.CenterOut, "Center Out"), (Wave2Effect.SidesIn, "Sides In"),
+        (Wave2Effect.Random, "Shuffle"), (Wave2Effect.Firework, "Firework"), (Wave2Effect.Skip, "Skip")
     };
 
     /// <summary>
@@ -1021,13 +1021,13 @@ public sealed class Wave2Card : Border
     /// </summary>
     private static readonly Dictionary<Wave2Effect, string> EffectIcons = new()
     {
-        [Wave2Effect.Right] = "M2,6 L22,6 M16,1 L22,6 L16,11",
-        [Wave2Effect.Left] = "M22,6 L2,6 M8,1 L2,6 L8,11",
-        [Wave2Effect.Both] = "M2,6 L22,6 M7,1 L2,6 L7,11 M17,1 L22,6 L17,11",
-        [Wave2Effect.In] = "M12,0 L12,12 M10,6 L2,6 M6,2 L2,6 L6,10 M14,6 L22,6 M18,2 L22,6 L18,10",
-        [Wave2Effect.Out] = "M12,0 L12,12 M2,6 L9,6 M5,2 L9,6 L5,10 M22,6 L15,6 M19,2 L15,6 L19,10",
+        [Wave2Effect.LeftToRight] = "M2,6 L22,6 M16,1 L22,6 L16,11",
+        [Wave2Effect.RightToLeft] = "M22,6 L2,6 M8,1 L2,6 L8,11",
+        [Wave2Effect.BothDirections] = "M2,6 L22,6 M7,1 L2,6 L7,11 M17,1 L22,6 L17,11",
+        [Wave2Effect.CenterOut] = "M12,0 L12,12 M10,6 L2,6 M6,2 L2,6 L6,10 M14,6 L22,6 M18,2 L22,6 L18,10",
+        [Wave2Effect.SidesIn] = "M12,0 L12,12 M2,6 L9,6 M5,2 L9,6 L5,10 M22,6 L15,6 M19,2 L15,6 L19,10",
         [Wave2Effect.Firework] = "M12,6 L22,6 M12,6 L2,6 M12,6 L12,0.5 M12,6 L12,11.5 M12,6 L19,1.5 M12,6 L5,1.5 M12,6 L19,10.5 M12,6 L5,10.5",
-        [Wave2Effect.Randomize] = "M1,3 L6,3 C11,3 13,9 18,9 L21,9 M18,6.5 L21,9 L18,11.5 M1,9 L6,9 C11,9 13,3 18,3 L21,3 M18,0.5 L21,3 L18,5.5"
+        [Wave2Effect.Random] = "M1,3 L6,3 C11,3 13,9 18,9 L21,9 M18,6.5 L21,9 L18,11.5 M1,9 L6,9 C11,9 13,3 18,3 L21,3 M18,0.5 L21,3 L18,5.5"
     };
 
     /// <summary>

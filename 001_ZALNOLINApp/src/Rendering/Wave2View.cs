@@ -141,7 +141,7 @@ public sealed class Wave2View
         Wave2Effect.Off => OffIcon,
         Wave2Effect.LeftToRight => LeftToRightIcon,
         Wave2Effect.RightToLeft => RightToLeftIcon,
-        Wave2Effect.Both => BothIcon,
+        Wave2Effect.BothDirections => BothIcon,
         Wave2Effect.CenterOut => CenterOutIcon,
         Wave2Effect.SidesIn => SidesInIcon,
         Wave2Effect.Firework => FireworkIcon,
@@ -268,8 +268,8 @@ public sealed class Wave2View
             return b.Style switch
             {
                 Wave2Style.Wave => "Wave",
-                Wave2Style.On => "Wave On",
-                Wave2Style.Off => "Wave Off",
+                Wave2Style.WaveOn => "Wave On",
+                Wave2Style.WaveOff => "Wave Off",
                 Wave2Style.Singular => "Singular",
                 _ => "Wave",
             };
@@ -313,7 +313,7 @@ public sealed class Wave2View
     /// </summary>
     static string BuildText(Wave2Build build) => build switch
     {
-        Wave2Build.Individual => "each module",
+        Wave2Build.Module => "each module",
         Wave2Build.Group => "Group",
         _ => build.ToString(),
     };
@@ -326,7 +326,7 @@ public sealed class Wave2View
             b.IsRange
                 ? "Valves: " + RangeText(b) + (b.Build is Wave2Build.Overwrite or Wave2Build.Ripple ? $" ({b.Build})" : "")
                 : "Modules: " + ModulesText(b.ModuleMask)
-                  + ((b.Build is Wave2Build.Individual or Wave2Build.Group) && Wave2Geometry.Modules(b.ModuleMask).Count <= 1
+                  + ((b.Build is Wave2Build.Module or Wave2Build.Group) && Wave2Geometry.Modules(b.ModuleMask).Count <= 1
                       ? "" : " (" + BuildText(b.Build) + ")"),
         };
 
