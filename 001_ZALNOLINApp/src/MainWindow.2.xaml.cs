@@ -336,7 +336,7 @@ public partial class MainWindow
             // (Wiggle Pop) uses the left side, variant 3 (Swoop) the right side, and every other
             // case both sides.
             var usedSlots = settings.Effect == SweepEffect.ModulePulse
-                ? (settings.Variant == 2 ? SweepSlot.LeftSide : settings.Variant == 3 ? SweepSlot.RightSide : SweepSlot.Both)
+                ? (settings.Variant == 2 ? SweepSlot.Left : settings.Variant == 3 ? SweepSlot.Right : SweepSlot.Both)
                 : SweepSlot.Both;
             _sweepCard.SetModuleAvailability(m => model.BlockReason(settings.Effect, m, usedSlots));
             if (settings.Effect == SweepEffect.Domino)
@@ -365,14 +365,14 @@ public partial class MainWindow
                     model.SetEffect(SweepEffect.WigglePop);
                     model.SetVariant(settings.WigglePop);
                     model.SetLegTenths(settings.LegTenths);
-                    model.ForceSelect(SweepModuleEffect.ValvesOf(settings.Modules, SweepSlot.LeftSide));
+                    model.ForceSelect(SweepModuleEffect.ValvesOf(settings.Modules, SweepSlot.Left));
                 }
                 else if (swoop)
                 {
                     model.SetEffect(SweepEffect.Swoop);
                     model.SetVariant(settings.SwoopMovement);
                     model.SetLegTenths(settings.LegTenths);
-                    model.ForceSelect(SweepModuleEffect.ValvesOf(settings.Modules, SweepSlot.RightSide));
+                    model.ForceSelect(SweepModuleEffect.ValvesOf(settings.Modules, SweepSlot.Right));
                 }
                 else
                 {

@@ -338,7 +338,7 @@ public sealed class AdvancedSweepsView
                 string slot = SweepLayout.SlotOf(valve) switch
                 {
                     SweepSlot.Left => "L",
-                    SweepSlot.Centre => "C",
+                    SweepSlot.Center => "C",
                     _ => "R",
                 };
                 // Only the first of a valve's three rows carries the name. The continuation row is
@@ -452,7 +452,7 @@ public sealed class AdvancedSweepsView
         string place = SweepLayout.SlotOf(valve) switch
         {
             SweepSlot.Left => "left",
-            SweepSlot.Centre => "centre",
+            SweepSlot.Center => "centre",
             _ => "right",
         };
         // Speeds under one degree per second read as standing still. The percentage of top speed
