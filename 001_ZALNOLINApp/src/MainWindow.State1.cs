@@ -8,6 +8,15 @@ using System.Windows;
 using System.Windows.Threading;
 using ZALNOLIN.Core;
 using ZALNOLIN.Shared;
+using ZALNOLIN.App.Audio;
+using ZALNOLIN.App.Dialogs;
+using ZALNOLIN.App.Persistence;
+using ZALNOLIN.App.Rendering;
+using ZALNOLIN.Core.AdvancedSweeps;
+using ZALNOLIN.Core.Editing;
+using ZALNOLIN.Core.Model;
+using ZALNOLIN.Core.SongLibrary;
+using ZALNOLIN.Core.UsageReport;
 
 namespace ZALNOLIN.App
 {
