@@ -52,7 +52,7 @@ public sealed partial class TimelineGridControl : FrameworkElement
 		{
 			// One dictionary per draw call, handed to every parent and child lighting lookup
 			// across all rows of this pass.
-			var peacockStates = new Dictionary<int, PeacockState>();
+			var peacockStates = new Dictionary<int, LightingResolution.PeacockState>();
 			for (int r = firstRow; r <= lastRow; r++)
 			{
 				DisplayRow row = _visibleRows[r];
