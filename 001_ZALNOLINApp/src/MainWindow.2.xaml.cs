@@ -30,8 +30,8 @@ public partial class MainWindow
     {
         // These two valve sets are read only by the fallback at the end, which uses them to tell
         // an upper, lower or mixed group apart.
-        var upper = SweepLayout.GroupValves(SweepGroup.A);
-        var lower = SweepLayout.GroupValves(SweepGroup.B);
+        var upper = SweepLayout.GroupValves(SweepGroup.GroupA);
+        var lower = SweepLayout.GroupValves(SweepGroup.GroupB);
         var valves = block.Valves;
         // Formation blocks are tested in a set order: single first, then pop, then bloom or
         // ripple, and otherwise the tilt form.
@@ -76,11 +76,11 @@ public partial class MainWindow
                 FormationBloom = bloom,
                 BloomMovement = bloom ? SweepFormation.BloomMovementOf(block.Variant) : 0,
                 BloomHold = bloom && SweepFormation.BloomHolds(block.Variant),
-                TiltGroup = SweepFormation.TiltGroupOf(valves) is var tg && tg != TiltGroup.Both ? tg : TiltGroup.Upper,
+                TiltGroup = SweepFormation.TiltGroupOf(valves) is var tg && tg != TiltGroup.Custom ? tg : TiltGroup.A,
                 Tilt = ripple || bloom ? 0 : block.Tilt,
                 Pulsate = ripple || bloom ? TiltPulsate.None : SweepFormation.PulsateOf(block.Variant),
                 RippleDirection = ripple ? SweepFormation.DirectionOf(block.Variant) : RippleDirection.Right,
-                Spacing = SweepFormation.SpacingOf(valves) is var spcg && spcg != RippleSpacing.Adjacent ? spcg : RippleSpacing.Normal,
+                Spacing = SweepFormation.SpacingOf(valves) is var spcg && spcg != RippleSpacing.Custom ? spcg : RippleSpacing.All,
                 FormationSpeedTenths = SweepFormation.IsValidSpeed(block.Variant, block.LegTenths) ? block.LegTenths : 10,
             };
         }
@@ -103,14 +103,14 @@ public partial class MainWindow
         // Wiggle Pop and Swoop have no card of their own. They reopen as a module pulse with
         // variant 2 or 3, and the block's variant moves into WigglePop or SwoopMovement.
         // EvaluateSweepsCard maps these back the other way.
-        if (block.Effect is SweepEffect.WigglePop or SweepEffect.Swoop)
+        if (block.Effect is SweepEffect.Wiggle or SweepEffect.Swoop)
         {
             var pulse = new SweepCardSettings
             {
-                Effect = SweepEffect.ModulePulse,
+                Effect = SweepEffect.Custom,
                 EffectChosen = true,
-                Variant = block.Effect == SweepEffect.WigglePop ? 2 : block.Effect == SweepEffect.Swoop ? 3 : 0,
-                WigglePop = block.Effect == SweepEffect.WigglePop ? block.Variant : 0,
+                Variant = block.Effect == SweepEffect.Wiggle ? 2 : block.Effect == SweepEffect.Swoop ? 3 : 0,
+                WigglePop = block.Effect == SweepEffect.Wiggle ? block.Variant : 0,
                 SwoopMovement = block.Effect == SweepEffect.Swoop ? block.Variant : 0,
                 LegTenths = block.LegTenths > 0 ? block.LegTenths : 25,
             };
@@ -120,11 +120,11 @@ public partial class MainWindow
         }
         // A module pulse gets its valve slots from the valve set. A width of 0 reopens as Medium.
         // EffectChosen is set only after the modules are filled in.
-        if (block.Effect == SweepEffect.ModulePulse)
+        if (block.Effect == SweepEffect.Custom)
         {
             var pulse = new SweepCardSettings
             {
-                Effect = SweepEffect.ModulePulse,
+                Effect = SweepEffect.Custom,
                 Variant = block.Variant,
                 Slots = SweepModuleEffect.SlotsOf(valves),
                 Width = block.Width == 0 ? SweepWidth.Medium : block.Width,
@@ -138,14 +138,14 @@ public partial class MainWindow
         // A sine reopens on the Fan card with FanSine set. Any style but Inside or Middle shows as
         // Outside. A right-moving sine becomes variant 0 and any other becomes 1. A width of 0
         // becomes Wide, and an invalid spacing becomes 3. No modules are restored.
-        if (block.Effect == SweepEffect.Sine)
+        if (block.Effect == SweepEffect.TravelingSine)
         {
             var sine = new SweepCardSettings
             {
                 Effect = SweepEffect.Fan,
                 EffectChosen = true,
                 FanSine = true,
-                Style = SweepFan.StyleOf(block) is var fst && fst is FanStyle.Inside or FanStyle.Middle ? fst : FanStyle.Outside,
+                Style = SweepFan.StyleOf(block) is var fst && fst is FanStyle.TwoToSix or FanStyle.ThreeToFive ? fst : FanStyle.Full,
                 Variant = SweepSine.MovesRight(block.Variant) ? 0 : 1,
                 SinePulse = SweepSine.IsPulse(block.Variant),
                 Width = block.Width == 0 ? SweepWidth.Wide : block.Width,
@@ -179,7 +179,7 @@ public partial class MainWindow
             {
                 Effect = SweepEffect.Fan,
                 EffectChosen = true,
-                Style = fanStyle == FanStyle.Both ? FanStyle.Outside : fanStyle,
+                Style = fanStyle == FanStyle.Custom ? FanStyle.Full : fanStyle,
                 Variant = block.Variant == 1 ? 1 : 0,
                 Arms = SweepFan.EffectiveArms(block),
                 Cutoff = SweepFan.EffectiveCutoff(block),
@@ -190,12 +190,12 @@ public partial class MainWindow
         // cases it is Both. An empty valve set therefore counts as Upper.
         var settings = new SweepCardSettings { Effect = block.Effect, EffectChosen = true };
         var common = valves.Except(upper);
-        settings.Group = common.IsEmpty ? SweepCardGroup.Upper : (valves.Except(lower).IsEmpty ? SweepCardGroup.Lower : SweepCardGroup.Both);
+        settings.Group = common.IsEmpty ? SweepCardGroup.A : (valves.Except(lower).IsEmpty ? SweepCardGroup.B : SweepCardGroup.Both);
         // For a Chase, the stored variant holds the start side as well: variants 2 and 3 start on
         // the right. For example, variant 3 reopens as Variant 1 with StartRight true, and
         // EvaluateSweepsCard adds the 2 back.
-        settings.Variant = block.Effect == SweepEffect.Chase ? block.Variant % 2 : block.Variant;
-        settings.StartRight = block.Effect == SweepEffect.Chase && block.Variant >= 2;
+        settings.Variant = block.Effect == SweepEffect.Legacy ? block.Variant % 2 : block.Variant;
+        settings.StartRight = block.Effect == SweepEffect.Legacy && block.Variant >= 2;
         settings.Width = block.Width == 0 ? SweepWidth.Medium : block.Width;
         settings.LegTenths = block.LegTenths > 0 ? block.LegTenths : 25;
         return settings;
@@ -243,7 +243,7 @@ public partial class MainWindow
             // The first usable effect is taken in the card's own order, with Chase as the
             // fallback. The recursion re-reads Settings after SelectEffect. It stops once the
             // effect is usable or equals this fallback, because no further switch is then made.
-            var firstUsable = AdvancedSweepsCard.Effects.Select(e => e.Effect).FirstOrDefault(e => model.BlockReason(e) is null, SweepEffect.Chase);
+            var firstUsable = AdvancedSweepsCard.Effects.Select(e => e.Effect).FirstOrDefault(e => model.BlockReason(e) is null, SweepEffect.Legacy);
             if (firstUsable != settings.Effect)
             {
                 _sweepCard.SelectEffect(firstUsable);
@@ -258,7 +258,7 @@ public partial class MainWindow
             _sweepCard.SetStyleAvailability(s => styles.GetValueOrDefault(s));
             if (settings.FanSine)
             {
-                model.SetEffect(SweepEffect.Sine);
+                model.SetEffect(SweepEffect.TravelingSine);
                 // This reverses SettingsFromBlock: variant 0 means moving right, combined with the
                 // pulse flag.
                 model.SetVariant(SweepSine.VariantOf(settings.Variant == 0, settings.SinePulse));
@@ -272,13 +272,13 @@ public partial class MainWindow
                 // Module availability is checked against the pinwheel, and the card stops here
                 // until at least one module is ticked.
                 _sweepCard.SetModuleAvailability(m => model.BlockReason(SweepEffect.Pinwheel, m));
-                if (settings.Modules.Count == 0) { _sweepCard.ShowResult("Choose at least one module.", BuilderMessageKind.Needs, false); _grid.SetSweepPending(null); return null; }
+                if (settings.Modules.Count == 0) { _sweepCard.ShowResult("Choose at least one module.", BuilderMessageKind.Info, false); _grid.SetSweepPending(null); return null; }
                 model.SetEffect(SweepEffect.Pinwheel);
                 model.SetVariant(Math.Clamp(settings.Variant, 0, 2));
                 model.SetLegTenths(settings.LegTenths);
                 // The pinwheel is always built with a spacing of 3.
                 model.SetSpacing(3);
-                model.ForceSelect(SweepModuleEffect.ValvesOf(settings.Modules, SweepSlot.Both));
+                model.ForceSelect(SweepModuleEffect.ValvesOf(settings.Modules, SweepSlot.All));
             }
             else
             {
@@ -301,14 +301,14 @@ public partial class MainWindow
             else if (settings.FormationPop)
             {
                 _sweepCard.SetModuleAvailability(m => model.BlockReason(SweepEffect.Formation, m));
-                if (settings.Modules.Count == 0) { _sweepCard.ShowResult("Choose at least one module.", BuilderMessageKind.Needs, false); _grid.SetSweepPending(null); return null; }
+                if (settings.Modules.Count == 0) { _sweepCard.ShowResult("Choose at least one module.", BuilderMessageKind.Info, false); _grid.SetSweepPending(null); return null; }
                 model.SetVariant(SweepFormation.PopVariantOf(settings.PopPattern));
                 model.SetLegTenths(settings.FormationSpeedTenths);
                 model.SetArms(settings.PopLength);
                 // This is the reverse of SettingsFromBlock's split. A looping pattern sends
                 // PopTenths, and any other pattern sends PopWidth.
                 model.SetPop(SweepFormation.PopLoops(settings.PopPattern) ? settings.PopTenths : settings.PopWidth);
-                model.ForceSelect(SweepModuleEffect.ValvesOf(settings.Modules, SweepSlot.Both));
+                model.ForceSelect(SweepModuleEffect.ValvesOf(settings.Modules, SweepSlot.All));
             }
             else if (settings.FormationBloom)
             {
@@ -330,23 +330,23 @@ public partial class MainWindow
                 model.ForceSelect(SweepFormation.TiltValves(settings.TiltGroup));
             }
         }
-        else if (settings.Effect is SweepEffect.Domino or SweepEffect.ModulePulse)
+        else if (settings.Effect is SweepEffect.Domino or SweepEffect.Custom)
         {
             // Module availability is checked only against the slots the build will use. Variant 2
             // (Wiggle Pop) uses the left side, variant 3 (Swoop) the right side, and every other
             // case both sides.
-            var usedSlots = settings.Effect == SweepEffect.ModulePulse
-                ? (settings.Variant == 2 ? SweepSlot.Left : settings.Variant == 3 ? SweepSlot.Right : SweepSlot.Both)
-                : SweepSlot.Both;
+            var usedSlots = settings.Effect == SweepEffect.Custom
+                ? (settings.Variant == 2 ? SweepSlot.Left : settings.Variant == 3 ? SweepSlot.Right : SweepSlot.All)
+                : SweepSlot.All;
             _sweepCard.SetModuleAvailability(m => model.BlockReason(settings.Effect, m, usedSlots));
             if (settings.Effect == SweepEffect.Domino)
             {
-                if (settings.Modules.Count == 0) { _sweepCard.ShowResult("Choose at least one module.", BuilderMessageKind.Needs, false); _grid.SetSweepPending(null); return null; }
+                if (settings.Modules.Count == 0) { _sweepCard.ShowResult("Choose at least one module.", BuilderMessageKind.Info, false); _grid.SetSweepPending(null); return null; }
                 model.SetEffect(SweepEffect.Domino);
                 model.SetVariant(settings.Variant);
                 model.SetPauseTenths(settings.PauseTenths);
                 model.SetLegTenths(settings.DominoFallTenths);
-                model.ForceSelect(SweepModuleEffect.ValvesOf(settings.Modules, SweepSlot.Both));
+                model.ForceSelect(SweepModuleEffect.ValvesOf(settings.Modules, SweepSlot.All));
             }
             else
             {
@@ -356,13 +356,13 @@ public partial class MainWindow
                 // fix their own side, so they need only modules.
                 if (settings.Modules.Count == 0 || (!wigglePop && !swoop && settings.Slots == SweepSlot.None))
                 {
-                    _sweepCard.ShowResult(wigglePop || swoop ? "Choose at least one module." : "Choose at least one module and one valve.", BuilderMessageKind.Needs, false);
+                    _sweepCard.ShowResult(wigglePop || swoop ? "Choose at least one module." : "Choose at least one module and one valve.", BuilderMessageKind.Info, false);
                     _grid.SetSweepPending(null);
                     return null;
                 }
                 if (wigglePop)
                 {
-                    model.SetEffect(SweepEffect.WigglePop);
+                    model.SetEffect(SweepEffect.Wiggle);
                     model.SetVariant(settings.WigglePop);
                     model.SetLegTenths(settings.LegTenths);
                     model.ForceSelect(SweepModuleEffect.ValvesOf(settings.Modules, SweepSlot.Left));
@@ -376,7 +376,7 @@ public partial class MainWindow
                 }
                 else
                 {
-                    model.SetEffect(SweepEffect.ModulePulse);
+                    model.SetEffect(SweepEffect.Custom);
                     model.SetVariant(settings.Variant);
                     model.SetWidth(settings.Width);
                     model.SetLegTenths(settings.LegTenths);
@@ -393,7 +393,7 @@ public partial class MainWindow
             model.SetEffect(settings.Effect);
             // A Chase that starts on the right adds 2 back to the variant, which is the reverse of
             // the split in SettingsFromBlock.
-            model.SetVariant(settings.Effect == SweepEffect.Chase && settings.StartRight ? settings.Variant + 2 : settings.Variant);
+            model.SetVariant(settings.Effect == SweepEffect.Legacy && settings.StartRight ? settings.Variant + 2 : settings.Variant);
             model.SetWidth(settings.Width);
             model.SetLegTenths(settings.LegTenths);
             model.ForceSelect(SweepCardGroupValves(settings.Group));

@@ -39,7 +39,7 @@ public partial class MainWindow
         var eval = new EffectBuilderModel(_show, SweepCalibration.Assumed, startCol, endCol, editing);
         // A single blocker check covers all three groups, so when something oscillating is
         // running, every group gets the same message whatever its valves.
-        var blocker = eval.OscillatingBlocker(SweepEffect.Starry);
+        var blocker = eval.OscillatingBlocker(SweepEffect.Legacy);
         foreach (var group in new[] { SweepCardGroup.A, SweepCardGroup.B, SweepCardGroup.Both })
         {
             // The overlap between the group's valves and the busy valves decides the result. If it
@@ -63,11 +63,11 @@ public partial class MainWindow
     {
         // For Both the filter is every valve, so the result is simply all of the water slot's
         // valves.
-        var water = SweepLayout.SlotValves(SweepSlot.Fan2);
+        var water = SweepLayout.SlotValves(SweepSlot.All);
         var filter = group switch
         {
-            SweepCardGroup.A => SweepLayout.GroupValves(SweepGroup.A),
-            SweepCardGroup.B => SweepLayout.GroupValves(SweepGroup.B),
+            SweepCardGroup.A => SweepLayout.GroupValves(SweepGroup.GroupA),
+            SweepCardGroup.B => SweepLayout.GroupValves(SweepGroup.GroupB),
             _ => ValveSet.All,
         };
         return filter.Intersect(water);
@@ -83,8 +83,8 @@ public partial class MainWindow
         var result = new Dictionary<FanStyle, string?>();
         if (_show is null) return result;
         var eval = new EffectBuilderModel(_show, SweepCalibration.Assumed, startCol, endCol, editing);
-        var blocker = eval.OscillatingBlocker(SweepEffect.Solid);
-        foreach (var style in new[] { FanStyle.Off, FanStyle.Fan1, FanStyle.Fan2, FanStyle.Both, FanStyle.Target })
+        var blocker = eval.OscillatingBlocker(SweepEffect.Fan);
+        foreach (var style in new[] { FanStyle.Full, FanStyle.TwoToSix, FanStyle.ThreeToFive, FanStyle.SidesToCenter, FanStyle.CenterToSides })
         {
             var needed = SweepFan.ValvesOf(style).Intersect(eval.Busy);
             result[style] = blocker != null

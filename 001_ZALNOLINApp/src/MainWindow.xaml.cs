@@ -571,7 +571,7 @@ public partial class MainWindow : Window
                     var freeStyles = AvailableFanStyles(range.StartCol, range.EndCol, null);
                     if (freeStyles.GetValueOrDefault(_sweepCard.Settings.Style) != null)
                     {
-                        var styles = new[] { FanStyle.Out, FanStyle.In, FanStyle.OutIn, FanStyle.InOut, FanStyle.Cross };
+                        var styles = new[] { FanStyle.Full, FanStyle.TwoToSix, FanStyle.ThreeToFive, FanStyle.SidesToCenter, FanStyle.CenterToSides };
                         var style = styles
                             .Take(_sweepCard.Settings.FanSine || _sweepCard.Settings.FanPinwheel ? 3 : 5)
                             .FirstOrDefault(s => freeStyles.GetValueOrDefault(s) == null, _sweepCard.Settings.Style);

@@ -33,8 +33,8 @@ public sealed class AdvancedSweepsCard : Border
     /// </summary>
     public static readonly (SweepEffect Effect, string Name, string Icon)[] Effects =
     {
-        (SweepEffect.Oscillating, "Oscillating", "asset:Oscillating.png"),
-        (SweepEffect.Module, "Module", "M5,21 V11 M12,21 V3 M19,21 V14"),
+        (SweepEffect.Legacy, "Oscillating", "asset:Oscillating.png"),
+        (SweepEffect.Custom, "Module", "M5,21 V11 M12,21 V3 M19,21 V14"),
         (SweepEffect.Fan, "Fan", "asset:Fan.png"),
         (SweepEffect.Domino, "Domino", "M3,21 L3,6 M8,21 L9,6 M13,21 L15,7 M18,21 L22,10"),
         (SweepEffect.Formation, "Formation", "asset:Formation.png"),
@@ -491,7 +491,7 @@ public sealed class AdvancedSweepsCard : Border
     /// </summary>
     private void ApplyFanRules()
     {
-        bool directionLocked = Settings.Style == FanStyle.SplitOut || Settings.Style == FanStyle.SplitIn;
+        bool directionLocked = Settings.Style == FanStyle.CenterToSides || Settings.Style == FanStyle.SidesToCenter;
         foreach (var (button, _) in _directionButtons) { button.IsEnabled = !directionLocked; button.Opacity = directionLocked ? 0.35 : 1; }
         foreach (var (button, value) in _armsButtons)
         {
@@ -547,7 +547,7 @@ public sealed class AdvancedSweepsCard : Border
         _message.Visibility = string.IsNullOrEmpty(message) ? Visibility.Collapsed : Visibility.Visible;
         _message.Foreground = new SolidColorBrush(kind switch
         {
-            BuilderMessageKind.Warning => Color.FromRgb(224, 194, 122),
+            BuilderMessageKind.Notice => Color.FromRgb(224, 194, 122),
             BuilderMessageKind.Error => Color.FromRgb(240, 160, 160),
             _ => Color.FromRgb(168, 196, 232),
         });
@@ -559,7 +559,7 @@ public sealed class AdvancedSweepsCard : Border
     /// Matches exactly the five Effects entries. BuildSettings uses it to choose between real
     /// controls and a placeholder note.
     /// </summary>
-    public static bool IsDefined(SweepEffect effect) => effect is SweepEffect.Oscillating or SweepEffect.Fan or SweepEffect.Module or SweepEffect.Domino or SweepEffect.Formation;
+    public static bool IsDefined(SweepEffect effect) => effect is SweepEffect.Legacy or SweepEffect.Fan or SweepEffect.Custom or SweepEffect.Domino or SweepEffect.Formation;
 
     /// <summary>
     /// The rule is not stored, because the effect toggles are built only once; call this again when
@@ -640,7 +640,7 @@ public sealed class AdvancedSweepsCard : Border
             return;
         }
         if (Settings.Effect == SweepEffect.Fan) { BuildFanSettings(); return; }
-        if (Settings.Effect == SweepEffect.Module) { BuildModuleSettings(); return; }
+        if (Settings.Effect == SweepEffect.Custom) { BuildModuleSettings(); return; }
         if (Settings.Effect == SweepEffect.Domino) { BuildDominoSettings(); return; }
         if (Settings.Effect == SweepEffect.Formation) { BuildFormationSettings(); return; }
         _groupButtons = AddOptions("Group",
@@ -1127,7 +1127,7 @@ public sealed class AdvancedSweepsCard : Border
     {
         AddOptions("Fan", new[] { ("Fan", 0), ("Sine Wave", 1), ("Pinwheel", 2) },
             () => Settings.FanSine ? 1 : Settings.FanPinwheel ? 2 : 0,
-            value => { Settings.FanSine = value == 1; Settings.FanPinwheel = value == 2; if ((Settings.FanSine || Settings.FanPinwheel) && (Settings.Style == FanStyle.SplitOut || Settings.Style == FanStyle.SplitIn)) { Settings.Style = FanStyle.Full; } BuildSettings(); });
+            value => { Settings.FanSine = value == 1; Settings.FanPinwheel = value == 2; if ((Settings.FanSine || Settings.FanPinwheel) && (Settings.Style == FanStyle.CenterToSides || Settings.Style == FanStyle.SidesToCenter)) { Settings.Style = FanStyle.Full; } BuildSettings(); });
         if (Settings.FanSine) { BuildSineSettings(); return; }
         if (Settings.FanPinwheel) { BuildPinwheelSettings(); return; }
         // Direction is stored as Variant, with Left = 1 and Right = 0.
@@ -1256,7 +1256,7 @@ public sealed class AdvancedSweepsCard : Border
         {
             return 10;
         }
-        if (Settings.Effect == SweepEffect.Module && Settings.Variant >= 2) { return 5; }
+        if (Settings.Effect == SweepEffect.Custom && Settings.Variant >= 2) { return 5; }
         return SweepLeg.MinTenthsFor(Settings.Width);
     }
 

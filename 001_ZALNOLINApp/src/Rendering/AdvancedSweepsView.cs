@@ -513,7 +513,7 @@ public sealed class AdvancedSweepsView
     {
         var lines = new List<string> { "Effect: " + SweepNames.EffectName(b.Effect) };
 
-        if (b.Effect == SweepEffect.RealRadialGroupMovement)
+        if (b.Effect == SweepEffect.Legacy)
         {
             lines.Add("Group: " + SweepNames.GroupName(b.Valves));
             lines.Add("Motion: " + SweepNames.MotionName(b.Variant));
@@ -523,7 +523,7 @@ public sealed class AdvancedSweepsView
             // format it the same way.
             lines.Add($"Speed: {b.LegTenths / 10.0:0.0} s");
         }
-        else if (b.Effect == SweepEffect.RealModuleEffects)
+        else if (b.Effect == SweepEffect.Custom)
         {
             lines.Add("Modules: " + string.Join(", ", SweepModuleEffect.ModulesOf(b.Valves)));
             lines.Add("Motion: " + SweepNames.MotionName(b.Variant));
@@ -531,7 +531,7 @@ public sealed class AdvancedSweepsView
             lines.Add("Distance: " + SweepNames.DistanceName(b.Width));
             lines.Add($"Speed: {b.LegTenths / 10.0:0.0} s");
         }
-        else if (b.Effect == SweepEffect.RealSinWaveMovement)
+        else if (b.Effect == SweepEffect.TravelingSine)
         {
             lines.Add("Style: " + SweepFan.StyleName(SweepFan.StyleOf(b)));
             lines.Add("Direction: " + SweepSine.DirectionName(b.Variant));
@@ -540,7 +540,7 @@ public sealed class AdvancedSweepsView
             lines.Add($"Spacing: {SweepSine.ValvesPerWave(b.Spacing):0.#} valves per wave");
             lines.Add("Water: " + (SweepSine.IsPulse(b.Variant) ? "Pulse" : "On"));
         }
-        else if (b.Effect == SweepEffect.RealFanMovement)
+        else if (b.Effect == SweepEffect.Fan)
         {
             lines.Add("Style: " + SweepFan.StyleName(SweepFan.StyleOf(b)));
             // Side-split fan variants have no direction, so that line is left out for them.
@@ -549,25 +549,25 @@ public sealed class AdvancedSweepsView
             lines.Add($"Arms: {SweepFan.EffectiveArms(b)}");
             lines.Add("Cutoff: " + SweepFan.CutoffName(SweepFan.EffectiveCutoff(b)));
         }
-        else if (b.Effect == SweepEffect.RealWiggleMovement)
+        else if (b.Effect == SweepEffect.Wiggle)
         {
             lines.Add("Modules: " + string.Join(", ", SweepModuleEffect.ModulesOf(b.Valves)));
             lines.Add("Pop It: " + SweepWiggle.PatternName(b.Variant));
             lines.Add($"Speed: {b.LegTenths / 10.0:0.0} s");
         }
-        else if (b.Effect == SweepEffect.RealSwoopMovement)
+        else if (b.Effect == SweepEffect.Swoop)
         {
             lines.Add("Modules: " + string.Join(", ", SweepModuleEffect.ModulesOf(b.Valves)));
             lines.Add("Movement: " + SweepSwoop.MovementName(b.Variant));
             lines.Add($"Speed: {b.LegTenths / 10.0:0.0} s");
         }
-        else if (b.Effect == SweepEffect.RealPinwheelMovement)
+        else if (b.Effect == SweepEffect.Pinwheel)
         {
             lines.Add("Modules: " + string.Join(", ", SweepModuleEffect.ModulesOf(b.Valves)));
             lines.Add("Direction: " + SweepPinwheel.DirectionName(b.Variant));
             lines.Add($"Speed: {b.LegTenths / 10.0:0.0} s");
         }
-        else if (b.Effect == SweepEffect.RealSplitOutMovement)
+        else if (b.Effect == SweepEffect.Cascade)
         {
             lines.Add("Modules: " + string.Join(", ", SweepModuleEffect.ModulesOf(b.Valves)));
             // Variants 0 to 2 have their own names; every other value, including negative ones,
@@ -582,7 +582,7 @@ public sealed class AdvancedSweepsView
             lines.Add($"Pause Before Fall: {b.PauseTenths / 10.0:0.0} s");
             lines.Add($"Speed: {b.LegTenths / 10.0:0.0} s");
         }
-        else if (b.Effect == SweepEffect.RealFormationMovement)
+        else if (b.Effect == SweepEffect.Formation)
         {
             // The formation tests run in order: Tilt, Single, Pop It, then Bloom. Ripple takes
             // whatever none of them claims, so a new formation must be tested before the final

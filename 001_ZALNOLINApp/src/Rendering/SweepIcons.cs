@@ -19,9 +19,9 @@ public static class SweepIcons
     /// </summary>
     public static (double X, double Y)[][] Lines(SweepEffect effect) => effect switch
     {
-        SweepEffect.Oscillating
+        SweepEffect.Legacy
             => Oscillating,
-        SweepEffect.Module
+        SweepEffect.Custom
             => Module,
         SweepEffect.Fan
             => Fan,
@@ -29,7 +29,7 @@ public static class SweepIcons
             => Domino,
         SweepEffect.Formation
             => Formation,
-        SweepEffect.SineWave
+        SweepEffect.TravelingSine
             => SineWave,
         SweepEffect.Pinwheel
             => Pinwheel,
