@@ -440,21 +440,21 @@ public partial class MainWindow
     private void ToolsRearrange_Click(object sender, RoutedEventArgs e)
     {
         ToolsPopup.IsOpen = false;
-        _grid.OpenRearrangeMode(RetimeScope.Sweeps);
+        _grid.OpenRearrangeMode(RetimeScope.All);
     }
 
     /// <summary>Same as <see cref="ToolsRearrange_Click"/> but with the Music scope.</summary>
     private void ToolsRetimeMusic_Click(object sender, RoutedEventArgs e)
     {
         ToolsPopup.IsOpen = false;
-        _grid.OpenRearrangeMode(RetimeScope.Music);
+        _grid.OpenRearrangeMode(RetimeScope.Water);
     }
 
     /// <summary>Same as <see cref="ToolsRearrange_Click"/> but with the Light scope.</summary>
     private void ToolsRetimeLights_Click(object sender, RoutedEventArgs e)
     {
         ToolsPopup.IsOpen = false;
-        _grid.OpenRearrangeMode(RetimeScope.Light);
+        _grid.OpenRearrangeMode(RetimeScope.Lights);
     }
 
     /// <summary>Tools > Clean Up Water Steps... — scans the grid for multi-column water

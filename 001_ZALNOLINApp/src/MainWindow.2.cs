@@ -421,7 +421,7 @@ public partial class MainWindow
         // The pending marker covers the selection plus the Wave's tail cells.
         _grid.SetWave2Pending(message is null
             ? new TimelineGridControl.Wave2PendingBlock(candidate.Layer, startCol, endCol,
-                candidate.Protection == global::ZALNOLIN.Core.Wave2.Wave2Protection.Drawn, candidate.TailCells)
+                candidate.Protection == global::ZALNOLIN.Core.Wave2.Wave2Protection.Retain, candidate.TailCells)
             : null);
     }
 

@@ -1073,7 +1073,7 @@ public sealed class AdvancedSweepsCard : Border
         AddOptions("Motion", [("Together", 0), ("Opposed", 1), ("Wiggle", 2), ("Swoop", 3)],
             () => Settings.Variant, value => { Settings.Variant = value; ApplyModuleMotion(); });
         _wiggleRows = Capture(() => AddOptions("Pop It", [("None", 0), ("Left", 1), ("Right", 2), ("Center Out", 3), ("Sides In", 4), ("Random", 5), ("Ping Pong", 6)], () => Settings.WigglePop, value => Settings.WigglePop = value));
-        _swoopRows = Capture(() => AddOptions("Movement", [("Inward", (int)SwoopMovement.Inward), ("Outward", (int)SwoopMovement.Outward)], () => Settings.SwoopMovement, value => Settings.SwoopMovement = value));
+        _swoopRows = Capture(() => AddOptions("Movement", [("Inward", SweepSwoop.Inward), ("Outward", SweepSwoop.Outward)], () => Settings.SwoopMovement, value => Settings.SwoopMovement = value));
         _sweepOnlyRows = Capture(() =>
         {
             // A valve click flips one flag in Slots with XOR. ApplyModuleRules clears Center again

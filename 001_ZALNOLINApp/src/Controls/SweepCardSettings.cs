@@ -16,6 +16,15 @@ public enum SweepCardGroup
     Both,
 }
 
+/// <summary>The card's Bloom Movement row, numbered as SweepFormation.BloomVariantOf reads the
+/// movement (0 On, 4 Ping Pong, 5 Anthesis).</summary>
+public enum BloomMovement
+{
+    Static = 0,
+    PingPong = 4,
+    Anthesis = 5,
+}
+
 public sealed class SweepCardSettings
 {
     public SweepEffect Effect { get; set; }

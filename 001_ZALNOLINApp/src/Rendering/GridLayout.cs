@@ -34,7 +34,9 @@ public enum RowHeaderStyle
     /// <summary>Child rows under an expanded light group.</summary>
     ChildGray,
     /// <summary>The purple FUNCTIONS section.</summary>
-    FunctionsPurple
+    FunctionsPurple,
+    /// <summary>The yellow Coach section header and Rearrange row.</summary>
+    Yellow
 }
 
 /// <summary>One row of the expandable label grid.</summary>

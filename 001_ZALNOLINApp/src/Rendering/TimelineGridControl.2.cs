@@ -75,8 +75,8 @@ public sealed partial class TimelineGridControl : FrameworkElement
                 {
                     DisplayLabel = _rearrangeScope switch
                     {
-                        RetimeScope.WaterOnly => "Retime Water",
-                        RetimeScope.LightsOnly => "Retime Lights",
+                        RetimeScope.Water => "Retime Water",
+                        RetimeScope.Lights => "Retime Lights",
                         _ => "Retime All",
                     }
                 }

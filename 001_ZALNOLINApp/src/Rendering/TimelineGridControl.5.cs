@@ -729,7 +729,7 @@ public sealed partial class TimelineGridControl : FrameworkElement
         int row = RowAt(p.Y);
         if (row < 0 || row >= _visibleRows.Count) return;
         var dr = _visibleRows[row];
-        if (dr.Kind == DisplayRowKind.Section)
+        if (dr.Kind == DisplayRowKind.SectionHeader)
         {
             if (dr.Label == "Coach") return;
             // HashSet.Remove returns false when the label was absent, so one line both expands and

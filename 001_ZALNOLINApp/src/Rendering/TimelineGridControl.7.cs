@@ -280,7 +280,7 @@ public sealed partial class TimelineGridControl : FrameworkElement
             string prefix = _rearrangeScope switch
             {
                 RetimeScope.Water => "Retime Water",
-                RetimeScope.Light => "Retime Lights",
+                RetimeScope.Lights => "Retime Lights",
                 _ => "Retime All",
             };
             // Label example: delta -3 with Light scope gives "Retime Lights • shift 3 column(s)

@@ -164,7 +164,7 @@ internal static class Wave2GdiPainter
             // Conflict red takes precedence over SoulsLocked purple, which takes precedence over
             // the default teal.
             uint fill = b.Conflict ? 0xFFD32F2Fu
-                : b.Block.Protection == Wave2Protection.SoulsLocked
+                : b.Block.Protection == Wave2Protection.Retain
                     ? 0xFF7B4FC9u
                     : 0xFF0F7C8Fu;
             g.FillRectangle(BrushOf(fill), (float)left, (float)y, (float)Math.Max(1, right - left), (float)blockH);

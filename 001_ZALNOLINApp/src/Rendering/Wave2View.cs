@@ -300,7 +300,7 @@ public sealed class Wave2View
         var text = Wave2EffectTraits.DisplayName(b.Effect)
                    + (tail.Length > 0 ? " · " + tail : "")
                    + " · " + (b.IsRange ? RangeText(b) : ModulesText(b.ModuleMask))
-                   + (b.Build is Wave2Build.Overwrite or Wave2Build.Ripple ? " " + b.Build : "");
+                   + (b.Build is Wave2Build.Odd or Wave2Build.Even ? " " + b.Build : "");
         if (b.PopTenths > 0)
             text += $" · Pop {b.PopTenths / 10.0:0.0}s";
         if (b.Protection == Wave2Protection.Retain)
@@ -324,7 +324,7 @@ public sealed class Wave2View
         {
             $"Layer {b.Layer} — {Wave2EffectTraits.DisplayName(b.Effect)}",
             b.IsRange
-                ? "Valves: " + RangeText(b) + (b.Build is Wave2Build.Overwrite or Wave2Build.Ripple ? $" ({b.Build})" : "")
+                ? "Valves: " + RangeText(b) + (b.Build is Wave2Build.Odd or Wave2Build.Even ? $" ({b.Build})" : "")
                 : "Modules: " + ModulesText(b.ModuleMask)
                   + ((b.Build is Wave2Build.Module or Wave2Build.Group) && Wave2Geometry.Modules(b.ModuleMask).Count <= 1
                       ? "" : " (" + BuildText(b.Build) + ")"),

@@ -222,7 +222,7 @@ internal static class Wave2WpfPainter
             // Conflict takes priority and gives red; physical protection gives purple; any other
             // block gets teal.
             var dark = block.Conflict ? 0xFFD32F2Fu
-                     : block.Block.Protection == Wave2Protection.Physical ? 0xFF7B4FC9u
+                     : block.Block.Protection == Wave2Protection.Retain ? 0xFF7B4FC9u
                      : 0xFF0F7C8Fu;
             dc.DrawRectangle(BrushOf(dark), null,
                 new System.Windows.Rect(x, y, Math.Max(1, far - x), rowHeight - pad));
