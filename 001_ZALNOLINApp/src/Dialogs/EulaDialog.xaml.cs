@@ -1,0 +1,72 @@
+/*
+ * Shows the End User License Agreement in a scrolling dialog, built like PrivacyPolicyDialog. Both
+ * callers (the about box and the registration form's link) open it view-only: a plain window with
+ * Close. Without viewOnly it asks for a decision instead: Accept closes with DialogResult true,
+ * Decline (or the title bar) with false.
+ */
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+
+namespace ZALNOLIN.App.Dialogs;
+
+public partial class EulaDialog : Window
+{
+    public EulaDialog(bool viewOnly)
+    {
+        InitializeComponent();
+        if (!viewOnly)
+        {
+            DeclineButton.Visibility = Visibility.Visible;
+            AcceptButton.Visibility = Visibility.Visible;
+            CloseButton.Visibility = Visibility.Collapsed;
+        }
+
+        // Same layout as the privacy policy: a bold heading (when there is one) over a wrapped body.
+        foreach (var (heading, body) in Sections)
+        {
+            if (heading.Length > 0)
+            {
+                EulaBodyPanel.Children.Add(new TextBlock
+                {
+                    Text = heading,
+                    FontSize = 14,
+                    FontWeight = FontWeights.Bold,
+                    Foreground = Brushes.White,
+                    Margin = new Thickness(0, 14, 0, 4),
+                });
+            }
+            EulaBodyPanel.Children.Add(new TextBlock
+            {
+                Text = body,
+                FontSize = 13,
+                TextWrapping = TextWrapping.Wrap,
+                Foreground = new SolidColorBrush(Color.FromRgb(0xDD, 0xDD, 0xDD)),
+            });
+        }
+    }
+
+    private void CloseButton_Click(object sender, RoutedEventArgs e) => Close();
+
+    private void AcceptButton_Click(object sender, RoutedEventArgs e) => DialogResult = true;
+
+    private void DeclineButton_Click(object sender, RoutedEventArgs e) => DialogResult = false;
+
+    /// <summary>
+    /// The licence text (version 2, the version the registration form records). The wording here is
+    /// a stand-in: the project's own licence text was not among the surviving files.
+    /// </summary>
+    private static readonly (string Heading, string Body)[] Sections =
+    {
+        ("", "This End User License Agreement is between you and the providers of ZALNOLIN: Lakeview Township, " +
+             "the Harbor Arts Volunteers, and Sam Example (developer). By using ZALNOLIN you agree to it."),
+        ("Licence", "ZALNOLIN is licensed to you, not sold. You may use it to design and play fountain and lighting " +
+             "shows. You may not copy, resell, share or redistribute the software, or try to get around its API key " +
+             "or its song approval."),
+        ("Your API key", "Using ZALNOLIN needs an API key issued to you. It is personal: keep it to yourself."),
+        ("Songs", "Only approved songs can be loaded. Make sure you have the right to use any music you bring into a show."),
+        ("No warranty", "ZALNOLIN is provided as is, without warranty of any kind, to the extent the law allows."),
+        ("Privacy", "How your information is handled is described in the ZALNOLIN Privacy Policy."),
+        ("Contact", "Questions about this agreement can be sent to info@lakeview-shows.example."),
+    };
+}
