@@ -728,14 +728,16 @@ public partial class MainWindow
     /// With forcePause true, the pause branch runs even when nothing is playing, restoring the
     /// editing controls and playhead. A null player makes the call do nothing.
     /// </summary>
-    private void TogglePlayback(bool forcePause = false)
+    // startPlaying or togglePause false only ever pauses; fromPlayButton and startOnFallingBeat change nothing here.
+    private void TogglePlayback(bool forcePause = false, bool startPlaying = true, bool fromPlayButton = false,
+        bool startOnFallingBeat = false, bool togglePause = true)
     {
         if (_audioPlayer is null)
         {
             return;
         }
 
-        if (forcePause || _audioPlayer.IsPlaying)
+        if (forcePause || !startPlaying || !togglePause || _audioPlayer.IsPlaying)
         {
             // Pausing ends any running sim recording without saving it. The per-frame handler is
             // removed so it stops updating the view.

@@ -668,7 +668,9 @@ public partial class MainWindow : Window
     }
 
     // Stops recording and finishes the video file, waiting for it only when asked to.
-    private void StopSimulatorRecording(bool pausePlayback = false, bool waitForFile = false)
+    // saveRecording false drops the unfinished file; playAcknowledgeSound plays a short system sound.
+    private void StopSimulatorRecording(bool pausePlayback = false, bool waitForFile = false, bool saveRecording = true,
+        bool playAcknowledgeSound = false)
     {
         SimulatorVideoWriter? recorder = _simRecorder;
         if (recorder is null)
@@ -694,6 +696,13 @@ public partial class MainWindow : Window
         if (pausePlayback && _audioPlayer?.IsPlaying == true)
         {
             TogglePlayback(false);
+        }
+        if (playAcknowledgeSound) System.Media.SystemSounds.Asterisk.Play();
+        if (!saveRecording)
+        {
+            recorder.Dispose();
+            try { File.Delete(recorder.Path); } catch (IOException) { }
+            return;
         }
 
         // When asked to wait, the file is finished synchronously on the calling thread, and no

@@ -230,7 +230,7 @@ public sealed class SimulatorVideoWriter : IDisposable {
         // The last chunk may run up to a tenth of a second past the limit; 176,400 bytes at
         // 176,400 B/s is 10,000,000, one second.
         while ((long)(_audioBytesWritten * (double)HundredNanosPerSecond / format.AverageBytesPerSecond) < timeLimit100ns) {
-            int read = audio.Read(chunk, 0, chunkBytes);
+            int read = audio.Read(chunk.AsSpan(0, chunkBytes));
             // A zero read ends audio for good, while a short read is still written with its own
             // shorter duration.
             if (read <= 0) { _audioDone = true; break; }

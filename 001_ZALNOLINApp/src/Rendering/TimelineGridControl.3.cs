@@ -373,7 +373,7 @@ public sealed partial class TimelineGridControl : FrameworkElement
         CopySelection();
         // CopySelection resolves the same selection again, and the clear runs after the copy so
         // the clipboard holds the original cells. Holding Ctrl is forwarded to ClearCells.
-        ClearCells(sel, ctrlHeld: Keyboard.Modifiers.HasFlag(ModifierKeys.Control));
+        ClearCells(sel, allowColumnZero: Keyboard.Modifiers.HasFlag(ModifierKeys.Control));
     }
 
     /// <summary>Paste the internal clipboard block at the current selection/hover cell, anchoring row offset 0 and column offset 0 at that cell.</summary>

@@ -65,7 +65,7 @@ public sealed partial class TimelineGridControl : FrameworkElement
             // When the cell at the start column reports an effect end, the upper limit is
             // tightened further by the lighting-effect selection bound for that end column.
             if (Show?.GetCell(row, _lightingEffectsResizeStartCol)?.LightingEffectsEnd is int effectEnd)
-                maxCol = System.Math.Min(maxCol, MaxLightingEffectsSelectionCol(row, effectEnd, toStart: true));
+                maxCol = System.Math.Min(maxCol, MaxLightingEffectsSelectionCol(row, effectEnd, forward: true));
             return SetMoveDragTarget(System.Math.Clamp(ColAt(p.X), _lightingEffectsResizeStartCol, maxCol));
         }
         if (_moveDragKind == MoveDragKind.LightingEffectsResizeLeft)
@@ -75,7 +75,7 @@ public sealed partial class TimelineGridControl : FrameworkElement
             // For a left resize, the lower limit is raised to the toStart: false bound of the
             // effect's start column whenever that cell reports one.
             if (Show?.GetCell(row, _lightingEffectsResizeEndCol)?.LightingEffectsStart is int effectStart)
-                minCol = System.Math.Max(minCol, MaxLightingEffectsSelectionCol(row, effectStart, toStart: false));
+                minCol = System.Math.Max(minCol, MaxLightingEffectsSelectionCol(row, effectStart, forward: false));
             return SetMoveDragTarget(System.Math.Clamp(ColAt(p.X), minCol, _lightingEffectsResizeEndCol));
         }
         if (_moveDragKind == MoveDragKind.ChaseResizeRight)
@@ -289,8 +289,8 @@ public sealed partial class TimelineGridControl : FrameworkElement
             // The toStart: false result is the lower bound and the toStart: true result is the
             // upper bound for the column.
             col = System.Math.Clamp(col,
-                MaxLightingEffectsSelectionCol(lightingRow, anchorCol, toStart: false),
-                MaxLightingEffectsSelectionCol(lightingRow, anchorCol, toStart: true));
+                MaxLightingEffectsSelectionCol(lightingRow, anchorCol, forward: false),
+                MaxLightingEffectsSelectionCol(lightingRow, anchorCol, forward: true));
         }
         // The anchor is stored back so that a following Shift-click extends from the same cell.
         _selectionAnchorRow = anchorRow;
@@ -319,8 +319,8 @@ public sealed partial class TimelineGridControl : FrameworkElement
         {
             string lightingRow = _visibleRows[_dragAnchorRow].Label;
             col = System.Math.Clamp(col,
-                MaxLightingEffectsSelectionCol(lightingRow, _dragAnchorCol, toStart: false),
-                MaxLightingEffectsSelectionCol(lightingRow, _dragAnchorCol, toStart: true));
+                MaxLightingEffectsSelectionCol(lightingRow, _dragAnchorCol, forward: false),
+                MaxLightingEffectsSelectionCol(lightingRow, _dragAnchorCol, forward: true));
         }
         // The selection always runs from the drag anchor to the pointer cell, whichever side of
         // the anchor the pointer is on.

@@ -442,9 +442,9 @@ public sealed partial class TimelineGridControl : FrameworkElement
             int chorus = _visibleRows.FindIndex(r => r.Label == "Chorus Line");
             if (chorus >= 0)
                 AdvancedSweepsWpfPainter.DrawPending(dc, pending.Effect,
-                    pending.StartCol, pending.EndCol, isChorus: true,
+                    pending.StartCol, pending.EndCol, header: true,
                     y: chorus * row, rowHeight: row, headerWidth: Viewport.HeaderWidth,
-                    pixelsPerColumn: px, scrollColumn: Viewport.ScrollColumn, pixelsPerDip);
+                    pxPerCol: px, scrollColumn: Viewport.ScrollColumn, pixelsPerDip);
             // While a block is being edited, only its own lane shows the outline.
             int? editingLane = pending.EditingId is { } eid ? _sweepsView.Blocks
                 .FirstOrDefault(v => v.Block.Id == eid)?.Lane : null;
@@ -465,9 +465,9 @@ public sealed partial class TimelineGridControl : FrameworkElement
                 if (pendingLane < 0 && (!LaneHasSweepsContent(lane) || r2 < 0)) continue;
                 if (r2 < 0) break;
                 AdvancedSweepsWpfPainter.DrawPending(dc, pending.Effect,
-                    pending.StartCol, pending.EndCol, isChorus: false,
+                    pending.StartCol, pending.EndCol, header: false,
                     y: r2 * row, rowHeight: row, headerWidth: Viewport.HeaderWidth,
-                    pixelsPerColumn: px, scrollColumn: Viewport.ScrollColumn, pixelsPerDip);
+                    pxPerCol: px, scrollColumn: Viewport.ScrollColumn, pixelsPerDip);
                 break;
             }
         }
