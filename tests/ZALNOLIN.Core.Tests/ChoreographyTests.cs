@@ -1,0 +1,72 @@
+/*
+ * AI choreography as MainWindow runs it, on a beat-and-tone track made here: MusicAnalyzer.Analyze,
+ * ChoreographyPlanner.Plan and ChoreographyApplier.ApplyAll (recorded as one undo step), an Idea
+ * Assist stretch through IdeaAssistRunner.PlanPieces/ApplySegments, a Coach review, and a
+ * personal style learned from the result, saved and loaded back by PersonalStyleStore.
+ */
+using Xunit;
+using ZALNOLIN.Core.AiChoreography;
+using ZALNOLIN.Core.Editing;
+using ZALNOLIN.Core.Model;
+
+namespace ZALNOLIN.Core.Tests;
+
+public class ChoreographyTests
+{
+    const int Rate = 8000, Seconds = 70, Cols = Seconds * 10;
+
+    static MusicAnalysis Song()
+    {
+        var s = new float[Rate * Seconds];
+        for (var i = 0; i < s.Length; i++)
+        {
+            var t = (double)i / Rate;
+            var loud = t % 20 < 10 ? 0.2 : 0.6;
+            s[i] = (float)(loud * Math.Sin(2 * Math.PI * 220 * t) + (t % 0.5 < 0.02 ? 0.8 : 0));
+        }
+        return MusicAnalyzer.Analyze(s, Rate, Cols);
+    }
+
+    [Fact]
+    public void Planner_fills_a_show_and_one_undo_clears_it()
+    {
+        var show = new Show { TotalCols = Cols };
+        var history = new UndoHistory(show);
+        var options = new ChoreographyOptions { Seed = 7 };
+        var plan = ChoreographyPlanner.Plan(Song(), options, show.UsesCyclone, null);
+
+        var applied = ChoreographyApplier.ApplyAll(show, plan, options);
+        applied.RecordTo(history, "AI Choreography", "ai");
+        Assert.NotEmpty(applied.Changes);
+        Assert.NotEmpty(plan.Summary);
+        Assert.Single(history.UndoStack);
+
+        var review = CoachEngine.Review(Song(), ExistingChoreography.Capture(show));
+        Assert.NotEmpty(review.Notes.Concat<object>(review.Praise));
+
+        var profile = new PersonalStyleProfile();
+        Assert.True(PersonalStyleLearner.Learn(show, profile, "song", DateTime.UtcNow));
+        var path = PersonalStyleStore.PathFor(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()), "key");
+        PersonalStyleStore.Save(path, profile);
+        Assert.Equal(1, PersonalStyleStore.Load(path).SongCount);
+
+        history.Undo();
+        Assert.Empty(show.Grid.Values.SelectMany(r => r.Values));
+    }
+
+    [Fact]
+    public void Idea_assist_fills_only_the_chosen_stretch()
+    {
+        var show = new Show { TotalCols = Cols };
+        var analysis = Song();
+        Assert.NotNull(IdeaAssistRunner.CheckSelection(0, 5, Cols, int.MaxValue));
+        var piece = new IdeaAssistRunner.MixPiece(new IdeaAssistRunner.Segment(100, 299, new IdeaAssistRunner.Choices()), 3, 3);
+
+        var planned = IdeaAssistRunner.PlanPieces(analysis, ExistingChoreography.Capture(show), [piece], 0.5, null, false, show);
+        var applied = IdeaAssistRunner.ApplySegments(show, planned);
+
+        Assert.NotEmpty(applied.Changes);
+        // Column 300 is the state restored just past the stretch.
+        Assert.All(applied.Changes, c => Assert.InRange(c.Col, 100, 300));
+    }
+}
