@@ -1,0 +1,127 @@
+/*
+ * The main window's constructor: loads the settings, builds the timeline controls on the shared
+ * viewport, places the named controls of MainWindow.4.cs in a plain layout, then connects their
+ * handlers, the grid's events and the cards, relay and window hooks the other partials define.
+ */
+using System.Windows;
+using System.Windows.Controls;
+using ZALNOLIN.App.Persistence;
+using ZALNOLIN.App.Rendering;
+
+namespace ZALNOLIN.App;
+
+public partial class MainWindow : Window
+{
+    public MainWindow()
+    {
+        InitializeComponent();
+        _appSettings = AppSettings.Load();
+        _waveform = new WaveformControl(_viewport);
+        _grid = new TimelineGridControl(_viewport);
+        _ruler = new TimeRulerControl(_viewport);
+        _chorusCutoffs = LoadChorusCutoffsFromDisk();
+        Content = BuildLayout();
+
+        ConnectLayout();
+        InitAdvancedSweepsCard();
+        InitWave2Card();
+        WireAdvancedSweepsGrid();
+        InitFdRelay();
+        _grid.WaterCellClicked += Grid_WaterCellClicked;
+        _grid.SweepCellClicked += Grid_SweepCellClicked;
+        _grid.NoteCellClicked += Grid_NoteCellClicked;
+        _grid.CoachRowClicked += OnCoachRowClicked;
+        _grid.IdeaRangeChosen += OnIdeaRangeChosen;
+        _grid.RangeStatusChanged += OnRangeStatusChanged;
+        _grid.RangeExportReady += OnRangeExportReady;
+
+        SourceInitialized += MainWindow_SourceInitialized;
+        PreviewKeyDown += MainWindow_PreviewKeyDown;
+        Loaded += async (_, _) =>
+        {
+            ApplyAiButtonAccess();
+            WarnIfRunningOnBattery();
+            CheckForScatteredSongs();
+            await RefreshChorusCutoffsAsync();
+            await ReportCpuIfDueAsync();
+        };
+    }
+
+    /// <summary>
+    /// Info bar on top; below it the dock bar beside the grid and simulator columns, with the
+    /// start, settings, statistics and video overlays over them.
+    /// </summary>
+    private Grid BuildLayout()
+    {
+        GridHost.Child = _grid;
+        WaveformHost.Child = _waveform;
+        RulerHost.Child = _ruler;
+        foreach (var top in new FrameworkElement[] { RulerHost, WaveformHost, NotesFlagHost })
+        {
+            DockPanel.SetDock(top, Dock.Top);
+            GridAreaHost.Children.Add(top);
+        }
+        DockPanel.SetDock(HorizontalScrollBar, Dock.Bottom);
+        HorizontalScrollBar.Orientation = Orientation.Horizontal;
+        GridAreaHost.Children.Add(HorizontalScrollBar);
+        GridAreaHost.Children.Add(GridHost);
+
+        SimulatorHost.Child = SimulatorSurface;
+        SimulatorPaletteHost.RowDefinitions.Add(SimulatorRowDef);
+        SimulatorPaletteHost.RowDefinitions.Add(SimulatorPaletteSplitterRowDef);
+        SimulatorPaletteHost.RowDefinitions.Add(PaletteControlsRowDef);
+        Grid.SetRow(PaletteControlsHost, 2);
+        SimulatorPaletteHost.Children.Add(SimulatorHost);
+        SimulatorPaletteHost.Children.Add(PaletteControlsHost);
+
+        GridSimulatorSplit.ColumnDefinitions.Add(LeftColumnDef);
+        GridSimulatorSplit.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        GridSimulatorSplit.ColumnDefinitions.Add(RightColumnDef);
+        Grid.SetColumn(SimulatorPaletteHost, 2);
+        Grid.SetColumn(SimulatorSplitter, 1);
+        SimulatorSplitter.Width = 5;
+        SimulatorSplitter.ResizeBehavior = GridResizeBehavior.PreviousAndNext;
+        GridSimulatorSplit.Children.Add(GridAreaHost);
+        GridSimulatorSplit.Children.Add(SimulatorSplitter);
+        GridSimulatorSplit.Children.Add(SimulatorPaletteHost);
+
+        DockPlayButton.Content = DockPlayIcon;
+        DockBarPanel.Children.Add(DockBarGrip);
+        foreach (var (button, label) in new (Button, string)[]
+        {
+            (PackageDockButton, "Package"), (DockPlayButton, ""), (AudioDockButton, "Audio"), (ZoomInButton, "+"),
+            (ZoomOutButton, "-"), (PrevMarkerDockButton, "Prev"), (NextMarkerDockButton, "Next"), (StartDockButton, "Start"),
+            (EndDockButton, "End"), (DesignIntelligenceDockButton, "Design"), (EditingDockButton, "Edit"), (ToolsDockButton, "Tools"),
+            (LyricsDockButton, "Lyrics"), (TipsDockButton, "Tips"), (SimulatorSideDockButton, "Side"), (AiDockButton, "AI"),
+        })
+        {
+            button.Content ??= label;
+            DockBarPanel.Children.Add(button);
+        }
+        DockBar.Child = DockBarPanel;
+        DockPanel.SetDock(DockBar, Dock.Left);
+        TimelineArea.Children.Add(DockBar);
+        TimelineArea.Children.Add(GridSimulatorSplit);
+
+        var infoItems = new WrapPanel();
+        foreach (var item in new FrameworkElement[] { UserSwitchHost, IdeaAssistIndicator, ParticleToggleButton, ParticleIndicator, BlackLevelButton,
+            WorkTimePanel, WorkTimeToggleButton, CpuStatsToggleButton, SystemStatsPanel, ShowStatsToggleButton, BluetoothWarningPanel,
+            MasterVolumeSlider, UpdateStatusText, VersionText })
+        {
+            infoItems.Children.Add(item);
+        }
+        MasterVolumeSlider.Width = 120;
+        InfoBar.Child = infoItems;
+
+        var root = new Grid();
+        root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        root.RowDefinitions.Add(new RowDefinition());
+        root.Children.Add(InfoBar);
+        foreach (var layer in new FrameworkElement[] { TimelineArea, StartScreenHost, SettingsHost, ShowStatsHost, TestingVideoPlayerHost })
+        {
+            Grid.SetRow(layer, 1);
+            root.Children.Add(layer);
+        }
+        return root;
+    }
+}
