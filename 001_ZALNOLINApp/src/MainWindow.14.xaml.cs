@@ -245,8 +245,8 @@ public partial class MainWindow : Window
     /// onClick is given, so passive badges show no tooltip even if one is passed.
     /// </summary>
     private static System.Windows.Controls.Border BuildLibraryBadge(
-        string text, System.Windows.Media.Brush background, string? tooltip,
-        System.Action? onClick, double? minWidth = null, System.Windows.Media.Brush? foreground = null)
+        string text, System.Windows.Media.Brush background, string? tooltip = null,
+        System.Action? onClick = null, double? minWidth = null, System.Windows.Media.Brush? foreground = null)
     {
         var badge = new System.Windows.Controls.Border
         {

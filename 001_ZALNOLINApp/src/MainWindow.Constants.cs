@@ -1,7 +1,8 @@
 /*
  * Constants, frozen brushes, data paths and fixed tables of the main window: folders under
  * %LocalAppData%\ZALNOLIN, badge/tab/card brushes, simulator pan/zoom limits, zoom bounds, the
- * chase and sparkle choice lists, and the effect toggle/panel pairs.
+ * chase and sparkle choice lists, the effect toggle/panel pairs, and a stand-in for
+ * ProductionFolderAudio (it encrypts nothing).
  */
 using System;
 using System.IO;
@@ -36,7 +37,7 @@ namespace ZALNOLIN.App
 
         private static readonly HttpClient TestingVideoDownloadHttpClient = new();
 
-        private static SolidColorBrush Frozen(byte r, byte g, byte b)
+        private static SolidColorBrush FrozenRgb(byte r, byte g, byte b)
         {
             var brush = new SolidColorBrush(Color.FromRgb(r, g, b));
             brush.Freeze();
@@ -44,39 +45,39 @@ namespace ZALNOLIN.App
         }
 
         // Badges: colours from the App's palette (blue 4B7BC9, green 34D399, red EF4444, amber E0A000).
-        private static readonly SolidColorBrush RequestBadgeBrush = Frozen(75, 123, 201);
-        private static readonly SolidColorBrush RequestedBadgeBrush = Frozen(100, 116, 139);
-        private static readonly SolidColorBrush NewBadgeBrush = Frozen(0, 144, 81);
-        private static readonly SolidColorBrush PendingBadgeBrush = Frozen(224, 160, 0);
-        private static readonly SolidColorBrush PriorityBadgeBrush = Frozen(211, 47, 47);
-        private static readonly SolidColorBrush ApprovedBadgeBrush = Frozen(46, 158, 79);
-        private static readonly SolidColorBrush ReviewApproveBadgeBrush = Frozen(46, 158, 79);
-        private static readonly SolidColorBrush RecoveryBadgeBrush = Frozen(224, 138, 30);
-        private static readonly SolidColorBrush FountainBadgeBrush = Frozen(0, 84, 147);
-        private static readonly SolidColorBrush CtlBadgeBrush = Frozen(123, 31, 162);
+        private static readonly SolidColorBrush RequestBadgeBrush = FrozenRgb(75, 123, 201);
+        private static readonly SolidColorBrush RequestedBadgeBrush = FrozenRgb(100, 116, 139);
+        private static readonly SolidColorBrush NewBadgeBrush = FrozenRgb(0, 144, 81);
+        private static readonly SolidColorBrush PendingBadgeBrush = FrozenRgb(224, 160, 0);
+        private static readonly SolidColorBrush PriorityBadgeBrush = FrozenRgb(211, 47, 47);
+        private static readonly SolidColorBrush ApprovedBadgeBrush = FrozenRgb(46, 158, 79);
+        private static readonly SolidColorBrush ReviewApproveBadgeBrush = FrozenRgb(46, 158, 79);
+        private static readonly SolidColorBrush RecoveryBadgeBrush = FrozenRgb(224, 138, 30);
+        private static readonly SolidColorBrush FountainBadgeBrush = FrozenRgb(0, 84, 147);
+        private static readonly SolidColorBrush CtlBadgeBrush = FrozenRgb(123, 31, 162);
 
         // Start page cards and text on the dark background.
-        private static readonly SolidColorBrush StartCardBrush = Frozen(0x2A, 0x2A, 0x2A);
-        private static readonly SolidColorBrush StartCardBorderBrush = Frozen(0x3A, 0x3A, 0x3A);
-        private static readonly SolidColorBrush StartAccentBrush = Frozen(0x9C, 0xC0, 0xFF);
-        private static readonly SolidColorBrush StartMutedBrush = Frozen(0x88, 0x88, 0x88);
+        private static readonly SolidColorBrush StartCardBrush = FrozenRgb(0x2A, 0x2A, 0x2A);
+        private static readonly SolidColorBrush StartCardBorderBrush = FrozenRgb(0x3A, 0x3A, 0x3A);
+        private static readonly SolidColorBrush StartAccentBrush = FrozenRgb(0x9C, 0xC0, 0xFF);
+        private static readonly SolidColorBrush StartMutedBrush = FrozenRgb(0x88, 0x88, 0x88);
 
         // Tabs, accordions and the show-stats icons: active is the accent blue, idle is grey.
-        private static readonly SolidColorBrush MusicSourceTabActiveBrush = Frozen(75, 123, 201);
-        private static readonly SolidColorBrush MusicSourceTabInactiveBrush = Frozen(0x2A, 0x2A, 0x2A);
-        private static readonly SolidColorBrush ServerAccordionHeaderActiveBrush = Frozen(0x3A, 0x3A, 0x3A);
-        private static readonly SolidColorBrush ServerAccordionHeaderInactiveBrush = Frozen(0x20, 0x20, 0x20);
-        private static readonly SolidColorBrush ServerAccordionBorderActiveBrush = Frozen(75, 123, 201);
-        private static readonly SolidColorBrush ServerAccordionBorderInactiveBrush = Frozen(0x55, 0x55, 0x55);
-        private static readonly SolidColorBrush ShowStatsIconActiveBrush = Frozen(0x9C, 0xC0, 0xFF);
-        private static readonly SolidColorBrush ShowStatsIconIdleBrush = Frozen(0x88, 0x88, 0x88);
+        private static readonly SolidColorBrush MusicSourceTabActiveBrush = FrozenRgb(75, 123, 201);
+        private static readonly SolidColorBrush MusicSourceTabInactiveBrush = FrozenRgb(0x2A, 0x2A, 0x2A);
+        private static readonly SolidColorBrush ServerAccordionHeaderActiveBrush = FrozenRgb(0x3A, 0x3A, 0x3A);
+        private static readonly SolidColorBrush ServerAccordionHeaderInactiveBrush = FrozenRgb(0x20, 0x20, 0x20);
+        private static readonly SolidColorBrush ServerAccordionBorderActiveBrush = FrozenRgb(75, 123, 201);
+        private static readonly SolidColorBrush ServerAccordionBorderInactiveBrush = FrozenRgb(0x55, 0x55, 0x55);
+        private static readonly SolidColorBrush ShowStatsIconActiveBrush = FrozenRgb(0x9C, 0xC0, 0xFF);
+        private static readonly SolidColorBrush ShowStatsIconIdleBrush = FrozenRgb(0x88, 0x88, 0x88);
 
         // Water blue (0, 84, 147) as 0–1 floats.
         private static readonly (float R, float G, float B) WaterBaseTint = (0f, 84 / 255f, 147 / 255f);
 
         private const int RecordFps = 60;
         private const int TestingVideoNewBadgeDays = 15;
-        private const double DefaultPixelsPerColumn = 12;
+        private const double DefaultPixelsPerColumn = 20;
         private const double MaxPixelsPerColumn = 60;
         private const double TrainingCardWidth = 280;
         private const double OriginalityBarWidth = 120;
@@ -103,8 +104,15 @@ namespace ZALNOLIN.App
 
         private static readonly string[] SparkleModeKeys = { "Random", "Cycle", "FadeDown", "FadeUpDown", "FadeCycle" };
 
-        private static readonly (string Label, string Id)[] ChaseTargets =
-            ChaseEditing.TargetRows.Select(t => (t, t)).ToArray();
+        // One entry per chase target row; the label shown is the row name, and Id/Token is what a
+        // ChaseStep stores as its Target.
+        private readonly record struct ChaseTargetChoice(string Label, string Id)
+        {
+            public string Token => Id;
+        }
+
+        private static readonly ChaseTargetChoice[] ChaseTargets =
+            ChaseEditing.TargetRows.Select(t => new ChaseTargetChoice(t, t)).ToArray();
 
         private static readonly (string, ChaseFixture)[] ChaseAssistFixtureChoices =
         {
@@ -128,5 +136,15 @@ namespace ZALNOLIN.App
             (FlashEffectButton, FlashOptionsPanel), (GroupsEffectButton, GroupsOptionsPanel),
             (FadeEffectButton, FadeOptionsPanel),
         ];
+    
+        /// <summary>
+        /// Stand-in for the step that encrypts a downloaded production folder's audio. It encrypts
+        /// nothing and makes no key, so the approved-audio check still refuses unencrypted songs.
+        /// Returns the number of files encrypted (always 0 here).
+        /// </summary>
+        private static class ProductionFolderAudio
+        {
+            public static int EncryptFolderInPlace(string folder) => 0;
+        }
     }
 }
