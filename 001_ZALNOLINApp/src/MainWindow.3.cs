@@ -44,7 +44,7 @@ public partial class MainWindow
         // The tuner runs only for a mode with no fixed level. Otherwise it is still called, with
         // enabled false, and its result does not touch the renderer's quality.
         var tunerEnabled = SimulatorQualityMode.FixedLevel(_simQualityMode) == null;
-        var appliedLevel = _simQualityTuner.Update(dtForSim, enabled: tunerEnabled);
+        var appliedLevel = _simQualityTuner.Update(dtForSim, adjust: tunerEnabled);
         _simFramesSinceSample++;
         if (tunerEnabled)
         {
