@@ -72,7 +72,7 @@ namespace ZALNOLIN.App
         private string? _currentShowPath;
         private TestingVideo? _currentTestingVideo;
         private readonly Random _doveSpazRandom = new();
-        private readonly EditingPerformanceLog _editingPerf = new();
+        private readonly EditingPerformanceLog _editingPerf = EditingPerformanceLog.Load(EditingPerformancePath);
         private int _editingPerfSecondsSinceSave;
         private string? _effectGradientCenterHex;
         private string _effectGradientEndHex = "#000000";
