@@ -173,7 +173,7 @@ public partial class MainWindow : Window
         if (BlockIfReadOnly()) return;
 
         // Nothing happens without a chase selection on the grid.
-        var range = _grid.GetChaseSelectionRange();
+        (int first, int last)? range = _grid.GetChaseSelectionRange();
         if (range == null) return;
 
         var config = new ChaseConfig
@@ -192,7 +192,7 @@ public partial class MainWindow : Window
     {
         if (_chaseSteps.Count == 0) return;
 
-        var range = _grid.GetChaseSelectionRange();
+        (int first, int last)? range = _grid.GetChaseSelectionRange();
         if (range == null) return;
 
         var config = new ChaseConfig

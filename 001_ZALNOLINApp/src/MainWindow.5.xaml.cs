@@ -780,7 +780,7 @@ public partial class MainWindow : Window
     /// Pairs each module button with the row label plus its digit and keeps only the first
     /// moduleCount pairs. With a count of 6, the module-7 pair is dropped.
     /// </summary>
-    private (ToggleButton Button, string Label)[] SparkleModules
+    private (ToggleButton Button, string Id)[] SparkleModules
     {
         get
         {

@@ -34,7 +34,7 @@ public partial class MainWindow : Window
         var picked = SparkleModules.Where(m => m.Button.IsChecked == true)
             .Select(m => m.Id).ToList();
         var glintHexes = SparkleGlintHexesForMode;
-        var selection = _grid.GetLightingEffectsSelectionRange();
+        (int FirstColumn, int LastColumn)? selection = _grid.GetLightingEffectsSelectionRange();
         // The preview runs only when all of these hold: panel visible, positive speed, a
         // background (hex or gradient), at least one glint color, at least one picked module and a
         // grid selection. If any is missing, everything is torn down.
@@ -197,7 +197,7 @@ public partial class MainWindow : Window
         var pattern = _sparklePattern
             ?? (_grid.GetLightingEffectsSelectionRange() is var range && range.HasValue
                 ? _grid.BuildSparklePattern(picked, SparkleGlintHexesForMode, _sparkleSpeedSeconds,
-                    range.Value.FirstColumn, range.Value.LastColumn, _sparkleMode)
+                    range.Value.FirstCol, range.Value.LastCol, _sparkleMode)
                 : null);
         // When no preview pattern exists and there is no selection, the pattern is null. The
         // effect is then dropped silently.
@@ -496,7 +496,7 @@ public partial class MainWindow : Window
         // ignored.
         var picked = BounceModulePickers.Where(m => m.Button.IsChecked == true)
             .Select(m => m.Id).ToList();
-        var selection = _grid.GetLightingEffectsSelectionRange();
+        (int FirstColumn, int LastColumn)? selection = _grid.GetLightingEffectsSelectionRange();
         bool singleFill = _bounceFillType == "Single";
         // Single also needs a background. AddBounceButton is enabled exactly when the preview can
         // run.

@@ -443,7 +443,7 @@ public partial class MainWindow
     /// Built like ScrollModulePickers: labels follow the active row's prefix and the array is
     /// trimmed to its module count.
     /// </summary>
-    private (ToggleButton Button, string Label)[] FlashModulePickers
+    private (ToggleButton Button, string ModuleId)[] FlashModulePickers
     {
         get
         {

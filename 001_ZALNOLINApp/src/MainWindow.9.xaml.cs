@@ -296,7 +296,7 @@ namespace ZALNOLIN.App
         private void UpdateChaseAssistLimits()
         {
             if (!_chaseAssisted || ChaseAssistStepsSlider is null) return;
-            var selectionLength = _grid.GetChaseSelectionRange() is { } range ? range.end - range.start + 1 : 0;
+            var selectionLength = _grid.GetChaseSelectionRange() is { } range ? range.LastCol - range.FirstCol + 1 : 0;
             var max = AssistedChase.MaxSteps(selectionLength);
             var fits = max >= 3;
             // The maximum is kept at 3 or more so the slider always has a valid range. When only 3
@@ -328,7 +328,8 @@ namespace ZALNOLIN.App
         private async void ChaseAssistBuildButton_Click(object sender, RoutedEventArgs e)
         {
             if (_show is null || CurrentAudioPath is not { } path) return;
-            if (_grid.GetChaseSelectionRange() is not { } range) return;
+            if (_grid.GetChaseSelectionRange() is not (int start, int end)) return;
+            var range = (start, end);
             if (BlockIfReadOnly()) return;
             if (_chaseAssistPicked.Count == 0)
             {

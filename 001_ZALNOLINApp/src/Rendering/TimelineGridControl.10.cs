@@ -641,7 +641,7 @@ public sealed partial class TimelineGridControl : FrameworkElement
     /// selected and Wave 2.0 is active, returns (layer, startCol, endCol) of the
     /// selection, with columns clamped to at least 1. Null otherwise.
     /// </summary>
-    public (int Layer, int StartCol, int EndCol)? GetWave2SelectionRange()
+    public (int layer, int startCol, int endCol)? GetWave2SelectionRange()
     {
         if (!_wave2Enabled) return null;
         if (_selection is not { } sel) return null;

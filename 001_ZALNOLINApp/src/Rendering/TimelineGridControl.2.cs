@@ -147,7 +147,7 @@ public sealed partial class TimelineGridControl : FrameworkElement
         // Precedence is gradient span, then flow-through parent, then flow-through child, then the
         // cell's own color. Each earlier case returns without looking at the later ones.
         if (Show == null) return null;
-        var span = Show.GetGradientSpanAt(label, col);
+        (int StartColumn, GradientData Gradient)? span = Show.GetGradientSpanAt(label, col);
         if (span is not null)
         {
             var g = span.Value.Gradient;
@@ -252,7 +252,7 @@ public sealed partial class TimelineGridControl : FrameworkElement
         if (Show == null || _pickStartCol is not { } c) return;
         // Index of the last column, floored at 0 for a show with no columns.
         int max = Math.Max(0, Show.TotalCols - 1);
-        int mult = PickMenuItems[item].Multiplier;
+        int mult = PickMenuItems[item].Seconds;
         // A multiplier of 0 is the "Off" item. ClearSelection also ends the pending pick.
         if (mult == 0)
         {

@@ -688,7 +688,7 @@ public sealed partial class TimelineGridControl : FrameworkElement
         if (col <= 0) return false;
         if (Keyboard.Modifiers.HasFlag(ModifierKeys.Shift)) return false;
 
-        var range = GetRearrangeSelectionRange();
+        (int First, int Last)? range = GetRearrangeSelectionRange();
         if (range.HasValue && col >= range.Value.First && col <= range.Value.Last)
         {
             _rearrangeDragFromCol = range.Value.First;

@@ -457,7 +457,7 @@ public sealed partial class TimelineGridControl : FrameworkElement
                 {
                     // Valve indices are shown one-based, so token index 0 reads as "Valve 1".
                     tip = string.Join(", ", WaveIndividualValves.ParseTokens(waveCell!.WaveCtl)
-                        .Select(t => $"Valve {t.Index + 1}: {(t.Active ? "ON" : "OFF")}"));
+                        .Select(t => $"Valve {t.Valve + 1}: {(t.On ? "ON" : "OFF")}"));
                 }
             }
             else if (IsLightingEffectsRow(label))

@@ -42,7 +42,7 @@ public sealed class ShowSimulatorDriver
     /// One slot per sweep valve. Sample fills it in place on each Apply call, and the same array
     /// then goes through the cutoffs to the renderer.
     /// </summary>
-    private readonly SweepValveState?[] _sweepStates = new SweepValveState?[21];
+    private readonly SweepValveState[] _sweepStates = new SweepValveState[21];
 
     // Colour of a side that has no colour of its own before any reset pattern.
     private static readonly (float r, float g, float b) WaterBaseTint = GpuParticleRenderer.UnlitTint;
@@ -157,7 +157,7 @@ public sealed class ShowSimulatorDriver
         // -1 stands for no wave; Math.Max with a valve's own column can still raise it.
         long timedBase = -1;
         if (_show.LastWaveAtOrBefore("Wave", (int)(seconds * 10.0)) is var wave && wave.HasValue)
-            timedBase = Wave2Compositor.ToMicroseconds(wave.Value.Col / 10.0);
+            timedBase = Wave2Compositor.ToMicroseconds(wave.Value.startCol / 10.0);
         for (int v = 0; v < states.Length; v++)
         {
             var transitions = _wave2.Transitions(v);
