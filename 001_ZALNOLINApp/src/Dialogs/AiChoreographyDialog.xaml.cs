@@ -22,7 +22,7 @@ public partial class AiChoreographyDialog : Window
     /// </summary>
     private static readonly (ChoreographyStyleId Id, string Label)[] StyleList =
     {
-        (ChoreographyStyleId.Signature, "Signature Blend  (what all four do)"),
+        (ChoreographyStyleId.Blend, "Signature Blend  (what all four do)"),
         (ChoreographyStyleId.Brad,      "Alex's style"),
         (ChoreographyStyleId.Don,       "Sam's style"),
         (ChoreographyStyleId.Erin,      "Jordan's style"),

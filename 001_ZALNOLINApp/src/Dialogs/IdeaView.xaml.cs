@@ -320,7 +320,7 @@ public partial class IdeaView : UserControl
         if (BazookasChip.IsChecked == true)    chosen |= WaterIngredients.Bazookas;
         if (SweepsChip.IsChecked == true)      chosen |= WaterIngredients.Sweeps;
         if (WaveChip.IsChecked == true)        chosen |= WaterIngredients.Wave;
-        if (ChorusChip.IsChecked == true)      chosen |= WaterIngredients.Chorus;
+        if (ChorusChip.IsChecked == true)      chosen |= WaterIngredients.ChorusLine;
         return chosen;
     }
 
@@ -402,12 +402,12 @@ public partial class IdeaView : UserControl
             BazookasChip.IsChecked = !smart && s.Ing.HasFlag(WaterIngredients.Bazookas);
             SweepsChip.IsChecked = !smart && s.Ing.HasFlag(WaterIngredients.Sweeps);
             WaveChip.IsChecked = !smart && s.Ing.HasFlag(WaterIngredients.Wave);
-            ChorusChip.IsChecked = !smart && s.Ing.HasFlag(WaterIngredients.Chorus);
+            ChorusChip.IsChecked = !smart && s.Ing.HasFlag(WaterIngredients.ChorusLine);
             AvoidPopItChip.IsChecked = s.AvoidPopIt;
-            Ring1Chip.IsChecked = s.Rings.HasFlag(RingKinds.Outer);
-            Ring3Chip.IsChecked = s.Rings.HasFlag(RingKinds.Peripheral);
-            Ring4Chip.IsChecked = s.Rings.HasFlag(RingKinds.Downpour);
-            Ring5Chip.IsChecked = s.Rings.HasFlag(RingKinds.Fireworks);
+            Ring1Chip.IsChecked = s.Rings.HasFlag(RingKinds.Ring1);
+            Ring3Chip.IsChecked = s.Rings.HasFlag(RingKinds.Ring3);
+            Ring4Chip.IsChecked = s.Rings.HasFlag(RingKinds.Ring4);
+            Ring5Chip.IsChecked = s.Rings.HasFlag(RingKinds.Ring5);
             CandelabrasChip.IsChecked = s.Rings.HasFlag(RingKinds.Candelabras);
             ChorusOscChip.IsChecked = s.ChorusOsc;
             ChorusAnyChip.IsChecked = !s.ChorusOsc;
@@ -449,10 +449,10 @@ public partial class IdeaView : UserControl
         s.Ing = Ingredients();
         s.AvoidPopIt = AvoidPopItChip.IsChecked == true;
         var k = RingKinds.None;
-        if (Ring1Chip.IsChecked == true) k |= RingKinds.Outer;
-        if (Ring3Chip.IsChecked == true) k |= RingKinds.Peripheral;
-        if (Ring4Chip.IsChecked == true) k |= RingKinds.Downpour;
-        if (Ring5Chip.IsChecked == true) k |= RingKinds.Fireworks;
+        if (Ring1Chip.IsChecked == true) k |= RingKinds.Ring1;
+        if (Ring3Chip.IsChecked == true) k |= RingKinds.Ring3;
+        if (Ring4Chip.IsChecked == true) k |= RingKinds.Ring4;
+        if (Ring5Chip.IsChecked == true) k |= RingKinds.Ring5;
         if (CandelabrasChip.IsChecked == true) k |= RingKinds.Candelabras;
         s.Rings = k;
         s.ChorusOsc = ChorusOscChip.IsChecked == true;

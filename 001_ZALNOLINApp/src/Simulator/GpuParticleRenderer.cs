@@ -17,6 +17,7 @@ using Vortice.Direct3D;
 using Vortice.Direct3D11;
 using Vortice.DXGI;
 using Vortice.Mathematics;
+using MapFlags = Vortice.Direct3D11.MapFlags;
 using ZALNOLIN.Core;
 using ZALNOLIN.Core.AdvancedSweeps;
 using ZALNOLIN.Core.Model;
