@@ -385,6 +385,8 @@ public sealed partial class TimelineGridControl : FrameworkElement
     public bool HasMultiColumnLightingEffectsSelection =>
         GetLightingEffectsSelectionRange() is { } r && r.LastCol - r.FirstCol + 1 >= 2;
 
+    public bool HasSelection => _selection is not null;
+
     public void ClearSelection()
     {
         // Ending the pick first also hides the pick menu and stops drag-edge autoscroll.

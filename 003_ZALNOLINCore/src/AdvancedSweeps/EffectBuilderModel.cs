@@ -376,6 +376,18 @@ public sealed class EffectBuilderModel
         AdvancedSweepsValidator.OscillatingBlocker(effect, _others, StartCol, EndCol, b => _returnCells.GetValueOrDefault(b.Id));
 
     /// <summary>
+    /// Why the card dims an effect, or a module of it (only its valves in <paramref name="slots"/>
+    /// count): the oscillating blocker, or no free valve left. Null when it can be picked.
+    /// </summary>
+    public string? BlockReason(SweepEffect effect, int? module = null, SweepSlot slots = SweepSlot.All)
+    {
+        if (OscillatingBlocker(effect) is { } blocker) return $"In use by {SweepNames.Name(blocker)} (cells {blocker.StartCol}-{blocker.EndCol}).";
+        if (module is not { } m) return null;
+        var free = SweepLayout.GroupValves((SweepGroup)m).Except(Busy).Except(NotUsable).Valves;
+        return free.Any(v => (SweepLayout.SlotOf(v) & slots) != 0) ? null : "In use by another block.";
+    }
+
+    /// <summary>
     /// The reason the picker dims <paramref name="valve"/>: the side split's center, or the
     /// block taking it. Null when the valve is not dimmed.
     /// </summary>

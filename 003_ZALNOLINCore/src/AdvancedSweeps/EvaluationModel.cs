@@ -16,6 +16,9 @@ public sealed partial record BuilderEvaluation(
     /// number of cells.</summary>
     public int? TooShortMinCells { get; init; }
 
+    /// <summary>True when the settings need more cells than were selected.</summary>
+    public bool SelectionTooShort => TooShortMinCells is not null;
+
     /// <summary>Why a selection cannot grow to a legal block; null when the
     /// selection expands normally.</summary>
     public string? ExpandBlockedReason { get; init; }
