@@ -189,6 +189,15 @@ public partial class SimulatorDiagnosticsWindow : Window
         }
     }
 
+    public void SetExtraParamDisplay(int index, double value)
+    {
+        // A row holds the label, the slider and the box, in that order (see SetExtraParams).
+        var row = (StackPanel)ExtraParamsPanel.Children[index];
+        var slider = (Slider)row.Children[1];
+        slider.Value = Math.Clamp(value, slider.Minimum, slider.Maximum);
+        ((TextBox)row.Children[2]).Text = value.ToString("0.###");
+    }
+
     private void CommitExtraParamBox(Slider slider, TextBox box)
     {
         // Sets only the slider. If the clamped value differs from the current one, the slider's
