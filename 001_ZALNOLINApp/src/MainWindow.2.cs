@@ -354,7 +354,7 @@ public partial class MainWindow
             // A full Load happens when the card was closed, when it switches between editing and
             // adding, or when a fresh block was requested after an auto-apply. Otherwise only the
             // layer changes, keeping the user's settings.
-            if (!cardOpen || (_wave2Editing is not null) != _wave2Card.IsEditing
+            if (!cardOpen || (_wave2Editing is not null) != (_wave2Card.EditingId is not null)
                 || (_wave2StartFresh && _wave2Editing is null))
                 _wave2Card.Load(_wave2Editing, layer);
             else _wave2Card.SetLayer(layer);

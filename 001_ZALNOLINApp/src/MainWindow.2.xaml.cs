@@ -447,7 +447,7 @@ public partial class MainWindow
             var expandPart = canAdjust ? $"Do you want to expand the grid selection to {requiredSeconds:0.0} s, or {quickest}?" : $"Do you want to expand the grid selection to {requiredSeconds:0.0} s?";
             _sweepCard!.ShowTimeDialog("Not enough time",
                 $"The selected time is {selectedSeconds:0.0} s, but these settings need at least {requiredSeconds:0.0} s.\n\n{expandPart}",
-                expand: true, adjust: canAdjust);
+                canExpand: true, canAdjust: canAdjust);
             return;
         }
         // The block reason picks the wording. An exact match of the valve-conflict message means a
@@ -460,7 +460,7 @@ public partial class MainWindow
         var offer = canAdjust ? "Do you want to " + quickest + "?" : "The settings cannot be made quick enough to fit here.";
         _sweepCard!.ShowTimeDialog("Does not fit here",
             $"The selected time is {selectedSeconds:0.0} s, but these settings need at least {requiredSeconds:0.0} s, which {why}.\n\n{offer}",
-            expand: false, adjust: canAdjust);
+            canExpand: false, canAdjust: canAdjust);
     }
 
     private void ExpandSweepSelection()
@@ -506,7 +506,7 @@ public partial class MainWindow
         else settings.LegTenths = fit.LegTenths;
         // The card is reloaded so its controls show the faster settings before the evaluation
         // runs.
-        _sweepCard.Load(settings, SpanText(_sweepCardRange), isEdit: _sweepCardEditing is not null);
+        _sweepCard.Load(settings, SpanText(_sweepCardRange), editing: _sweepCardEditing is not null);
         if (fit.RequiredCells is { } required)
         {
             var range = _sweepCardRange;
@@ -538,13 +538,13 @@ public partial class MainWindow
         }
         // An edit is restored from the clone's own settings.
         if (_sweepCardEditing is not null)
-            _sweepCard.Load(SettingsFromBlock(_sweepCardEditing), SpanText(_sweepCardRange), isEdit: true);
+            _sweepCard.Load(SettingsFromBlock(_sweepCardEditing), SpanText(_sweepCardRange), editing: true);
         else
         {
             // A new effect is unchosen, so the evaluation that follows clears the result and the
             // pending block.
             _sweepCard.Settings.EffectChosen = false;
-            _sweepCard.Load(_sweepCard.Settings, SpanText(_sweepCardRange), isEdit: false);
+            _sweepCard.Load(_sweepCard.Settings, SpanText(_sweepCardRange), editing: false);
         }
         EvaluateSweepsCard();
     }

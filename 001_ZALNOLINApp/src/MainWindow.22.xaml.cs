@@ -137,5 +137,7 @@ public partial class MainWindow : Window
         CtlReview = 6,
         TestingVideos = 7,
         TrainingVideos = 8,
+        TutorialSongs = 9,
+        SandboxSongs = 10,
     }
 }

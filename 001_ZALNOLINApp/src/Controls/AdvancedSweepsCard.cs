@@ -338,6 +338,10 @@ public sealed class AdvancedSweepsCard : Border
     /// Restores the state from before ShowTimeDialog. The dialog's texts stay set until the next
     /// show.
     /// </summary>
+    /// <summary>Whether the time dialog is up and offers Expand.</summary>
+    public bool TimeDialogHasExpand =>
+        _timeDialog.Visibility == Visibility.Visible && _timeExpand.Visibility == Visibility.Visible;
+
     public void HideTimeDialog()
     {
         _timeDialog.Visibility = Visibility.Collapsed;
