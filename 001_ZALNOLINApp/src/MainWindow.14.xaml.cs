@@ -9,6 +9,7 @@
  * pixels per column.
  */
 using System.Collections.Concurrent;
+using System.IO;
 using System.IO.Compression;
 using System.Text;
 using System.Text.Json;

@@ -34,6 +34,7 @@ using TextBlock = System.Windows.Controls.TextBlock;
 using TextBox = System.Windows.Controls.TextBox;
 using Brushes = System.Windows.Media.Brushes;
 using Button = System.Windows.Controls.Button;
+using Canvas = System.Windows.Controls.Canvas;
 
 namespace ZALNOLIN.App;
 

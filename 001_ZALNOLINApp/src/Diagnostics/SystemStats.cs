@@ -1,0 +1,24 @@
+/* Machine facts for the CPU usage report: processor name, Windows version and memory. */
+using System.Runtime.InteropServices;
+using Microsoft.Win32;
+
+namespace ZALNOLIN.App.Diagnostics;
+
+internal static class SystemStats
+{
+    /// <summary>The processor's marketing name, e.g. "Intel(R) Core(TM) i7-9700 CPU @ 3.00GHz".</summary>
+    public static string ProcessorDescription =>
+        Registry.LocalMachine.OpenSubKey(@"HARDWARE\DESCRIPTION\System\CentralProcessor\0")
+            ?.GetValue("ProcessorNameString") as string ?? "";
+
+    public static string WindowsDescription => RuntimeInformation.OSDescription;
+
+    /// <summary>Memory in use and installed memory, in GB; null when the runtime reports none.</summary>
+    public static (double UsedGb, double TotalGb)? SampleMemory()
+    {
+        var info = GC.GetGCMemoryInfo();
+        if (info.TotalAvailableMemoryBytes <= 0) return null;
+        const double gb = 1024d * 1024 * 1024;
+        return (info.MemoryLoadBytes / gb, info.TotalAvailableMemoryBytes / gb);
+    }
+}
