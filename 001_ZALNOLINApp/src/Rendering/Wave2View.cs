@@ -276,7 +276,7 @@ public sealed class Wave2View
         }
         if (b.Effect is Wave2Effect.Firework)
             return b.Size == 1 ? "1 explosion" : $"{b.Size} explosions";
-        if (b.Effect is Wave2Effect.Lines)
+        if ((int)b.Effect is 8) // Lines: a retired number (Wave2EffectTraits.IsDefined refuses 8 and 10)
         {
             var kind = $"{b.Direction} x{b.Size}";
             var drawing = b.Repeat switch
@@ -287,7 +287,7 @@ public sealed class Wave2View
             };
             return kind + drawing;
         }
-        if (b.Effect is Wave2Effect.Bounce)
+        if ((int)b.Effect is 10) // Bounce
             return $"{b.Size} @ {b.SpeedTenths / 10.0:0.0}s";
         return "";
     }
@@ -336,7 +336,7 @@ public sealed class Wave2View
 
         // Lines always get a repeat line, even with PopTenths at zero. Other effects get a Pop
         // line only when PopTenths is positive, and On describes an equal on/off loop.
-        if (b.Effect is Wave2Effect.Lines)
+        if ((int)b.Effect is 8) // Lines: a retired number (Wave2EffectTraits.IsDefined refuses 8 and 10)
         {
             lines.Add(b.Repeat switch
             {
