@@ -683,9 +683,9 @@ public partial class MainWindow : Window
     {
         int effectiveReset = Math.Max(0, resetCol);
         string? hex = LightingResolution.ResolveGreenChild(
-            _show!, "Dove Left", "Dove", col, effectiveReset, includeFades: false).Hex;
+            _show!, "Dove Left", "Dove", col, effectiveReset).Hex;
         string? rightHex = LightingResolution.ResolveGreenChild(
-            _show!, "Dove Right", "Dove", col, effectiveReset, includeFades: false).Hex;
+            _show!, "Dove Right", "Dove", col, effectiveReset).Hex;
         (float R, float G, float B) color;
         bool hasOwn;
         if (hex is not null && TryToSimColor(hex, out var c))
@@ -725,9 +725,9 @@ public partial class MainWindow : Window
     {
         int effectiveReset = Math.Max(0, resetCol);
         string? hex = LightingResolution.ResolveGreenChild(
-            _show!, "Spout/Helix Left", "Spout/Helix", col, effectiveReset, includeFades: false).Hex;
+            _show!, "Spout/Helix Left", "Spout/Helix", col, effectiveReset).Hex;
         string? rightHex = LightingResolution.ResolveGreenChild(
-            _show!, "Spout/Helix Right", "Spout/Helix", col, effectiveReset, includeFades: false).Hex;
+            _show!, "Spout/Helix Right", "Spout/Helix", col, effectiveReset).Hex;
         (float R, float G, float B) color;
         bool hasOwn;
         if (hex is not null && TryToSimColor(hex, out var c))

@@ -504,9 +504,9 @@ public partial class MainWindow
         }
         _coachCurrent = note;
         _coachWindow.Display(note.Text,
-            canAdjust: note.DarkColors || note.ShortWater || note.StopMotion,
-            counterText: $"{index + 1} of {ordered.Count}",
-            canNext: index + 1 < ordered.Count);
+            adjustable: note.DarkColors || note.ShortWater || note.StopMotion,
+            position: $"{index + 1} of {ordered.Count}",
+            hasNext: index + 1 < ordered.Count);
         if (!_coachWindow.IsVisible) _coachWindow.Show();
         // Bring the stretch into the canvas if it isn't already showing.
         var vp = _grid.Viewport;

@@ -61,6 +61,17 @@ namespace ZALNOLIN.App
             Func<bool>? GetAnimate,
             Action<bool>? SetAnimate,
             string ToggleLabel,
-            bool ToggleDefault);
+            bool ToggleDefault)
+        {
+            /// <summary>Puts the scale back to 1 and each extra parameter back to its default.</summary>
+            public Action? Reset => () =>
+            {
+                SetScale(1f);
+                foreach (var p in ExtraParams ?? []) p.Set(p.Default);
+            };
+
+            /// <summary>Puts the position back to PositionDefault; null when the element has no position.</summary>
+            public Action? ResetPosition => SetPosition is null ? null : () => SetPosition(PositionDefault);
+        }
     }
 }

@@ -748,6 +748,8 @@ public sealed class GpuParticleRenderer : IDisposable
     public float WaveEndOffsetX      { get; set; } = 427.2143836551452f;
     public float WaveThicknessScale  { get; set; } = 2.0f;
     public bool WaveAnimate          { get; set; } = true;
+    /// <summary>Set by the diagnostics dialog while an element's animation is unchecked, to hold it still for calibration.</summary>
+    public bool CenterElementForTesting { get; set; }
     public float WaveSpreadScale     { get; set; } = 1.0f;
     public float WaveSpawnRateMultiplier { get; set; } = 1f;
     public float WaveJitterScale     { get; set; } = 6.0f;
