@@ -7,6 +7,7 @@ using System.Windows;
 using System.Windows.Controls;
 using ZALNOLIN.App.Persistence;
 using ZALNOLIN.App.Rendering;
+using ZALNOLIN.App.Simulator;
 
 namespace ZALNOLIN.App;
 
@@ -19,6 +20,9 @@ public partial class MainWindow : Window
         _waveform = new WaveformControl(_viewport);
         _grid = new TimelineGridControl(_viewport);
         _ruler = new TimeRulerControl(_viewport);
+        _simRenderer = new GpuParticleRenderer();
+        _simCalibrationSettings.ApplyTo(_simRenderer);
+        _simQualityMode = _appSettings.SimQuality;
         _chorusCutoffs = LoadChorusCutoffsFromDisk();
         Content = BuildLayout();
 
