@@ -14,6 +14,7 @@ using ZALNOLIN.App.Persistence;
 using ZALNOLIN.App.Rendering;
 using ZALNOLIN.Core.AdvancedSweeps;
 using ZALNOLIN.Core.AiChoreography;
+using ZALNOLIN.Core.FountainRelay;
 using ZALNOLIN.Core.Model;
 using ZALNOLIN.Core.SongLibrary;
 
@@ -80,7 +81,7 @@ namespace ZALNOLIN.App
         private int _liveSignalShowCol;
         private object? _dragShotRecordingTimeline;
         private readonly NativePlaybackGridHost _nativePlaybackGrid = new();
-        private readonly WaveformControl _nativeWaveform = new();
+        private WaveformControl _nativeWaveform; // given by the constructor (needs the viewport)
         private bool _ownershipBandsShown;
 
         // Style learning/sync and activity timestamps.
@@ -92,7 +93,7 @@ namespace ZALNOLIN.App
 
         // Windows, music library and server lists.
         private LyricsHelperWindow? _lyricsHelper;
-        private string _musicLibraryCurrentDir = DefaultShowsDir;
+        private string _musicLibraryCurrentDir = ""; // falls back to DefaultShowsDir on first listing
         private bool _musicSourceIsServer;
         private bool _myMusicRefreshInFlight;
         private bool _needsReviewAccessGranted;
