@@ -271,7 +271,7 @@ public partial class MainWindow : Window
     {
         // A song counts as the user's own only if all of these hold: a show is open, it is
         // writable, sharing is unrestricted, and it has a path outside ReviewDir.
-        return _show is not null && !_currentShowIsReadOnly && _shareRestriction == RestrictionLevel.Unrestricted &&
+        return _show is not null && !_currentShowIsReadOnly && _shareRestriction == ShareRestriction.None &&
             _currentShowPath is not null && !_currentShowPath.StartsWith(ReviewDir, StringComparison.OrdinalIgnoreCase);
     }
 

@@ -1,0 +1,204 @@
+/*
+ * MainWindow members whose callers survived without their declarations: edit guards, chip visuals,
+ * effect toggle handlers, info-bar handlers, share markers, review actions and the Show Statistics
+ * host. Each is written from its callers and neighbouring code.
+ */
+using System;
+using System.IO;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Input;
+using System.Windows.Media;
+using ZALNOLIN.Core;
+using ZALNOLIN.Core.SongLibrary;
+using ZALNOLIN.Shared.Controls;
+
+namespace ZALNOLIN.App;
+
+public partial class MainWindow
+{
+    private const int WM_MOUSEHWHEEL = 0x020E;
+
+    private static readonly Brush ChaseChipOn = new SolidColorBrush(Color.FromRgb(0x3A, 0x5A, 0x8A));
+
+    /// <summary>True (and tells the user) when the open show is read-only.</summary>
+    private bool BlockIfReadOnly()
+    {
+        if (!_currentShowIsReadOnly) return false;
+        StatusText.Text = "This show is protected (shared) and can't be edited.";
+        return true;
+    }
+
+    /// <summary>True (and tells the user) when the open show is a protected share.</summary>
+    private bool BlockIfProtected()
+    {
+        if (_shareRestriction != ShareRestriction.Protected) return false;
+        MessageBox.Show(this, "This show was shared as protected: it can be viewed and played, but not copied or exported.",
+            "ZALNOLIN", MessageBoxButton.OK, MessageBoxImage.Information);
+        return true;
+    }
+
+    /// <summary>True (and tells the user) when the open show is a share that may not be submitted.</summary>
+    private bool BlockIfCannotSubmit()
+    {
+        if (_shareRestriction == ShareRestriction.None) return false;
+        MessageBox.Show(this, "This show was shared with you and can't be submitted.",
+            "ZALNOLIN", MessageBoxButton.OK, MessageBoxImage.Information);
+        return true;
+    }
+
+    private void ApplyGlintChip(Border chip, string? hex, string slot)
+    {
+        chip.Background = hex is not null ? ToBrush(hex) : Brushes.Transparent;
+        chip.BorderBrush = _armedSparkleSlot == slot ? Brushes.Yellow : Brushes.White;
+    }
+
+    private void ApplyChipVisual(Border chip, string? hex, string slot, bool locked)
+    {
+        chip.Background = hex is not null ? ToBrush(hex) : Brushes.Transparent;
+        chip.BorderBrush = _armedGroupsSlot == slot ? Brushes.Yellow : Brushes.White;
+        chip.Opacity = locked ? 0.35 : 1.0;
+    }
+
+    /// <summary>Sets a Start-screen status line; an empty text hides it.</summary>
+    private static void SetStatus(TextBlock status, string text)
+    {
+        status.Text = text;
+        status.Visibility = text.Length == 0 ? Visibility.Collapsed : Visibility.Visible;
+    }
+
+    /// <summary>Shared toggle logic of the effect buttons, as in FlashEffectButton_Click.</summary>
+    private void ToggleEffectButton(ToggleButton button)
+    {
+        if (button.IsChecked == true)
+        {
+            _activeFxRowLabel = _grid.GetLightingEffectsSelectionRowLabel() ?? _activeFxRowLabel;
+            UpdateModuleButtonVisibilityForActiveFxRow();
+        }
+        ActivateEffectPanel(button);
+    }
+
+    private void GradientEffectButton_Click(object sender, RoutedEventArgs e) => ToggleEffectButton(GradientEffectButton);
+    private void ScrollEffectButton_Click(object sender, RoutedEventArgs e) => ToggleEffectButton(ScrollEffectButton);
+    private void BounceEffectButton_Click(object sender, RoutedEventArgs e) => ToggleEffectButton(BounceEffectButton);
+    private void SparkleEffectButton_Click(object sender, RoutedEventArgs e) => ToggleEffectButton(SparkleEffectButton);
+    private void FadeEffectButton_Click(object sender, RoutedEventArgs e) => ToggleEffectButton(FadeEffectButton);
+
+    private void WorkTimeToggleButton_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+    {
+        WorkTimeDetailsPanel.Visibility = WorkTimeDetailsPanel.Visibility == Visibility.Visible
+            ? Visibility.Collapsed : Visibility.Visible;
+        e.Handled = true;
+    }
+
+    private void CpuStatsToggleButton_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+    {
+        SystemStatsPanel.Visibility = SystemStatsPanel.Visibility == Visibility.Visible
+            ? Visibility.Collapsed : Visibility.Visible;
+        e.Handled = true;
+    }
+
+    private void ShowStatsToggleButton_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+    {
+        e.Handled = true;
+        if (ShowStatsHost.Visibility == Visibility.Visible) CloseShowStatistics();
+        else ShowStatsHost.Visibility = Visibility.Visible;
+    }
+
+    private void MasterVolumeSlider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
+    {
+        _appSettings.MasterVolume = e.NewValue;
+        if (_audioPlayer is not null) _audioPlayer.Volume = (float)e.NewValue;
+    }
+
+    /// <summary>Enables the Show Statistics button when the key is set, and hosts the panel with the key's client.</summary>
+    private async void RefreshShowStatisticsAccessAsync()
+    {
+        var key = _appSettings.SongLibraryApiKey;
+        ShowStatsToggleButton.Visibility = string.IsNullOrWhiteSpace(key) ? Visibility.Collapsed : Visibility.Visible;
+        if (string.IsNullOrWhiteSpace(key)) { CloseShowStatistics(); return; }
+        var adminClient = new AdminApiClient(key);
+        bool canEdit;
+        try
+        {
+            var me = await adminClient.WhoAmIAsync();
+            canEdit = me.Rights.TryGetValue("show_statistics", out var level) && level == "full";
+        }
+        catch (Exception)
+        {
+            adminClient.Dispose();
+            ShowStatsToggleButton.Visibility = Visibility.Collapsed;
+            CloseShowStatistics();
+            return;
+        }
+        var panel = new ShowStatisticsPanel();
+        panel.Initialize(adminClient, canEdit);
+        ShowStatsHost.Child = panel;
+    }
+
+    private void CloseShowStatistics() => ShowStatsHost.Visibility = Visibility.Collapsed;
+
+    /// <summary>Shows the key's user name in the info bar.</summary>
+    private async void RefreshUserNameAsync()
+    {
+        var key = _appSettings.SongLibraryApiKey;
+        if (string.IsNullOrWhiteSpace(key)) { UserNameText.Text = ""; return; }
+        try
+        {
+            using var client = new AdminApiClient(key);
+            UserNameText.Text = (await client.WhoAmIAsync()).FullName;
+        }
+        catch (Exception) { UserNameText.Text = ""; }
+    }
+
+    // Share markers sit next to the fountain file: "<show>.share" holds the access level,
+    // "<show>.collab" the collaborator's name.
+    private static void WriteShareMarker(string fountainPath, string access) =>
+        File.WriteAllText(fountainPath + ".share", access);
+
+    private static void WriteCollabMarker(string fountainPath, string sharedByName) =>
+        File.WriteAllText(fountainPath + ".collab", sharedByName);
+
+    private static ShareRestriction ReadShareMarker(string? showPath)
+    {
+        if (showPath is null || !File.Exists(showPath + ".share")) return ShareRestriction.None;
+        return File.ReadAllText(showPath + ".share").Trim() == "protected"
+            ? ShareRestriction.Protected : ShareRestriction.Unprotected;
+    }
+
+    private async Task<bool> ApproveReviewSubmissionAsync(SubmissionEntry entry)
+    {
+        try
+        {
+            using var client = new AdminApiClient(_appSettings.SongLibraryApiKey);
+            await client.ApproveSubmissionAsync(entry.Id);
+            return true;
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show(this, "Couldn't approve the submission:\n\n" + ex.Message, "ZALNOLIN", MessageBoxButton.OK, MessageBoxImage.Warning);
+            return false;
+        }
+    }
+
+    private async Task<bool> RejectReviewSubmissionAsync(SubmissionEntry entry)
+    {
+        if (MessageBox.Show(this, "Reject this submission? The song is retired and the submitter is emailed.",
+                "Reject", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return false;
+        try
+        {
+            using var client = new AdminApiClient(_appSettings.SongLibraryApiKey);
+            await client.RejectSubmissionAsync(entry.Id);
+            return true;
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show(this, "Couldn't reject the submission:\n\n" + ex.Message, "ZALNOLIN", MessageBoxButton.OK, MessageBoxImage.Warning);
+            return false;
+        }
+    }
+
+    private static string ColumnToTime(int column) => Timing.ColumnToTime(column);
+}
