@@ -168,7 +168,7 @@ public partial class MainWindow
             ? ShareRestriction.Protected : ShareRestriction.Unprotected;
     }
 
-    private async Task<bool> ApproveReviewSubmissionAsync(SubmissionEntry entry)
+    private async Task<bool> ApproveReviewSubmissionAsync(SubmittedSongEntry entry)
     {
         try
         {
@@ -183,7 +183,7 @@ public partial class MainWindow
         }
     }
 
-    private async Task<bool> RejectReviewSubmissionAsync(SubmissionEntry entry)
+    private async Task<bool> RejectReviewSubmissionAsync(SubmittedSongEntry entry)
     {
         if (MessageBox.Show(this, "Reject this submission? The song is retired and the submitter is emailed.",
                 "Reject", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return false;
