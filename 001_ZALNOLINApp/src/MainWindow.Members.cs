@@ -200,5 +200,44 @@ public partial class MainWindow
         }
     }
 
+    /// <summary>True when the key may be saved. The Fountain Director account's key also needs its
+    /// password (FountainDirectorKeyGate); a key whose account can't be checked is not saved.</summary>
+    private async Task<bool> ConfirmFountainDirectorKeyAsync(string key)
+    {
+        if (string.IsNullOrWhiteSpace(key)) return true;
+        try
+        {
+            using var client = new AdminApiClient(key);
+            var me = await client.WhoAmIAsync();
+            return !Dialogs.FountainDirectorKeyGate.IsFountainDirector(me.FullName)
+                || Dialogs.FountainDirectorKeyGate.AskPassword(this);
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show(this, "Couldn't check the API key, so it was not saved:\n\n" + ex.Message,
+                "ZALNOLIN", MessageBoxButton.OK, MessageBoxImage.Warning);
+            return false;
+        }
+    }
+
+    /// <summary>The same refreshes as saving a key on the Start screen.</summary>
+    private void ApplyApiKeyChanged()
+    {
+        ApplyMusicSourceTab();
+        RefreshServerCardsIfKeyConfigured();
+    }
+
+    private void UpdateWorkTimeDisplay() =>
+        WorkTimePanel.Visibility = _appSettings.TrackTimeEnabled ? Visibility.Visible : Visibility.Collapsed;
+
+    private int ColumnNearestPlayhead() => (int)Math.Round(_grid.PlayheadColumn ?? 0);
+
+    /// <summary>Shows one Start-screen page and hides the others.</summary>
+    private void ShowStartView(StartView view)
+    {
+        foreach (var (key, page) in _startViews)
+            page.Visibility = key == view ? Visibility.Visible : Visibility.Collapsed;
+    }
+
     private static string ColumnToTime(int column) => Timing.ColumnToTime(column);
 }
