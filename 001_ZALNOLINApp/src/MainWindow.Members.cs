@@ -239,5 +239,22 @@ public partial class MainWindow
             page.Visibility = key == view ? Visibility.Visible : Visibility.Collapsed;
     }
 
+    /// <summary>Wave2 valve states for the simulator: the running block preview, else the show's
+    /// own Wave2 blocks at the playhead; null when there is neither.</summary>
+    private bool?[]? Wave2ValveStates()
+    {
+        var timeline = _wave2PreviewTimeline;
+        if (timeline is null && _show?.Wave2 is { Blocks.Count: > 0 } wave2)
+            timeline = global::ZALNOLIN.Core.Wave2.Wave2Compositor.Compose(wave2.Blocks, null,
+                global::ZALNOLIN.Core.Wave2.Wave2Editing.ResetCols(_show));
+        if (timeline is null) return null;
+        double seconds = Wave2PreviewSeconds ?? (_grid.PlayheadColumn ?? 0) / 10.0;
+        long sampleUs = global::ZALNOLIN.Core.Wave2.Wave2Compositor.ToMicroseconds(seconds);
+        var states = new bool?[50];
+        for (int v = 0; v < states.Length; v++)
+            states[v] = timeline.StateAt(v, sampleUs);
+        return states;
+    }
+
     private static string ColumnToTime(int column) => Timing.ColumnToTime(column);
 }
