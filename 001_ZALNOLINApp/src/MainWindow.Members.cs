@@ -256,5 +256,10 @@ public partial class MainWindow
         return states;
     }
 
+    /// <summary>Preview is offered with steps, a chase selection and no preview running.</summary>
+    private void RefreshChasePreviewButtonEnabled() =>
+        ChasePreviewButton.IsEnabled = _chaseSteps.Count > 0 && _chaseTimelinePreviewTimeline == null
+            && _grid.GetChaseSelectionRange() != null;
+
     private static string ColumnToTime(int column) => Timing.ColumnToTime(column);
 }
