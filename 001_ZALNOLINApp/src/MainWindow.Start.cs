@@ -19,6 +19,7 @@ public partial class MainWindow : Window
         _appSettings = AppSettings.Load();
         _waveform = new WaveformControl(_viewport);
         _grid = new TimelineGridControl(_viewport);
+        _nativeWaveform = new WaveformControl(_viewport);
         _ruler = new TimeRulerControl(_viewport);
         _simRenderer = new GpuParticleRenderer();
         _simCalibrationSettings.ApplyTo(_simRenderer);
