@@ -1941,7 +1941,7 @@ public sealed class AdminApiClient : IDisposable
     /// Used by every envelope-returning call. The constraint ensures each T exposes the success
     /// flag and error that the checks below read.
     /// </summary>
-    private static async Task<T> ReadAsync<T>(HttpResponseMessage response, string endpointName, CancellationToken ct)
+    internal static async Task<T> ReadAsync<T>(HttpResponseMessage response, string endpointName, CancellationToken ct)
         where T : IApiResponse
     {
         // The body is read as a string whatever the status code, so a 400 or 500 carrying a JSON
@@ -1973,7 +1973,7 @@ public sealed class AdminApiClient : IDisposable
     }
 
     // Every response envelope in this API carries a success flag and, on failure, an error message.
-    private interface IApiResponse
+    internal interface IApiResponse
     {
         /// <summary>
         /// Every envelope below implements these two members, so ReadAsync can check any reply the

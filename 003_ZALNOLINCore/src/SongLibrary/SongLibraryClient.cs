@@ -131,13 +131,13 @@ public sealed class SongLibraryClient : IDisposable
     public Task ReportCpuAsync(CpuReport report, CancellationToken ct = default)
         => PostAsync<UpdatedResponse>("report-cpu.php", report, ct);
 
-    private async Task<T> GetAsync<T>(string endpoint, CancellationToken ct) where T : IApiResponse
+    private async Task<T> GetAsync<T>(string endpoint, CancellationToken ct) where T : AdminApiClient.IApiResponse
     {
         using var request = new HttpRequestMessage(HttpMethod.Get, new Uri(_baseUrl, endpoint));
         return await SendAsync<T>(request, endpoint, ct);
     }
 
-    private async Task<T> PostAsync<T>(string endpoint, object payload, CancellationToken ct) where T : IApiResponse
+    private async Task<T> PostAsync<T>(string endpoint, object payload, CancellationToken ct) where T : AdminApiClient.IApiResponse
     {
         using var request = new HttpRequestMessage(HttpMethod.Post, new Uri(_baseUrl, endpoint))
         {
@@ -147,7 +147,7 @@ public sealed class SongLibraryClient : IDisposable
     }
 
     /// <summary>Posts the zip as the "file" part of a multipart form, beside the given text fields.</summary>
-    private async Task<T> UploadAsync<T>(string endpoint, string zipPath, Dictionary<string, string> fields, CancellationToken ct) where T : IApiResponse
+    private async Task<T> UploadAsync<T>(string endpoint, string zipPath, Dictionary<string, string> fields, CancellationToken ct) where T : AdminApiClient.IApiResponse
     {
         using var form = new MultipartFormDataContent();
         foreach (var (name, value) in fields) form.Add(new StringContent(value), name);
@@ -158,12 +158,12 @@ public sealed class SongLibraryClient : IDisposable
         return await SendAsync<T>(request, endpoint, ct);
     }
 
-    private async Task<T> SendAsync<T>(HttpRequestMessage request, string endpoint, CancellationToken ct) where T : IApiResponse
+    private async Task<T> SendAsync<T>(HttpRequestMessage request, string endpoint, CancellationToken ct) where T : AdminApiClient.IApiResponse
     {
         request.Headers.Add("X-ZALNOLIN-Api-Key", _apiKey);
         using var response = await _http.SendAsync(request, ct);
         // The error label leaves out any query string.
-        return await ReadAsync<T>(response, endpoint.Split('?')[0], ct);
+        return await AdminApiClient.ReadAsync<T>(response, endpoint.Split('?')[0], ct);
     }
 
     /// <summary>
@@ -180,7 +180,7 @@ public sealed class SongLibraryClient : IDisposable
         using var response = await _http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, ct);
         if (response.Content.Headers.ContentType?.MediaType == "application/json")
         {
-            await ReadAsync<UpdatedResponse>(response, endpoint, ct);
+            await AdminApiClient.ReadAsync<UpdatedResponse>(response, endpoint, ct);
             throw new SongLibraryException($"{endpoint} returned JSON instead of a file.");
         }
         response.EnsureSuccessStatusCode();
@@ -191,84 +191,60 @@ public sealed class SongLibraryClient : IDisposable
         return response.Headers;
     }
 
-    private static async Task<T> ReadAsync<T>(HttpResponseMessage response, string endpointName, CancellationToken ct)
-        where T : IApiResponse
-    {
-        string json = await response.Content.ReadAsStringAsync(ct);
-        T? body;
-        try
-        {
-            body = JsonSerializer.Deserialize<T>(json, JsonOptions);
-        }
-        catch (JsonException ex)
-        {
-            throw new SongLibraryException($"{endpointName} returned an unrecognized response ({(int)response.StatusCode}): {ex.Message}");
-        }
-        if (body is null || !body.Success)
-            throw new SongLibraryException(body?.Error ?? $"{endpointName} failed ({(int)response.StatusCode})", response.StatusCode == HttpStatusCode.Forbidden);
-        return body;
-    }
-
     public void Dispose()
     {
         if (_ownsHttpClient) _http.Dispose();
     }
 
-    private interface IApiResponse
-    {
-        bool Success { get; }
-        string? Error { get; }
-    }
-
-    private sealed class UpdatedResponse : IApiResponse
+    private sealed class UpdatedResponse : AdminApiClient.IApiResponse
     {
         public bool Success { get; set; }
         public string? Error { get; set; }
     }
 
-    private sealed class SongsResponse<T> : IApiResponse
+    private sealed class SongsResponse<T> : AdminApiClient.IApiResponse
     {
         public bool Success { get; set; }
         public List<T>? Songs { get; set; }
         public string? Error { get; set; }
     }
 
-    private sealed class VideosResponse<T> : IApiResponse
+    private sealed class VideosResponse<T> : AdminApiClient.IApiResponse
     {
         public bool Success { get; set; }
         public List<T>? Videos { get; set; }
         public string? Error { get; set; }
     }
 
-    private sealed class PackagesResponse : IApiResponse
+    private sealed class PackagesResponse : AdminApiClient.IApiResponse
     {
         public bool Success { get; set; }
         public List<ArchivePackage>? Packages { get; set; }
         public string? Error { get; set; }
     }
 
-    private sealed class UsersResponse : IApiResponse
+    private sealed class UsersResponse : AdminApiClient.IApiResponse
     {
         public bool Success { get; set; }
         public List<ShareUser>? Users { get; set; }
         public string? Error { get; set; }
     }
 
-    private sealed class FeedbackResponse : IApiResponse
+    private sealed class FeedbackResponse : AdminApiClient.IApiResponse
     {
         public bool Success { get; set; }
         public List<ShareFeedback>? Feedback { get; set; }
         public string? Error { get; set; }
     }
 
-    private sealed class SubmitResponse : IApiResponse
+    private sealed class SubmitResponse : AdminApiClient.IApiResponse
     {
         public bool Success { get; set; }
         public string? TrackName { get; set; }
         public string? Error { get; set; }
     }
 
-    private sealed class CutoffsResponse : IApiResponse
+    private sealed class CutoffsResponse : AdminApiClient.IApiResponse
     {
         public bool Success { get; set; }
         public JsonElement? Cutoffs { get; set; }
