@@ -185,12 +185,12 @@ public partial class MainWindow
 
     private async Task<bool> RejectReviewSubmissionAsync(SubmittedSongEntry entry)
     {
-        if (MessageBox.Show(this, "Reject this submission? The song is retired and the submitter is emailed.",
-                "Reject", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return false;
+        var dialog = new Dialogs.RejectNoteDialog(entry.TrackName) { Owner = this };
+        if (dialog.ShowDialog() != true) return false;
         try
         {
             using var client = new AdminApiClient(_appSettings.SongLibraryApiKey);
-            await client.RejectSubmissionAsync(entry.Id);
+            await client.RejectSubmissionAsync(entry.Id, dialog.Note);
             return true;
         }
         catch (Exception ex)
