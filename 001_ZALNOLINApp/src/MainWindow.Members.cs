@@ -235,6 +235,7 @@ public partial class MainWindow
     /// <summary>Shows one Start-screen page and hides the others.</summary>
     private void ShowStartView(StartView view)
     {
+        _startView = view;
         foreach (var (key, page) in _startViews)
             page.Visibility = key == view ? Visibility.Visible : Visibility.Collapsed;
     }

@@ -47,6 +47,7 @@ public partial class MainWindow : Window
             ApplyAiButtonAccess();
             WarnIfRunningOnBattery();
             CheckForScatteredSongs();
+            BuildStartScreen();
             await RefreshChorusCutoffsAsync();
             await ReportCpuIfDueAsync();
         };

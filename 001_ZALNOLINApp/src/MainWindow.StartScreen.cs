@@ -159,6 +159,55 @@ public partial class MainWindow
         if (hidden.Contains(_startView)) ShowStartView(StartView.Recent);
     }
 
+    /// <summary>
+    /// Builds the Start screen once over the timeline: a column of page buttons beside the
+    /// catalog, shared-songs, testing-video and training-video pages, then fetches their lists.
+    /// Close hides the screen and shows the editor.
+    /// </summary>
+    private void BuildStartScreen()
+    {
+        if (_startBuilt) return;
+        _startBuilt = true;
+        var pages = new Grid();
+        foreach (var (view, status, cards) in new[] { (StartView.AvailableSongs, _startCatalogStatus, _startCatalogCards), (StartView.SharedSongs, _startSharedStatus, _startSharedCards) })
+        {
+            var list = new StackPanel { Margin = new Thickness(16) };
+            list.Children.Add(status);
+            list.Children.Add(cards);
+            var page = new ScrollViewer { Content = list, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+            pages.Children.Add(page);
+            _startViews[view] = page;
+        }
+        BuildTestingVideosPage(pages);
+        BuildTrainingVideosPage(pages);
+
+        var nav = new StackPanel { Width = 180, Margin = new Thickness(8) };
+        foreach (var view in _startViews.Keys)
+        {
+            var button = new Button { Content = view.ToString(), Margin = new Thickness(0, 0, 0, 6) };
+            button.Click += (_, _) => ShowStartView(view);
+            nav.Children.Add(button);
+        }
+        var close = new Button { Content = "Close" };
+        close.Click += (_, _) =>
+        {
+            StartScreenHost.Visibility = Visibility.Collapsed;
+            SyncFloatingWindowsWithStartScreen();
+        };
+        nav.Children.Add(close);
+        DockPanel.SetDock(nav, Dock.Left);
+        var screen = new DockPanel { Background = Brushes.Black };
+        screen.Children.Add(nav);
+        screen.Children.Add(pages);
+        StartScreenHost.Children.Add(screen);
+        ShowStartView(StartView.AvailableSongs);
+        ApplyStartServerFilter();
+        _ = LoadStartCatalogAsync();
+        _ = RefreshStartSharedAsync();
+        _ = RefreshStartVideosAsync();
+        _ = RefreshTrainingVideosAsync();
+    }
+
     /// <summary>The music library changed: the shared list's "already in My Music" badges follow it.</summary>
     private void NotifyStartLibraryChanged()
     {

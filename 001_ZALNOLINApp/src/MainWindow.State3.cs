@@ -75,7 +75,7 @@ namespace ZALNOLIN.App
         private int _stageTicket;
 
         // Start page.
-        private readonly bool _startBuilt;
+        private bool _startBuilt;
         private readonly StackPanel _startCatalogCards = new();
         private int _startCatalogFetch;
         private readonly TextBlock _startCatalogStatus = new();
@@ -89,7 +89,7 @@ namespace ZALNOLIN.App
         private int? _startVideoSelected;
         private TextBlock? _startVideoStatus;
         private List<TestingVideo> _startVideos = new();
-        private readonly StartView _startView;
+        private StartView _startView;
         private readonly Dictionary<StartView, FrameworkElement> _startViews = new();
 
         // Status line, tips box and style sync.
