@@ -200,7 +200,7 @@ public partial class MainWindow : Window
 		{
 			_fdRelayLastClock = now;
 			// Seconds become whole milliseconds, for example 12.3456 s becomes 12346 ms.
-			_fdRelay?.Clock((long)Math.Round(seconds * 1000), broadcast: true);
+			_fdRelay?.Clock((long)Math.Round(seconds * 1000), playing: true, paused: false);
 		}
 	}
 
@@ -224,7 +224,7 @@ public partial class MainWindow : Window
 			// The pause time starts the idle countdown that the next branch compares with
 			// FdRelayIdleStop.
 			_fdRelayPausedSince = now;
-			_fdRelay.Clock((long)Math.Round(_fdRelayLastSeconds * 1000), broadcast: true, stopped: true);
+			_fdRelay.Clock((long)Math.Round(_fdRelayLastSeconds * 1000), playing: false, paused: true);
 		}
 		else if (!_fdRelayPlaying && _fdRelay.LastLoadedCtl != null && now - _fdRelayPausedSince > FdRelayIdleStop)
 		{
@@ -270,14 +270,14 @@ public partial class MainWindow : Window
 		// FdRelayPreviewStop clears this flag.
 		_fdRelayPreviewing = true;
 		_fdRelay.Load(ctl);
-		_fdRelay.Clock((long)Math.Round(startSeconds * 1000), broadcast: true);
+		_fdRelay.Clock((long)Math.Round(startSeconds * 1000), playing: true, paused: false);
 	}
 
 	private void FdRelayPreviewTick(double seconds)
 	{
 		if (_fdRelayPreviewing)
 		{
-			_fdRelay?.Clock((long)Math.Round(seconds * 1000), broadcast: true);
+			_fdRelay?.Clock((long)Math.Round(seconds * 1000), playing: true, paused: false);
 		}
 	}
 

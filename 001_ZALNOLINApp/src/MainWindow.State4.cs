@@ -79,7 +79,7 @@ namespace ZALNOLIN.App
         private double _lastKnownPositionSeconds;
         private double? _playStartColumn;
         private int _liveSignalShowCol;
-        private object? _dragShotRecordingTimeline;
+        private Dictionary<string, int[]>? _dragShotRecordingTimeline;
         private readonly NativePlaybackGridHost _nativePlaybackGrid = new();
         private WaveformControl _nativeWaveform; // given by the constructor (needs the viewport)
         private bool _ownershipBandsShown;
