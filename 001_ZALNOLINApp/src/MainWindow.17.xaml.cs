@@ -571,13 +571,13 @@ public partial class MainWindow : Window
             }
             if (e.Key == Key.U)
             {
-                _grid.ApplyFadeToSelection(panel.CurrentHex, fadeUp: true);
+                _grid.ApplyFadeToSelection(panel.CurrentHex, fadeUp: false);
                 e.Handled = true;
                 return;
             }
             if (e.Key == Key.D)
             {
-                _grid.ApplyFadeToSelection(panel.CurrentHex, fadeUp: false);
+                _grid.ApplyFadeToSelection(panel.CurrentHex, fadeUp: true);
                 e.Handled = true;
                 return;
             }
