@@ -86,6 +86,13 @@ public partial class MainWindow : Window
         }
     }
 
+    /// <summary>Runs after the video was finished off the UI thread: reports the saved file, or the
+    /// failure, in the status bar.</summary>
+    private void SimulatorRecordingFinished(SimulatorVideoWriter recorder, long end, Task done) =>
+        Dispatcher.BeginInvoke(() => StatusValueText.Text = done.IsFaulted
+            ? "Couldn't save the video: " + done.Exception!.GetBaseException().Message
+            : "Saved video to " + System.IO.Path.GetFileName(recorder.Path));
+
     /// <summary>True when no lighting effect lies on the active fx row within the range (or there is no range).</summary>
     private bool IsLightingEffectsRangeBlank((int FirstCol, int LastCol)? range)
     {

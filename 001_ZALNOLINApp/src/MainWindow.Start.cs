@@ -21,6 +21,7 @@ public partial class MainWindow : Window
         _grid = new TimelineGridControl(_viewport);
         _nativeWaveform = new WaveformControl(_viewport);
         _ruler = new TimeRulerControl(_viewport);
+        _notesFlagOverlay = new NotesFlagOverlay(_viewport);
         _simRenderer = new GpuParticleRenderer();
         _simCalibrationSettings.ApplyTo(_simRenderer);
         _simQualityMode = _appSettings.SimQuality;
@@ -62,6 +63,7 @@ public partial class MainWindow : Window
         GridHost.Child = _grid;
         WaveformHost.Child = _waveform;
         RulerHost.Child = _ruler;
+        NotesFlagHost.Child = _notesFlagOverlay;
         foreach (var top in new FrameworkElement[] { RulerHost, WaveformHost, NotesFlagHost })
         {
             DockPanel.SetDock(top, Dock.Top);
