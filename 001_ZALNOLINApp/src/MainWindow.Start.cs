@@ -5,6 +5,7 @@
  */
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Threading;
 using ZALNOLIN.App.Persistence;
 using ZALNOLIN.App.Rendering;
 using ZALNOLIN.App.Simulator;
@@ -41,6 +42,11 @@ public partial class MainWindow : Window
         _grid.RangeStatusChanged += OnRangeStatusChanged;
         _grid.RangeExportReady += OnRangeExportReady;
 
+        // Once a second the editing performance notes take the second's frame rate and memory use.
+        var editingSecondTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
+        editingSecondTimer.Tick += (_, _) => RecordEditingSecond(null, Diagnostics.SystemStats.SampleMemory()?.UsedGb);
+        editingSecondTimer.Start();
+
         SourceInitialized += MainWindow_SourceInitialized;
         PreviewKeyDown += MainWindow_PreviewKeyDown;
         Loaded += async (_, _) =>
@@ -49,6 +55,10 @@ public partial class MainWindow : Window
             WarnIfRunningOnBattery();
             CheckForScatteredSongs();
             BuildStartScreen();
+            ApplyMusicSourceTab();
+            RefreshServerCardsIfKeyConfigured();
+            RefreshShowStatisticsAccessAsync();
+            RefreshUserNameAsync();
             await RefreshChorusCutoffsAsync();
             await ReportCpuIfDueAsync();
         };
