@@ -41,6 +41,9 @@ public partial class MainWindow : Window
         _grid.IdeaRangeChosen += OnIdeaRangeChosen;
         _grid.RangeStatusChanged += OnRangeStatusChanged;
         _grid.RangeExportReady += OnRangeExportReady;
+        _grid.LightingEffectsStartMarkerClicked += OpenLightingEffectsBuilderForEdit;
+        _grid.ChaseStartMarkerClicked += OpenChaseSequenceForEdit;
+        _grid.SelectionChanged += RefreshChaseCardVisibility;
 
         // Once a second the editing performance notes take the second's frame rate and memory use.
         var editingSecondTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
@@ -116,6 +119,9 @@ public partial class MainWindow : Window
             button.Content ??= label;
             DockBarPanel.Children.Add(button);
         }
+        var aboutButton = CreateActionButton(AboutDockButton_Click);
+        aboutButton.Content = "About";
+        DockBarPanel.Children.Add(aboutButton);
         DockBar.Child = DockBarPanel;
         DockPanel.SetDock(DockBar, Dock.Left);
         TimelineArea.Children.Add(DockBar);
