@@ -19,18 +19,14 @@ namespace ZALNOLIN.App
     public partial class MainWindow
     {
         // Data folders, under %LocalAppData%\ZALNOLIN like the Lyrics extension and the stage log.
-        private static readonly string DefaultShowsDir = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ZALNOLIN", "Shows");
-        private static readonly string ArchiveDownloadDir = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ZALNOLIN", "Downloads");
-        private static readonly string TestingVideoDownloadDir = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ZALNOLIN", "TestingVideos");
-        private static readonly string ReviewDir = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ZALNOLIN", "Review");
-        private static readonly string ChorusCutoffsPath = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ZALNOLIN", "chorus-cutoffs.json");
-        private static readonly string EditingPerformancePath = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ZALNOLIN", "editing-performance.json");
+        private static readonly string DataDir = Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ZALNOLIN");
+        private static readonly string DefaultShowsDir = Path.Combine(DataDir, "Shows");
+        private static readonly string ArchiveDownloadDir = Path.Combine(DataDir, "Downloads");
+        private static readonly string TestingVideoDownloadDir = Path.Combine(DataDir, "TestingVideos");
+        private static readonly string ReviewDir = Path.Combine(DataDir, "Review");
+        private static readonly string ChorusCutoffsPath = Path.Combine(DataDir, "chorus-cutoffs.json");
+        private static readonly string EditingPerformancePath = Path.Combine(DataDir, "editing-performance.json");
         // Perf logs live in the temp directory, like the native playback grid's log.
         private static readonly string PerfLogPath = Path.Combine(Path.GetTempPath(), "zalnolin_playback_perf.log");
         private static readonly string SimPerfLogPath = Path.Combine(Path.GetTempPath(), "zalnolin_sim_perf.log");
