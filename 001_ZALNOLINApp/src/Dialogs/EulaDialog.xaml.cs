@@ -22,28 +22,7 @@ public partial class EulaDialog : Window
             CloseButton.Visibility = Visibility.Collapsed;
         }
 
-        // Same layout as the privacy policy: a bold heading (when there is one) over a wrapped body.
-        foreach (var (heading, body) in Sections)
-        {
-            if (heading.Length > 0)
-            {
-                EulaBodyPanel.Children.Add(new TextBlock
-                {
-                    Text = heading,
-                    FontSize = 14,
-                    FontWeight = FontWeights.Bold,
-                    Foreground = Brushes.White,
-                    Margin = new Thickness(0, 14, 0, 4),
-                });
-            }
-            EulaBodyPanel.Children.Add(new TextBlock
-            {
-                Text = body,
-                FontSize = 13,
-                TextWrapping = TextWrapping.Wrap,
-                Foreground = new SolidColorBrush(Color.FromRgb(0xDD, 0xDD, 0xDD)),
-            });
-        }
+        PrivacyPolicyDialog.AddSections(EulaBodyPanel, Sections);
     }
 
     private void CloseButton_Click(object sender, RoutedEventArgs e) => Close();

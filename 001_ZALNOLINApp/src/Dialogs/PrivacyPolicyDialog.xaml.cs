@@ -44,9 +44,15 @@ namespace ZALNOLIN.App.Dialogs
                 CloseButton.Visibility = Visibility.Collapsed;
             }
 
+            AddSections(PolicyBodyPanel, Sections);
+        }
+
+        /// <summary>A bold heading (when there is one) over a wrapped body, for each section in order.</summary>
+        internal static void AddSections(System.Windows.Controls.Panel panel, (string Heading, string Body)[] sections)
+        {
             // Sections are shown in array order, so reordering the table reorders the policy on
             // screen.
-            foreach (var (heading, body) in Sections)
+            foreach (var (heading, body) in sections)
             {
                 // An empty heading adds only the body with no heading block. The first entry uses
                 // this for its unheaded introduction.
@@ -54,7 +60,7 @@ namespace ZALNOLIN.App.Dialogs
                 {
                     // The top margin of 14 separates each heading from the previous section's
                     // body, and the bottom margin of 4 keeps it close to its own body.
-                    PolicyBodyPanel.Children.Add(new TextBlock
+                    panel.Children.Add(new TextBlock
                     {
                         Text = heading,
                         FontSize = 14,
@@ -64,7 +70,7 @@ namespace ZALNOLIN.App.Dialogs
                 }
                 // The body wraps to the panel width. The light grey foreground is set explicitly
                 // so it shows against the window's dark background from the XAML.
-                PolicyBodyPanel.Children.Add(new TextBlock
+                panel.Children.Add(new TextBlock
                 {
                     Text = body,
                     FontSize = 13,
