@@ -240,14 +240,26 @@ public partial class MainWindow
             page.Visibility = key == view ? Visibility.Visible : Visibility.Collapsed;
     }
 
+    private int _wave2TimelineSignature;
+
     /// <summary>Wave2 valve states for the simulator: the running block preview, else the show's
     /// own Wave2 blocks at the playhead; null when there is neither.</summary>
     private bool?[]? Wave2ValveStates()
     {
         var timeline = _wave2PreviewTimeline;
         if (timeline is null && _show?.Wave2 is { Blocks.Count: > 0 } wave2)
-            timeline = global::ZALNOLIN.Core.Wave2.Wave2Compositor.Compose(wave2.Blocks, null,
-                global::ZALNOLIN.Core.Wave2.Wave2Editing.ResetCols(_show));
+        {
+            // The show's timeline is kept in _wave2Timeline across frames and composed again only
+            // when the blocks or reset columns change (edits also drop it).
+            var resets = global::ZALNOLIN.Core.Wave2.Wave2Editing.ResetCols(_show);
+            var signature = Wave2Signature(wave2.Blocks, resets);
+            if (_wave2Timeline is null || signature != _wave2TimelineSignature)
+            {
+                _wave2Timeline = global::ZALNOLIN.Core.Wave2.Wave2Compositor.Compose(wave2.Blocks, null, resets);
+                _wave2TimelineSignature = signature;
+            }
+            timeline = _wave2Timeline;
+        }
         if (timeline is null) return null;
         double seconds = Wave2PreviewSeconds ?? (_grid.PlayheadColumn ?? 0) / 10.0;
         long sampleUs = global::ZALNOLIN.Core.Wave2.Wave2Compositor.ToMicroseconds(seconds);
