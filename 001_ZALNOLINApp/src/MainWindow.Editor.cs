@@ -15,14 +15,6 @@ public partial class MainWindow : Window
     /// <summary>Draws the show's note flags above the grid; given by the constructor (needs the viewport).</summary>
     private NotesFlagOverlay _notesFlagOverlay;
 
-    /// <summary>The lighting rows the simulator shows, as ApplyChaseLevelsToSimulator reads them.</summary>
-    private static readonly string[] SimLightingRows =
-    [
-        "Ring 1 -> A", "Ring 1 -> B", "Ring 3 -> A", "Ring 3 -> B", "Ring 4 -> A", "Ring 4 -> B",
-        "Ring 5 -> A", "Ring 5 -> B", "Candelabra -> A", "Candelabra -> B", "Sweeps -> A", "Sweeps -> B",
-        "Helix", "Doves", "Bazookas", "Spout",
-    ];
-
     /// <summary>
     /// Shows the palette card that fits the current state: the sweep cards while a sweep column is
     /// open, else the Advanced Sweeps card, else the Wave 2.0 card, else the chase card for a chase
@@ -59,7 +51,7 @@ public partial class MainWindow : Window
     private Dictionary<string, int[]>? PreviewLightingForSimulator()
     {
         if (_show is null) return null;
-        return _dragShotRecordingTimeline ??= SimLightingRows.ToDictionary(row => row,
+        return _dragShotRecordingTimeline ??= ZALNOLIN.Core.Editing.ChaseEditing.TargetRows.ToDictionary(row => row,
             row => new[] { _show.LastWaterLevelAtOrBefore(row, _liveSignalShowCol) ?? 0 });
     }
 
