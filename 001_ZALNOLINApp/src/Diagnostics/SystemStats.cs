@@ -1,5 +1,4 @@
 /* Machine facts for the CPU usage report: processor name, Windows version and memory. */
-using System.Runtime.InteropServices;
 using Microsoft.Win32;
 
 namespace ZALNOLIN.App.Diagnostics;
@@ -11,7 +10,16 @@ internal static class SystemStats
         Registry.LocalMachine.OpenSubKey(@"HARDWARE\DESCRIPTION\System\CentralProcessor\0")
             ?.GetValue("ProcessorNameString") as string ?? "";
 
-    public static string WindowsDescription => RuntimeInformation.OSDescription;
+    /// <summary>The Windows edition, version and build as the usage report writes them (Core WindowsDescription).</summary>
+    public static string WindowsDescription
+    {
+        get
+        {
+            using var key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion");
+            return Core.UsageReport.WindowsDescription.Format(key?.GetValue("ProductName") as string,
+                key?.GetValue("DisplayVersion") as string, Environment.OSVersion.Version.Build, key?.GetValue("UBR") as int?);
+        }
+    }
 
     /// <summary>Memory in use and installed memory, in GB; null when the runtime reports none.</summary>
     public static (double UsedGb, double TotalGb)? SampleMemory()
