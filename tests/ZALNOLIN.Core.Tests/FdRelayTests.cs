@@ -58,6 +58,32 @@ public class FdRelayTests
     }
 
     [Fact]
+    public async Task Session_AfterRelayRestart_ForgetsTheLoad_SoTheSameCtlLoadsAgain()
+    {
+        var relay = new StandInRelay();
+        var uri = relay.Start();
+        await using var session = new FdRelaySession(uri);
+        session.Load("CTL");
+        session.Clock(0, playing: true, paused: false);
+        await WaitForAsync(() => session.Status == "Sending to Fountain Director");
+
+        var dropped = false;
+        session.StatusChanged += s => dropped |= s != "Sending to Fountain Director";
+        await relay.DisposeAsync();
+        await using var restarted = new StandInRelay();
+        restarted.Start(uri.Port);
+        // As the App's ticks do: clocks go on, and a load is sent only when LastLoadedCtl differs.
+        for (var i = 0; i < 200 && !(dropped && session.LastLoadedCtl == "CTL" && session.Status == "Sending to Fountain Director"); i++)
+        {
+            if (session.LastLoadedCtl != "CTL") session.Load("CTL");
+            session.Clock(i * 50, playing: true, paused: false);
+            await Task.Delay(50);
+        }
+        Assert.Equal("CTL", session.LastLoadedCtl);
+        Assert.Equal("Sending to Fountain Director", session.Status);
+    }
+
+    [Fact]
     public async Task Session_WithoutRelay_ReportsNotReachable()
     {
         var relay = new StandInRelay();

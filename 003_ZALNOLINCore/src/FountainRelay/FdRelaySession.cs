@@ -3,7 +3,7 @@
  * load, clock, stop and simulator values into one-slot fields under a lock and release a
  * semaphore, and a single background pump drains them and sends them as requests. The pump
  * connects only when it has something to send, and on a fresh connection it re-sends the
- * remembered simulator setting. Request errors become status text, while other failures drop the
+ * remembered simulator setting and forgets the last confirmed load. Request errors become status text, while other failures drop the
  * socket and wait before the next attempt. Status and the last confirmed load share the same lock,
  * and DisposeAsync stops the pump before it releases the semaphore.
  */
@@ -188,8 +188,8 @@ public sealed class FdRelaySession : IAsyncDisposable
                         client = new FdRelayClient(_uri);
                         await client.ConnectAsync(RequestTimeout).ConfigureAwait(false);
 
-                        // Re-assert sticky intent: FD drops it all on disconnect.
-                        lock (_gate) plcSim ??= _plcSimWanted;
+                        // Re-assert sticky intent and forget the load: FD drops it all on disconnect.
+                        lock (_gate) { plcSim ??= _plcSimWanted; _lastLoaded = null; }
                     }
 
                     // Sends in this order: simulator setting, stop, load, clock. A clock therefore
