@@ -86,11 +86,11 @@ public partial class MainWindow
         }
         // A domino keeps its pause as stored, but a fall time that SweepDomino rejects reopens as
         // 10.
-        if (block.Effect == SweepEffect.Domino)
+        if (block.Effect == SweepEffect.Cascade)
         {
             var domino = new SweepCardSettings
             {
-                Effect = SweepEffect.Domino,
+                Effect = SweepEffect.Cascade,
                 EffectChosen = true,
                 Variant = block.Variant,
                 PauseTenths = block.PauseTenths,
@@ -330,7 +330,7 @@ public partial class MainWindow
                 model.ForceSelect(SweepFormation.TiltValves(settings.TiltGroup));
             }
         }
-        else if (settings.Effect is SweepEffect.Domino or SweepEffect.Custom)
+        else if (settings.Effect is SweepEffect.Cascade or SweepEffect.Custom)
         {
             // Module availability is checked only against the slots the build will use. Variant 2
             // (Wiggle Pop) uses the left side, variant 3 (Swoop) the right side, and every other
@@ -339,10 +339,10 @@ public partial class MainWindow
                 ? (settings.Variant == 2 ? SweepSlot.Left : settings.Variant == 3 ? SweepSlot.Right : SweepSlot.All)
                 : SweepSlot.All;
             _sweepCard.SetModuleAvailability(m => model.BlockReason(settings.Effect, m, usedSlots));
-            if (settings.Effect == SweepEffect.Domino)
+            if (settings.Effect == SweepEffect.Cascade)
             {
                 if (settings.Modules.Count == 0) { _sweepCard.ShowResult("Choose at least one module.", BuilderMessageKind.Info, false); _grid.SetSweepPending(null); return null; }
-                model.SetEffect(SweepEffect.Domino);
+                model.SetEffect(SweepEffect.Cascade);
                 model.SetVariant(settings.Variant);
                 model.SetPauseTenths(settings.PauseTenths);
                 model.SetLegTenths(settings.DominoFallTenths);
@@ -501,7 +501,7 @@ public partial class MainWindow
         // The fit changes one field, chosen by effect: the style if the fit names one, the domino
         // fall time and optional pause, the formation speed, or otherwise the leg length.
         if (fit.Style is { } style) settings.Style = style;
-        else if (settings.Effect == SweepEffect.Domino) { settings.DominoFallTenths = fit.LegTenths; if (fit.PauseTenths is { } pause) settings.PauseTenths = pause; }
+        else if (settings.Effect == SweepEffect.Cascade) { settings.DominoFallTenths = fit.LegTenths; if (fit.PauseTenths is { } pause) settings.PauseTenths = pause; }
         else if (settings.Effect == SweepEffect.Formation) settings.FormationSpeedTenths = fit.LegTenths;
         else settings.LegTenths = fit.LegTenths;
         // The card is reloaded so its controls show the faster settings before the evaluation

@@ -36,7 +36,7 @@ public sealed class AdvancedSweepsCard : Border
         (SweepEffect.Legacy, "Oscillating", "asset:Oscillating.png"),
         (SweepEffect.Custom, "Module", "M5,21 V11 M12,21 V3 M19,21 V14"),
         (SweepEffect.Fan, "Fan", "asset:Fan.png"),
-        (SweepEffect.Domino, "Domino", "M3,21 L3,6 M8,21 L9,6 M13,21 L15,7 M18,21 L22,10"),
+        (SweepEffect.Cascade, "Domino", "M3,21 L3,6 M8,21 L9,6 M13,21 L15,7 M18,21 L22,10"),
         (SweepEffect.Formation, "Formation", "asset:Formation.png"),
     };
 
@@ -563,7 +563,7 @@ public sealed class AdvancedSweepsCard : Border
     /// Matches exactly the five Effects entries. BuildSettings uses it to choose between real
     /// controls and a placeholder note.
     /// </summary>
-    public static bool IsDefined(SweepEffect effect) => effect is SweepEffect.Legacy or SweepEffect.Fan or SweepEffect.Custom or SweepEffect.Domino or SweepEffect.Formation;
+    public static bool IsDefined(SweepEffect effect) => effect is SweepEffect.Legacy or SweepEffect.Fan or SweepEffect.Custom or SweepEffect.Cascade or SweepEffect.Formation;
 
     /// <summary>
     /// The rule is not stored, because the effect toggles are built only once; call this again when
@@ -645,7 +645,7 @@ public sealed class AdvancedSweepsCard : Border
         }
         if (Settings.Effect == SweepEffect.Fan) { BuildFanSettings(); return; }
         if (Settings.Effect == SweepEffect.Custom) { BuildModuleSettings(); return; }
-        if (Settings.Effect == SweepEffect.Domino) { BuildDominoSettings(); return; }
+        if (Settings.Effect == SweepEffect.Cascade) { BuildDominoSettings(); return; }
         if (Settings.Effect == SweepEffect.Formation) { BuildFormationSettings(); return; }
         _groupButtons = AddOptions("Group",
             new[] { ("A", 0), ("B", 1), ("Both", 2) },

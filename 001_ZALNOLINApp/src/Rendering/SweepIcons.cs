@@ -25,7 +25,7 @@ public static class SweepIcons
             => Module,
         SweepEffect.Fan
             => Fan,
-        SweepEffect.Domino
+        SweepEffect.Cascade
             => Domino,
         SweepEffect.Formation
             => Formation,
