@@ -23,7 +23,9 @@ namespace ZALNOLIN.Core.SongLibrary;
 public sealed class SongLibraryClient : IDisposable
 {
     /// <summary>The folder beside AdminApiClient's admin/ folder; the trailing slash keeps endpoints inside it.</summary>
-    private static readonly Uri DefaultBaseUrl = new("https://songlibrary.example/api/zalnolin/");
+    // The ZALNOLIN_SERVER environment variable (e.g. http://localhost:5080/) puts this path on another server.
+    private static readonly Uri DefaultBaseUrl = Environment.GetEnvironmentVariable("ZALNOLIN_SERVER") is { Length: > 0 } server
+        ? new(new Uri(server), "api/zalnolin/") : new("https://songlibrary.example/api/zalnolin/");
     private static readonly JsonSerializerOptions JsonOptions = new() { PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower };
 
     private readonly HttpClient _http;
