@@ -4,7 +4,8 @@
  * AdminApiClient calls the App makes, under /api/zalnolin/ and /api/zalnolin/admin/. Rows live in
  * named tables of JSON objects and uploaded files beside them; every reply is built from what was
  * stored or sent. Keys are checked against the users added with AddUser: an unknown key gets the
- * error envelope with 401, a non-admin key on an admin endpoint 403.
+ * error envelope with 401, a non-admin key on an admin endpoint 403. Seed fills it from a JSON file;
+ * files stored under videos/ are served to plain GETs of /videos/..., as the video URLs are fetched.
  */
 using System.Net;
 using System.Net.Sockets;
@@ -65,14 +66,16 @@ public sealed class SongLibraryServer : IDisposable
 
     /// <summary>
     /// Stores a row (snake_case JSON of <paramref name="row"/>) in a table such as catalog, packages,
-    /// training_videos, testing_videos, shows or show_songs, with an optional file; returns its id.
+    /// training_videos, testing_videos, shows or show_songs, with an optional file; returns its id
+    /// (the row's own id when it has one).
     /// </summary>
     public int Add(string table, object row, byte[]? file = null)
     {
         var obj = (row is JsonNode node ? node.DeepClone() : JsonSerializer.SerializeToNode(row, row.GetType(), Json))!.AsObject();
         lock (_lock)
         {
-            int id = ++_nextId;
+            int id = obj["id"] is JsonValue given ? given.GetValue<int>() : ++_nextId;
+            _nextId = Math.Max(_nextId, id);
             obj["id"] = id;
             Rows(table).Add(obj);
             if (file is not null) _files[$"{table}/{id}"] = file;
@@ -82,6 +85,22 @@ public sealed class SongLibraryServer : IDisposable
 
     /// <summary>Stores a file under a key such as "catalog/7/production".</summary>
     public void SetFile(string key, byte[] bytes) { lock (_lock) _files[key] = bytes; }
+
+    /// <summary>
+    /// Fills the server from a seed file: {"users": [{"key", "full_name", "role", "rights"}],
+    /// "tables": {"catalog": [rows], ...}, "files": {"catalog/11": "seed/song.mp3", ...}}, the file
+    /// paths relative to the seed file.
+    /// </summary>
+    public void Seed(string path)
+    {
+        var seed = JsonNode.Parse(System.IO.File.ReadAllText(path))!;
+        foreach (var user in seed["users"]?.AsArray() ?? [])
+            AddUser((string)user!["key"]!, (string)user["full_name"]!, (string?)user["role"] ?? "user", user["rights"]?.Deserialize<Dictionary<string, string>>());
+        foreach (var (table, rows) in seed["tables"]?.AsObject() ?? [])
+            foreach (var row in rows!.AsArray()) Add(table, row!);
+        foreach (var (key, file) in seed["files"]?.AsObject() ?? [])
+            SetFile(key, System.IO.File.ReadAllBytes(Path.Combine(Path.GetDirectoryName(Path.GetFullPath(path))!, (string)file!)));
+    }
 
     /// <summary>The rows stored in a table (what clients posted, or what was added).</summary>
     public IReadOnlyList<JsonObject> Table(string name) => Rows(name);
@@ -111,9 +130,10 @@ public sealed class SongLibraryServer : IDisposable
             lock (_lock)
             {
                 var user = Table("users").FirstOrDefault(u => (string?)u["api_key"] == request.Headers["X-ZALNOLIN-Api-Key"]);
-                if (user is null && name != "submit-registration.php") throw new Fail(401, "Invalid API key.");
+                bool video = path.StartsWith("/videos/");
+                if (user is null && name != "submit-registration.php" && !video) throw new Fail(401, "Invalid API key.");
                 if (admin && name != "whoami.php" && (string?)user!["role"] != "admin") throw new Fail(403, "This key has no admin rights.");
-                reply = admin ? Admin(name, request, buffer.ToArray(), user!) : Route(name, request, response, buffer.ToArray(), user);
+                reply = video ? File(path[1..]) : admin ? Admin(name, request, buffer.ToArray(), user!) : Route(name, request, response, buffer.ToArray(), user);
             }
             await WriteAsync(response, 200, reply);
         }
@@ -251,6 +271,16 @@ public sealed class SongLibraryServer : IDisposable
                 return Ok(("songs", Rows(Table("submissions"))));
             case "download-submission.php":
                 return File($"submissions/{QueryId(request)}");
+            case "approve-submission.php":
+            case "reject-submission.php":
+            {
+                var posted = JsonNode.Parse(body)!;
+                var submission = Row("submissions", Int(posted["id"]));
+                submission["needs_review"] = false;
+                submission["status"] = name == "approve-submission.php" ? "Ready For Testing" : "Rejected";
+                submission["review_note"] = posted["note"]?.DeepClone();
+                return Ok();
+            }
             case "list-all-packages.php":
                 return Ok(("packages", Rows(Table("packages"))));
             case "list-show-reports.php":

@@ -1,7 +1,8 @@
 /*
  * The song library jobs through the real SongLibraryClient and AdminApiClient against the
- * in-process stand-in server (stubs/SongLibraryServer): catalog and download, submission,
- * sharing with feedback, registration, CPU report, admin key check and show reports.
+ * in-process stand-in server (stubs/SongLibraryServer): catalog and download, submission and its
+ * review, sharing with feedback, registration, CPU report, admin key check and show reports. The
+ * catalog, review and show report jobs run on a stand-in filled from its shipped seed.json.
  */
 using System.IO.Compression;
 using ZALNOLIN.Core.SongLibrary;
@@ -33,6 +34,14 @@ public sealed class SongLibraryTests : IDisposable
     private SongLibraryClient Client(string key = "ana-key") => new(key, null, _server.BaseUrl);
     private AdminApiClient Admin(string key = "ben-key") => new(key, null, _server.AdminBaseUrl);
 
+    private static SongLibraryServer Seeded()
+    {
+        var server = new SongLibraryServer();
+        server.Seed(Path.Combine(AppContext.BaseDirectory, "seed.json"));
+        server.Start();
+        return server;
+    }
+
     private string SongZip()
     {
         string folder = Directory.CreateDirectory(Path.Combine(_dir, "Rain")).FullName;
@@ -45,20 +54,19 @@ public sealed class SongLibraryTests : IDisposable
     [Fact]
     public async Task CatalogSongIsRequestedAndDownloaded()
     {
-        byte[] audio = [1, 2, 3, 4];
-        int songId = _server.Add("catalog", new { trackName = "Rain", artist = "Cloud", genres = new[] { "Pop" } }, audio);
-        using var client = Client();
+        using var server = Seeded();
+        using var client = new SongLibraryClient("user-key", null, server.BaseUrl);
 
-        var entry = Assert.Single(await client.GetCatalogAsync());
+        var entry = (await client.GetCatalogAsync())[0];
         Assert.Equal(("Rain", "Cloud", "Pop", null), (entry.TrackName, entry.Artist, entry.Genres.Single(), entry.MyRequestStatus));
-        await client.RequestSongAsync(songId);
+        await client.RequestSongAsync(entry.Id);
         var mine = Assert.Single(await client.GetMyMusicAsync());
         Assert.True(mine.IsDownloadable);
         Assert.Equal("Pending", mine.RequestStatus);
 
         string path = Path.Combine(_dir, "Rain", "Rain.mp3");
-        await client.DownloadSongAsync(songId, path);
-        Assert.Equal(audio, File.ReadAllBytes(path));
+        await client.DownloadSongAsync(entry.Id, path);
+        Assert.Equal(File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "seed", "song.mp3")), File.ReadAllBytes(path));
         Assert.Equal("Pending", (await client.GetCatalogAsync())[0].MyRequestStatus);
     }
 
@@ -75,6 +83,20 @@ public sealed class SongLibraryTests : IDisposable
         string back = Path.Combine(_dir, "back", "submission.zip");
         await admin.DownloadSubmissionAsync(submitted.Id, back);
         Assert.Equal(File.ReadAllBytes(zip), File.ReadAllBytes(back));
+    }
+
+    [Fact]
+    public async Task SubmissionsAreApprovedAndRejected()
+    {
+        using var server = Seeded();
+        using var admin = new AdminApiClient("admin-key", null, server.AdminBaseUrl);
+
+        var waiting = (await admin.ListSubmittedSongsAsync()).Where(s => s.NeedsReview).ToList();
+        Assert.Equal(2, waiting.Count);
+        await admin.ApproveSubmissionAsync(waiting[0].Id);
+        await admin.RejectSubmissionAsync(waiting[1].Id, "Too quiet");
+        Assert.DoesNotContain(await admin.ListSubmittedSongsAsync(), s => s.NeedsReview);
+        Assert.Equal("Too quiet", (string?)server.Table("submissions").Single(s => (int?)s["id"] == waiting[1].Id)["review_note"]);
     }
 
     [Fact]
@@ -134,18 +156,17 @@ public sealed class SongLibraryTests : IDisposable
     [Fact]
     public async Task ShowReportsAreListedAndOneIsUpdated()
     {
-        int showId = _server.Add("shows", new { showDate = "2026-07-04", showTime = "21:00", theme = "Summer", songCount = 2 });
-        _server.Add("show_songs", new { showId, position = 2, title = "Storm" });
-        _server.Add("show_songs", new { showId, position = 1, title = "Rain" });
-        using var admin = Admin();
+        using var server = Seeded();
+        using var admin = new AdminApiClient("admin-key", null, server.AdminBaseUrl);
 
         var listed = await admin.ListShowReportsWithSyncAsync();
         Assert.Equal(("Summer", 2), (Assert.Single(listed.Shows).Theme, listed.Shows[0].SongCount));
+        int showId = listed.Shows[0].Id;
         Assert.Equal(["Rain", "Storm"], (await admin.ListShowReportSongsAsync(showId)).Select(s => s.Title));
 
-        var edit = await admin.UpdateShowReportAsync(showId, "Stars", "Clear", 25, 3, 900);
-        Assert.Equal("Ben", edit.EditedByName);
+        var edit = await admin.UpdateShowReportAsync(showId, "Stars", "Rain", 18, 3, 900);
+        Assert.Equal("Ada Lane", edit.EditedByName);
         var show = (await admin.ListShowReportsAsync()).Single();
-        Assert.Equal(("Stars", "Clear", 25, 900, "Ben"), (show.Theme, show.WeatherConditions, show.Temperature, show.Attendance, show.EditedByName));
+        Assert.Equal(("Stars", "Rain", 18, 900, "Ada Lane"), (show.Theme, show.WeatherConditions, show.Temperature, show.Attendance, show.EditedByName));
     }
 }
