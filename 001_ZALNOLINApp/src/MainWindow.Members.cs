@@ -140,17 +140,20 @@ public partial class MainWindow
 
     private void CloseShowStatistics() => ShowStatsHost.Visibility = Visibility.Collapsed;
 
-    /// <summary>Shows the key's user name in the info bar.</summary>
+    /// <summary>Shows the key's user name in the info bar and keeps the user's role and e-mail for
+    /// the admin settings, Reset Ownership and the AI button.</summary>
     private async void RefreshUserNameAsync()
     {
         var key = _appSettings.SongLibraryApiKey;
-        if (string.IsNullOrWhiteSpace(key)) { UserNameText.Text = ""; return; }
+        if (string.IsNullOrWhiteSpace(key)) { UserNameText.Text = _userRole = _userEmail = ""; ApplyAiButtonAccess(); return; }
         try
         {
             using var client = new AdminApiClient(key);
-            UserNameText.Text = (await client.WhoAmIAsync()).FullName;
+            var me = await client.WhoAmIAsync();
+            (UserNameText.Text, _userRole, _userEmail) = (me.FullName, me.Role, me.Email);
         }
-        catch (Exception) { UserNameText.Text = ""; }
+        catch (Exception) { UserNameText.Text = _userRole = _userEmail = ""; }
+        ApplyAiButtonAccess();
     }
 
     // Share markers sit next to the fountain file: "<show>.share" holds the access level,

@@ -44,6 +44,12 @@ public partial class MainWindow : Window
         _grid.LightingEffectsStartMarkerClicked += OpenLightingEffectsBuilderForEdit;
         _grid.ChaseStartMarkerClicked += OpenChaseSequenceForEdit;
         _grid.SelectionChanged += RefreshChaseCardVisibility;
+        // The overlays start hidden and the testing video plays only when told, as their handlers expect.
+        SettingsHost.Visibility = Visibility.Collapsed;
+        ShowStatsHost.Visibility = Visibility.Collapsed;
+        TestingVideoPlayer.LoadedBehavior = MediaState.Manual;
+        _colorPanel = new Dialogs.CurrentColorPanel(PaletteSettings.Load());
+        ColorControlsCardBody.Child = _colorPanel;
 
         // Once a second the editing performance notes take the second's frame rate and memory use.
         var editingSecondTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };

@@ -138,8 +138,8 @@ namespace ZALNOLIN.App
         private TextBlock? _trainingStatus;
 
         // Signed-in user.
-        private readonly string _userEmail = "";
-        private readonly string _userRole = "";
+        private string _userEmail = "";
+        private string _userRole = "";
 
         // Timeline viewport and waveform; the waveform is built on _viewport by the constructor.
         private readonly TimelineViewport _viewport = new();
