@@ -1,8 +1,8 @@
 /*
- * Shows the End User License Agreement in a scrolling dialog, built like PrivacyPolicyDialog. Both
- * callers (the about box and the registration form's link) open it view-only: a plain window with
- * Close. Without viewOnly it asks for a decision instead: Accept closes with DialogResult true,
- * Decline (or the title bar) with false.
+ * Shows the End User License Agreement in a scrolling dialog, built like PrivacyPolicyDialog. The
+ * about box and the registration form's link open it view-only: a plain window with Close. The
+ * launch-time consent (App.OnStartup) opens it without viewOnly, asking for a decision instead:
+ * Accept closes with DialogResult true, Decline (or the title bar) with false.
  */
 using System.Windows;
 using System.Windows.Controls;
@@ -12,6 +12,9 @@ namespace ZALNOLIN.App.Dialogs;
 
 public partial class EulaDialog : Window
 {
+    /// <summary>The version of the licence text below, the one the registration form records.</summary>
+    public const int CurrentVersion = 2;
+
     public EulaDialog(bool viewOnly)
     {
         InitializeComponent();
