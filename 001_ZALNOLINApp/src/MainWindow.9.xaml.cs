@@ -394,7 +394,7 @@ namespace ZALNOLIN.App
         }
 
         /// <summary>
-        /// Applies the local or server tab. Recent songs show only on the local tab and only when
+        /// Applies the local or server tab. Recent songs (the Start screen's Recent page) show when
         /// the list has entries. The key prompt shows on the server tab without a saved key, unless
         /// the start view is built and showing tutorial or sandbox songs.
         /// </summary>
@@ -403,7 +403,7 @@ namespace ZALNOLIN.App
             LocalTabButton.Background = _musicSourceIsServer ? MusicSourceTabInactiveBrush : MusicSourceTabActiveBrush;
             ServerTabButton.Background = _musicSourceIsServer ? MusicSourceTabActiveBrush : MusicSourceTabInactiveBrush;
             var hasKey = !string.IsNullOrWhiteSpace(_appSettings.SongLibraryApiKey);
-            RecentSongsHost.Visibility = !_musicSourceIsServer && RecentSongsListPanel.Children.Count > 0
+            RecentSongsHost.Visibility = RecentSongsListPanel.Children.Count > 0
                 ? Visibility.Visible
                 : Visibility.Collapsed;
             MusicLibraryHost.Visibility = _musicSourceIsServer ? Visibility.Collapsed : Visibility.Visible;

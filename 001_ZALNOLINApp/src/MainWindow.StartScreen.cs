@@ -160,7 +160,7 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Builds the Start screen once over the timeline: a column of page buttons beside the
+    /// Builds the Start screen once over the timeline: a column of page buttons beside the recent,
     /// catalog, shared-songs, testing-video and training-video pages, then fetches their lists.
     /// Close hides the screen and shows the editor.
     /// </summary>
@@ -169,6 +169,14 @@ public partial class MainWindow
         if (_startBuilt) return;
         _startBuilt = true;
         var pages = new Grid();
+        // Recent: the recently opened songs; ApplyMusicSourceTab shows their host once it has rows.
+        RefreshRecentSongsList();
+        var recent = new StackPanel { Margin = new Thickness(16) };
+        recent.Children.Add(new TextBlock { Text = "Recently opened songs", Foreground = StartMutedBrush, FontSize = 13, Margin = new Thickness(0, 0, 0, 10) });
+        recent.Children.Add(RecentSongsHost);
+        var recentPage = new ScrollViewer { Content = recent, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+        pages.Children.Add(recentPage);
+        _startViews[StartView.Recent] = recentPage;
         foreach (var (view, status, cards) in new[] { (StartView.AvailableSongs, _startCatalogStatus, _startCatalogCards), (StartView.SharedSongs, _startSharedStatus, _startSharedCards) })
         {
             var list = new StackPanel { Margin = new Thickness(16) };
