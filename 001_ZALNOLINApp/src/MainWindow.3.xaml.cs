@@ -529,10 +529,11 @@ public partial class MainWindow : Window
 		}
 		var range = _grid.GetSelectedColumnRange();
 		// This only checks that the drag has some width; the length rules live in
-		// IdeaAssistRunner.CheckSelection in RunIdeaAssistAsync.
+		// IdeaAssistRunner.CheckSelection in RunIdeaAssistAsync. Without a drag the grid's idea
+		// picker starts, and its IdeaRangeChosen runs OnIdeaRangeChosen.
 		if (range is not { } selection || selection.Item2 <= selection.Item1)
 		{
-			MessageBox.Show(this, "Click and drag across the part of the timeline you want ideas for (at least 5 seconds), then click the lightbulb.", "Idea Assist", MessageBoxButton.OK, MessageBoxImage.Information);
+			_grid.BeginIdeaRange();
 			return;
 		}
 		await RunIdeaAssistAsync(selection.Item1, selection.Item2);
