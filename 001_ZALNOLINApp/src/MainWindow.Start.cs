@@ -50,6 +50,15 @@ public partial class MainWindow : Window
         TestingVideoPlayer.LoadedBehavior = MediaState.Manual;
         _colorPanel = new Dialogs.CurrentColorPanel(PaletteSettings.Load());
         ColorControlsCardBody.Child = _colorPanel;
+        _colorPanel.EyedropperToggled += on => _grid.EyedropperActive = on;
+        _grid.ColorPicked += _colorPanel.OnColorPicked;
+        _waveform.SeekRequested += SeekToColumn;
+        _ruler.SeekRequested += SeekToColumn;
+        _grid.EditBlocked += message => StatusText.Text = message;
+        _grid.WaveStartMarkerClicked += OpenWaveForEdit;
+        _grid.WaveSelectionCompleted += RefreshChaseCardVisibility;
+        _grid.ChaseSelectionCompleted += RefreshChaseCardVisibility;
+        _grid.NotesChanged += () => { OnEditActivity(); RefreshNoteDisplays(); };
 
         // Once a second the editing performance notes take the second's frame rate and memory use.
         var editingSecondTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
