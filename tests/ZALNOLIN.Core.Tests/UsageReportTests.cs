@@ -53,9 +53,10 @@ public sealed class UsageReportTests : IDisposable
         Assert.Equal(("X @ 3,60GHz", null), CpuReport.SplitProcessor("X @ 3,60GHz"));
         Assert.Equal("Windows 10 Home (build 19045)", WindowsDescription.Format("Windows 10 Home", null, 19045, null));
         Assert.Equal("Windows", WindowsDescription.Format(null, null, 0, null));
-        // On Linux there is no product name, and the kernel's third number reads as a Windows 10 build.
+        // On Linux there is no product name, and the kernel's third number reads as a Windows 10 build
+        // (a third number of 0 reads as no build, checked above).
         var v = Environment.OSVersion.Version;
-        if (OperatingSystem.IsLinux())
+        if (OperatingSystem.IsLinux() && v.Build > 0)
             Assert.Equal($"Windows 10 (build {v.Build})", WindowsDescription.Format(null, null, v.Build, null));
 
         var path = Path.Combine(_dir, "broken.json");
