@@ -666,9 +666,10 @@ namespace ZALNOLIN.App
 
         /// <summary>
         /// Subscribes with +=, so each call adds one more subscription. Run it once per window, or
-        /// every event would run its handler once per call. It attaches handlers only and adds no
-        /// control to any panel. No control receives two handlers for the same event here, so
-        /// handler order within one event never matters.
+        /// every event would run its handler once per call. It attaches handlers and hands each
+        /// action button, with the named controls of its group, on to the popup, card or panel it
+        /// belongs to. No control receives two handlers for the same event here, so handler order
+        /// within one event never matters.
         /// </summary>
         private void ConnectLayout()
         {
@@ -724,6 +725,7 @@ namespace ZALNOLIN.App
             var switchesDockButton = CreateActionButton(SwitchesDockButton_Click);
             SimulatorSideDockButton.Click += SimulatorSideDockButton_Click;
             AiDockButton.Click += AiDockButton_Click;
+            Place(DockBarPanel, (dockOpenButton, "Open"), (dockSaveButton, "Save"), (switchesDockButton, "Switches"));
 
             // Timeline grid
             GridSimulatorSplit.SizeChanged += GridSimulatorSplit_SizeChanged;
@@ -783,6 +785,26 @@ namespace ZALNOLIN.App
             var toolsCleanUpButton = CreateActionButton(ToolsCleanUp_Click);
             var viewCtlButton = CreateActionButton(ViewCtl_Click);
             var exportCtlButton = CreateActionButton(ExportCtl_Click);
+            WaterLevelPopup.Child = WaterLevelButtonsPanel;
+            ManualNotePopup.Child = Place(new StackPanel(), ManualNoteTextBox, (addManualNoteButton, "Add Note"));
+            TipsPopup.Child = Place(new StackPanel(), (tipsSplashPadButton, "Splash Pad"), (tipsMakeItYourOwnButton, "Make It Your Own"));
+            DesignIntelligencePopup.Child = Place(new StackPanel(), (designIntelligenceCoachButton, "Coach"), (designIntelligenceBuilderButton, "Builder"),
+                (DesignIntelligenceIdeasItem, "Ideas"), (designIntelligenceSplashPadButton, "Splash Pad"));
+            CoachPopup.Child = Place(new StackPanel(), (coachReviewButton, "Review"), (CoachClearMenuItem, "Clear"));
+            EditingPopup.Child = Place(new StackPanel(), (editingCopyButton, "Copy"), (editingCutButton, "Cut"), (editingPasteButton, "Paste"),
+                (editingCopyRangeButton, "Copy Range"), (editingPasteRangeButton, "Paste Range"), (editingExportRangeButton, "Export Range"),
+                (editingImportRangeButton, "Import Range"));
+            PackagePopup.Child = Place(new StackPanel(), (uploadSongButton, "Upload Song"), (shareProtectedButton, "Share Protected"),
+                (shareUnprotectedButton, "Share Unprotected"), (shareCollaborativeButton, "Share Collaborative"));
+            LyricsPopup.Child = Place(new StackPanel(), (addLyricsButton, "Add Lyrics"), ToggleLyricsVisibilityButton, ToggleNotesVisibilityButton);
+            AudioPopup.Child = Place(new StackPanel(), (playbackSpeedNormalButton, "Normal Speed"), (playbackSpeed25SlowerButton, "25% Slower"),
+                (playbackSpeed50SlowerButton, "50% Slower"), (beatDetectionButton, "Beat Detection"), (ClearBeatMarkersButton, "Clear Beat Markers"),
+                ToggleBeatMarkersVisibilityButton);
+            PlaybackModePopup.Child = Place(new StackPanel(), (playbackModeScrollButton, "Scroll"), (playbackModePageScrollButton, "Page Scroll"),
+                (playbackModeViewAreaButton, "View Area"));
+            ToolsPopup.Child = Place(new StackPanel(), (toolsRearrangeButton, "Rearrange"), (toolsRetimeMusicButton, "Retime Music"),
+                (toolsRetimeLightsButton, "Retime Lights"), (toolsCleanUpButton, "Clean Up"), (viewCtlButton, "View CTL"), (exportCtlButton, "Export CTL"));
+            AnchorPopups();
 
             // Testing video player
             var closeTestingVideoText = new TextBlock();
@@ -801,6 +823,11 @@ namespace ZALNOLIN.App
             TestingVideoPlayer.MediaOpened += TestingVideoPlayer_MediaOpened;
             TestingVideoPlayer.MediaEnded += TestingVideoPlayer_MediaEnded;
             TestingVideoPlayer.MediaFailed += TestingVideoPlayer_MediaFailed;
+            // MainWindow.cs hands this panel on to the Start screen's testing videos page.
+            TestingVideoPlayerHost.Child = Place(new StackPanel(), (closeTestingVideoText, "Close"), TestingVideoTitleText, TestingVideoPositionText,
+                TestingVideoSeekSlider, TestingVideoDurationText, TestingVideoPlayPauseButton, TestingVideoMuteText, TestingVideoVolumeSlider,
+                TestingVideoPlayer, TestingVideoErrorText, Place(TestingVideoLoadingPanel, TestingVideoLoadingProgressFill, TestingVideoLoadingPercentText),
+                (testingVideoDownloadButton, "Download"));
 
             // Simulator
             SimulatorSplitter.DragCompleted += SimulatorSplitter_DragCompleted;
@@ -808,6 +835,11 @@ namespace ZALNOLIN.App
             // on release.
             var simulatorPaletteSplitter = new GridSplitter();
             simulatorPaletteSplitter.DragCompleted += SimulatorPaletteSplitter_DragCompleted;
+            simulatorPaletteSplitter.Height = 5;
+            simulatorPaletteSplitter.HorizontalAlignment = HorizontalAlignment.Stretch;
+            simulatorPaletteSplitter.ResizeBehavior = GridResizeBehavior.PreviousAndNext;
+            Grid.SetRow(simulatorPaletteSplitter, 1);
+            SimulatorPaletteHost.Children.Add(simulatorPaletteSplitter);
             // SizeChanged also fires on the first layout pass, when the size first changes from
             // zero. SimulatorHost_SizeChanged and GridSimulatorSplit_SizeChanged therefore run at
             // startup as well as on resize.
@@ -844,12 +876,21 @@ namespace ZALNOLIN.App
             ChasePreviewButton.Click += ChasePreviewButton_Click;
             AddChaseSequenceButton.Click += AddChaseSequenceButton_Click;
             SweepCloseButton.Click += SweepCloseButton_Click;
+            ChaseAssistBuildText.Text = "Build";
+            ChaseAssistBuildButton.Content = ChaseAssistBuildText;
+            ChaseSequenceHost.Child = Place(new StackPanel(), ChaseSelectCombo, (saveChaseButton, "Save Chase"), (ChaseManualButton, "Manual"),
+                (ChaseAssistedButton, "Assisted"),
+                Place(ChaseAssistedPanel, ChaseAssistStepsSlider, ChaseAssistStepsText, ChaseAssistLimitText, (ChaseAtOnce1Button, "1 At Once"),
+                    (ChaseAtOnce2Button, "2 At Once"), ChaseAssistFixtures, ChaseAssistBuildButton, ChaseAssistStatus),
+                ChaseBuildHeading, Place(ChaseSpeedGrid, ChaseSpeedSlider, ChaseSpeedText), ChaseStepsPanel, (ChasePreviewButton, "Preview"),
+                (AddChaseSequenceButton, "Add Chase Sequence"));
 
             // Music library
             LocalTabButton.Click += LocalTabButton_Click;
             ServerTabButton.Click += ServerTabButton_Click;
             var saveApiKeyButton = CreateActionButton(SaveApiKeyButton_Click);
             var registerApiKeyButton = CreateActionButton(RegisterApiKeyButton_Click);
+            ApiKeyPromptHost.Child = Place(new StackPanel(), ApiKeyPromptTextBox, (saveApiKeyButton, "Save API Key"), (registerApiKeyButton, "Register"));
             MusicLibraryRefreshButton.Click += MusicLibraryRefreshButton_Click;
             MusicLibraryUpButton.Click += MusicLibraryUpButton_Click;
             // The section headers are Borders and respond on left-button release. A header with a
@@ -893,6 +934,13 @@ namespace ZALNOLIN.App
             var addGradientEffectButton = CreateActionButton(AddGradientEffectButton_Click);
             var swapGradientEffectButton = CreateActionButton(SwapGradientEffectButton_Click);
             var addGradientToPaletteButton = CreateActionButton(AddGradientToPaletteButton_Click);
+            Place(GradientOptionsPanel, (EffectGradientStartChip, "Start"), (EffectGradientCenterChip, "Center"), (EffectGradientEndChip, "End"),
+                (EffectGradientPreviewBar, "Preview"),
+                Place(GradientModulesPanel, Place(new WrapPanel(), (GradientModules13Button, "1-3"), (GradientModules35Button, "3-5"),
+                    (GradientModules57Button, "5-7"), (GradientModules17Button, "1-7"), (GradientModulesSplitButton, "Split")),
+                    (applyModulesGradientButton, "Apply"), (cancelModulesGradientButton, "Cancel")),
+                Place(GradientButtonsGrid, (addGradientEffectButton, "Add Gradient"), (swapGradientEffectButton, "Swap"),
+                    (addGradientToPaletteButton, "Add To Palette")));
 
             // Fade
             var fadeUpButton = CreateActionButton(FadeUpButton_Click);
@@ -904,6 +952,7 @@ namespace ZALNOLIN.App
             var fadeDownButton = CreateActionButton(FadeDownButton_Click);
             FadeDownStartBox.LostFocus += FadeDownStartBox_LostFocus;
             FadeDownEndBox.LostFocus += FadeDownEndBox_LostFocus;
+            Place(FadeOptionsPanel, FadeUpStartBox, FadeUpEndBox, (fadeUpButton, "Fade Up"), FadeDownStartBox, FadeDownEndBox, (fadeDownButton, "Fade Down"));
 
             // Sparkle
             SparkleModule1Button.Click += SparkleModuleButton_Click;
@@ -946,6 +995,16 @@ namespace ZALNOLIN.App
             SparkleSpeedSlider.ValueChanged += SparkleSpeedSlider_ValueChanged;
             SparkleFadeSlider.ValueChanged += SparkleFadeSlider_ValueChanged;
             var addSparkleButton = CreateActionButton(AddSparkleButton_Click);
+            Place(SparkleOptionsPanel,
+                Place(new WrapPanel(), (SparkleModule1Button, "1"), (SparkleModule2Button, "2"), (SparkleModule3Button, "3"), (SparkleModule4Button, "4"),
+                    (SparkleModule5Button, "5"), (SparkleModule6Button, "6"), (SparkleModule7Button, "7"), (sparkleModuleAllButton, "All")),
+                SparkleModeCombo,
+                Place(SparkleInlineColorsPanel, (SparkleBackgroundChip, "Background"), (SparkleGlint1Chip, "Glint 1"),
+                    Place(SparkleGlint2Panel, (SparkleGlint2Chip, "Glint 2")), Place(SparkleGlint3Panel, (SparkleGlint3Chip, "Glint 3"))),
+                Place(SparkleCycleColorsPanel, (SparkleCycleBackgroundChip, "Background"), (SparkleCycleGlint1Chip, "Glint 1"),
+                    (SparkleCycleGlint2Chip, "Glint 2"), (SparkleCycleGlint3Chip, "Glint 3"), (SparkleCycleGlint4Chip, "Glint 4"),
+                    (SparkleCycleGlint5Chip, "Glint 5"), (SparkleCycleGlint6Chip, "Glint 6"), (SparkleCycleGlint7Chip, "Glint 7")),
+                SparkleSpeedSlider, SparkleSpeedText, Place(SparkleFadePanel, SparkleFadeSlider, SparkleFadeText), (addSparkleButton, "Add Sparkle"));
 
             // Bounce
             BounceModule1Button.Click += BounceModuleButton_Click;
@@ -970,6 +1029,14 @@ namespace ZALNOLIN.App
             BounceDirectionPingPongButton.Click += BounceDirectionButton_Click;
             BounceSpeedSlider.ValueChanged += BounceSpeedSlider_ValueChanged;
             AddBounceButton.Click += AddBounceButton_Click;
+            Place(BounceOptionsPanel,
+                Place(new WrapPanel(), (BounceModule1Button, "1"), (BounceModule2Button, "2"), (BounceModule3Button, "3"), (BounceModule4Button, "4"),
+                    (BounceModule5Button, "5"), (BounceModule6Button, "6"), (BounceModule7Button, "7"), (bounceModuleAllButton, "All")),
+                BounceFillTypeCombo, BounceColorChipsPanel, (AddBounceColorButton, "Add Color"), (BounceBackgroundLabel, "Background"),
+                (BounceBackgroundChip, "Background"),
+                Place(new WrapPanel(), (BounceDirectionLeftButton, "Left"), (BounceDirectionRightButton, "Right"),
+                    (BounceDirectionPingPongButton, "Ping Pong")),
+                BounceSpeedSlider, BounceSpeedText, (AddBounceButton, "Add Bounce"));
 
             // Scroll
             ScrollModule1Button.Click += ScrollModuleButton_Click;
@@ -992,6 +1059,13 @@ namespace ZALNOLIN.App
             ScrollSpeedSlider.ValueChanged += ScrollSpeedSlider_ValueChanged;
             ScrollWidthSlider.ValueChanged += ScrollWidthSlider_ValueChanged;
             AddScrollButton.Click += AddScrollButton_Click;
+            Place(ScrollOptionsPanel,
+                Place(new WrapPanel(), (ScrollModule1Button, "1"), (ScrollModule2Button, "2"), (ScrollModule3Button, "3"), (ScrollModule4Button, "4"),
+                    (ScrollModule5Button, "5"), (ScrollModule6Button, "6"), (ScrollModule7Button, "7"), (scrollModuleAllButton, "All")),
+                ScrollFillTypeCombo, ScrollColorChipsPanel, (AddScrollColorButton, "Add Color"),
+                Place(new WrapPanel(), (ScrollDirectionLeftButton, "Left"), (ScrollDirectionRightButton, "Right"),
+                    (ScrollDirectionCenterInButton, "Center In"), (ScrollDirectionCenterOutButton, "Center Out")),
+                ScrollSpeedSlider, ScrollSpeedText, ScrollWidthSlider, ScrollWidthText, (AddScrollButton, "Add Scroll"));
 
             // Flash
             FlashModule1Button.Click += FlashModuleButton_Click;
@@ -1012,6 +1086,15 @@ namespace ZALNOLIN.App
             FlashSensitivitySlider.ValueChanged += FlashSensitivitySlider_ValueChanged;
             FlashPlayAudioButton.Click += FlashPlayAudioButton_Click;
             AddFlashButton.Click += AddFlashButton_Click;
+            FlashPlayAudioButtonText.Text = "Play Audio";
+            FlashPlayAudioButton.Content = FlashPlayAudioButtonText;
+            Place(FlashOptionsPanel,
+                Place(FlashModulesPanel, Place(new WrapPanel(), (FlashModule1Button, "1"), (FlashModule2Button, "2"), (FlashModule3Button, "3"),
+                    (FlashModule4Button, "4"), (FlashModule5Button, "5"), (FlashModule6Button, "6"), (FlashModule7Button, "7"),
+                    (flashModuleAllButton, "All"))),
+                FlashEffectCombo, Place(FlashEqStylePanel, FlashEqStyleCombo), Place(FlashColorPanel, (FlashColorChip, "Color")),
+                Place(FlashSpeedRow, FlashSpeedSlider, FlashSpeedText), Place(FlashSensitivityRow, FlashSensitivitySlider, FlashSensitivityText),
+                FlashPlayAudioButton, (AddFlashButton, "Add Flash"));
 
             // Groups
             GroupsAChip.MouseLeftButtonDown += GroupsAChip_MouseLeftButtonDown;

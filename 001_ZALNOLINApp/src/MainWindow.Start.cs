@@ -73,6 +73,7 @@ public partial class MainWindow : Window
     /// </summary>
     private Grid BuildLayout()
     {
+        PlaceNamedControls();
         GridHost.Child = _grid;
         WaveformHost.Child = _waveform;
         RulerHost.Child = _ruler;
@@ -85,15 +86,19 @@ public partial class MainWindow : Window
         DockPanel.SetDock(HorizontalScrollBar, Dock.Bottom);
         HorizontalScrollBar.Orientation = Orientation.Horizontal;
         GridAreaHost.Children.Add(HorizontalScrollBar);
+        DockPanel.SetDock(GridScrollLeftIcon, Dock.Left);
+        DockPanel.SetDock(GridScrollRightIcon, Dock.Right);
+        GridAreaHost.Children.Add(GridScrollLeftIcon);
+        GridAreaHost.Children.Add(GridScrollRightIcon);
         GridAreaHost.Children.Add(GridHost);
 
-        SimulatorHost.Child = SimulatorSurface;
         SimulatorPaletteHost.RowDefinitions.Add(SimulatorRowDef);
         SimulatorPaletteHost.RowDefinitions.Add(SimulatorPaletteSplitterRowDef);
         SimulatorPaletteHost.RowDefinitions.Add(PaletteControlsRowDef);
         Grid.SetRow(PaletteControlsHost, 2);
         SimulatorPaletteHost.Children.Add(SimulatorHost);
         SimulatorPaletteHost.Children.Add(PaletteControlsHost);
+        Grid.SetColumn(SimulatorSplitterLine, 1);
 
         GridSimulatorSplit.ColumnDefinitions.Add(LeftColumnDef);
         GridSimulatorSplit.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
@@ -103,6 +108,7 @@ public partial class MainWindow : Window
         SimulatorSplitter.Width = 5;
         SimulatorSplitter.ResizeBehavior = GridResizeBehavior.PreviousAndNext;
         GridSimulatorSplit.Children.Add(GridAreaHost);
+        GridSimulatorSplit.Children.Add(SimulatorSplitterLine);
         GridSimulatorSplit.Children.Add(SimulatorSplitter);
         GridSimulatorSplit.Children.Add(SimulatorPaletteHost);
 
@@ -128,8 +134,9 @@ public partial class MainWindow : Window
         TimelineArea.Children.Add(GridSimulatorSplit);
 
         var infoItems = new WrapPanel();
-        foreach (var item in new FrameworkElement[] { UserSwitchHost, IdeaAssistIndicator, ParticleToggleButton, ParticleIndicator, BlackLevelButton,
-            WorkTimePanel, WorkTimeToggleButton, CpuStatsToggleButton, SystemStatsPanel, ShowStatsToggleButton, BluetoothWarningPanel,
+        foreach (var item in new FrameworkElement[] { UserSwitchHost, PlaybackModeValueText, StatusValueText, SongNameText, SongLengthText,
+            IdeaAssistIndicator, SaveNoticeText, CreativityModelText, ParticleToggleButton, ParticleIndicator, BlackLevelButton,
+            WorkTimePanel, WorkTimeToggleButton, CpuStatsToggleButton, SystemStatsPanel, ShowStatsToggleButton, BluetoothWarningPanel, StatusText,
             MasterVolumeSlider, UpdateStatusText, VersionText })
         {
             infoItems.Children.Add(item);
