@@ -2,13 +2,15 @@
  * The plain layout inside the frame that BuildLayout makes: Place, the one placing helper, puts the
  * named controls of MainWindow.4.cs into the hosts, panels and card bodies they follow in that
  * file. PlaceNamedControls places the groups without an action button (info bar, simulator
- * overlay, palette cards, music library, groups effect); ConnectLayout places the groups whose
+ * overlay, palette cards, music library, groups effect), makes the colour chips drop targets and
+ * hangs the simulator's zoom and pan transforms on its canvas; ConnectLayout places the groups whose
  * action buttons it makes, and AnchorPopups opens each popup beside the control that opens it.
  */
 using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using System.Windows.Media;
 
 namespace ZALNOLIN.App;
 
@@ -49,6 +51,14 @@ public partial class MainWindow : Window
     /// <summary>Called by BuildLayout before it places the frame's hosts.</summary>
     private void PlaceNamedControls()
     {
+        // Colours are dragged onto these chips and add buttons (their Drop handlers are in ConnectLayout).
+        foreach (var target in new UIElement[] { EffectGradientStartChip, EffectGradientCenterChip, EffectGradientEndChip, SparkleBackgroundChip,
+            SparkleGlint1Chip, SparkleGlint2Chip, SparkleGlint3Chip, SparkleCycleBackgroundChip, SparkleCycleGlint1Chip, SparkleCycleGlint2Chip,
+            SparkleCycleGlint3Chip, SparkleCycleGlint4Chip, SparkleCycleGlint5Chip, SparkleCycleGlint6Chip, SparkleCycleGlint7Chip,
+            AddBounceColorButton, BounceBackgroundChip, AddScrollColorButton, FlashColorChip, GroupsAChip, GroupsBChip, GroupsLeftChip,
+            GroupsRightChip, GroupsAllChip })
+            target.AllowDrop = true;
+
         // Info bar: the user name opens the settings, so the other texts sit beside UserSwitchHost.
         Place(UserSwitchHost, UserNameText);
         Place(IdeaAssistIndicator, OriginalityFill, OriginalityLeftText);
@@ -73,6 +83,11 @@ public partial class MainWindow : Window
         simulatorCanvas.Children.Add(SimulatorSurface);
         simulatorCanvas.Children.Add(SimulatorDiagnosticOverlay);
         SimFountainStack.Child = simulatorCanvas;
+        // The zoom and pan buttons move the canvas through these two transforms, from the saved view.
+        SimZoomTransform.ScaleX = SimZoomTransform.ScaleY = _simulatorLayoutSettings.SimZoomScale;
+        (SimPanTransform.X, SimPanTransform.Y) = (_simulatorLayoutSettings.SimPanX, _simulatorLayoutSettings.SimPanY);
+        simulatorCanvas.RenderTransform = new TransformGroup { Children = { SimZoomTransform, SimPanTransform } };
+        SimFountainStack.ClipToBounds = true;
         SimPlaybackTimeCard.Child = Place(new StackPanel { Orientation = Orientation.Horizontal }, SimPlaybackIcon, SimPlaybackCurrentTimeText);
         var peacockDots = new[] { PeacockLightDot1, PeacockLightDot2, PeacockLightDot3, PeacockLightDot4, PeacockLightDot5, PeacockLightDot6, PeacockLightDot7, PeacockLightDot8 };
         foreach (var dot in peacockDots)

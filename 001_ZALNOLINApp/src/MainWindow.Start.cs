@@ -51,14 +51,26 @@ public partial class MainWindow : Window
         _colorPanel = new Dialogs.CurrentColorPanel(PaletteSettings.Load());
         ColorControlsCardBody.Child = _colorPanel;
         _colorPanel.EyedropperToggled += on => _grid.EyedropperActive = on;
+        _colorPanel.ColorSelected += hex => _grid.CurrentColor = hex;
+        _colorPanel.FillRequested += _grid.PaintSelectionColor;
+        _colorPanel.FadeRequested += _grid.ApplyFadeToSelection;
+        _colorPanel.GradientApplyRequested += (start, end, center) =>
+        {
+            if (center is { } c) _grid.ApplyThreeColorGradientToSelection(start, c, end);
+            else _grid.ApplyGradientToSelection(start, end);
+        };
+        _colorPanel.PaintModeChanged += on => { _grid.PaintOnClick = _appSettings.PaintOnClick = on; _appSettings.Save(); };
+        _grid.CurrentColor = _colorPanel.CurrentHex;
+        _colorPanel.SetPaintOnClickMode(_grid.PaintOnClick = _appSettings.PaintOnClick);
         _grid.ColorPicked += _colorPanel.OnColorPicked;
         _waveform.SeekRequested += SeekToColumn;
         _ruler.SeekRequested += SeekToColumn;
         _grid.EditBlocked += message => StatusText.Text = message;
         _grid.WaveStartMarkerClicked += OpenWaveForEdit;
-        _grid.WaveSelectionCompleted += RefreshChaseCardVisibility;
+        _grid.WaveSelectionCompleted += OpenWaveBuilderForNewSelection;
         _grid.ChaseSelectionCompleted += RefreshChaseCardVisibility;
         _grid.NotesChanged += () => { OnEditActivity(); RefreshNoteDisplays(); };
+        _grid.DoveFixtureChanged += OnEditActivity;
 
         // Once a second the editing performance notes take the second's frame rate and memory use.
         var editingSecondTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
