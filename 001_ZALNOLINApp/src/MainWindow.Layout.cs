@@ -62,6 +62,9 @@ public partial class MainWindow : Window
         // Info bar: the user name opens the settings, so the other texts sit beside UserSwitchHost.
         Place(UserSwitchHost, UserNameText);
         Place(IdeaAssistIndicator, OriginalityFill, OriginalityLeftText);
+        // The two bars are drawn by their width (set by the code that fills them).
+        OriginalityFill.Height = TestingVideoLoadingProgressFill.Height = 6;
+        OriginalityFill.HorizontalAlignment = TestingVideoLoadingProgressFill.HorizontalAlignment = HorizontalAlignment.Left;
         CreativityModelText.Text = "Creativity Model";
         // A notice that ShowCreativityNotice shows for three seconds.
         CreativityModelText.Visibility = Visibility.Collapsed;
@@ -132,6 +135,9 @@ public partial class MainWindow : Window
         MusicLibraryHost.Child = Place(new StackPanel(), (MusicLibraryRefreshButton, "Refresh"), (MusicLibraryUpButton, "Up"), MusicLibraryPathText, MusicLibraryListPanel);
         MyMusicHost.Child = Place(new StackPanel(), (MyMusicHeaderBorder, "My Music"), (MyMusicRefreshButton, "Refresh"), Place(MyMusicBodyPanel, MyMusicStatusText, MyMusicListPanel));
         CatalogListScrollViewer.Content = CatalogListPanel;
+        // The preview shows the placeholder until a song's preview is opened.
+        CatalogPreviewPlaceholder.Height = CatalogPreviewWebView.Height = 80;
+        CatalogPreviewWebView.Visibility = Visibility.Collapsed;
         CatalogHost.Child = Place(new StackPanel(), (CatalogHeaderBorder, "Catalog"),
             Place(CatalogBodyPanel, CatalogPreviewPlaceholder, CatalogPreviewWebView, CatalogStatusText, CatalogListScrollViewer));
         SharedSongsHost.Child = Place(new StackPanel(), (SharedSongsHeaderBorder, "Shared Songs"), Place(SharedSongsBodyPanel, SharedSongsStatusText, SharedSongsListPanel));
@@ -172,6 +178,8 @@ public partial class MainWindow : Window
         })
         {
             popup.PlacementTarget = target;
+            // A click outside closes it (its handlers only open it, or close it after an action).
+            popup.StaysOpen = false;
             ((Panel)popup.Child).Background = SystemColors.ControlBrush;
         }
         WaterLevelPopup.Placement = ManualNotePopup.Placement = PlacementMode.Relative;
