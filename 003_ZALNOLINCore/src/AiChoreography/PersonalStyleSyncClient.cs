@@ -28,9 +28,7 @@ namespace ZALNOLIN.Core.AiChoreography;
 /// </summary>
 public sealed class PersonalStyleSyncClient : IDisposable
 {
-    // The ZALNOLIN_SERVER environment variable (e.g. http://localhost:5080/) puts this path on another server.
-    static readonly Uri DefaultUrl = Environment.GetEnvironmentVariable("ZALNOLIN_SERVER") is { Length: > 0 } server
-        ? new(new Uri(server), "api/zalnolin/ai-sync.php") : new("https://style-sync.example/api/zalnolin/ai-sync.php");
+    static readonly Uri DefaultUrl = SongLibrary.SongLibraryClient.DefaultAddress("https://style-sync.example/api/zalnolin/ai-sync.php");
 
     readonly HttpClient _http;
     /// <summary>

@@ -33,9 +33,7 @@ public sealed class AdminApiClient : IDisposable
     /// because new Uri(base, relative) drops the base's last path segment when there is no trailing
     /// slash. With the slash, every endpoint name resolves inside the admin folder.
     /// </summary>
-    // The ZALNOLIN_SERVER environment variable (e.g. http://localhost:5080/) puts this path on another server.
-    private static readonly System.Uri DefaultBaseUrl = Environment.GetEnvironmentVariable("ZALNOLIN_SERVER") is { Length: > 0 } server
-        ? new(new Uri(server), "api/zalnolin/admin/") : new("https://songlibrary.example/api/zalnolin/admin/");
+    private static readonly System.Uri DefaultBaseUrl = SongLibraryClient.DefaultAddress("https://songlibrary.example/api/zalnolin/admin/");
     /// <summary>
     /// Shared by every serialize and deserialize call in the class, so PascalCase properties map to
     /// snake_case keys both ways: FullName is read from full_name, and RemoteId from remote_id.

@@ -23,9 +23,13 @@ namespace ZALNOLIN.Core.SongLibrary;
 public sealed class SongLibraryClient : IDisposable
 {
     /// <summary>The folder beside AdminApiClient's admin/ folder; the trailing slash keeps endpoints inside it.</summary>
-    // The ZALNOLIN_SERVER environment variable (e.g. http://localhost:5080/) puts this path on another server.
-    private static readonly Uri DefaultBaseUrl = Environment.GetEnvironmentVariable("ZALNOLIN_SERVER") is { Length: > 0 } server
-        ? new(new Uri(server), "api/zalnolin/") : new("https://songlibrary.example/api/zalnolin/");
+    private static readonly Uri DefaultBaseUrl = DefaultAddress("https://songlibrary.example/api/zalnolin/");
+
+    /// <summary>The written address, or its path on the server that the ZALNOLIN_SERVER environment
+    /// variable names (e.g. http://localhost:5080/) when it is set; used by the clients' defaults.</summary>
+    internal static Uri DefaultAddress(string written) =>
+        Environment.GetEnvironmentVariable("ZALNOLIN_SERVER") is { Length: > 0 } server
+            ? new(new Uri(server), new Uri(written).AbsolutePath.TrimStart('/')) : new(written);
     private static readonly JsonSerializerOptions JsonOptions = new() { PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower };
 
     private readonly HttpClient _http;
