@@ -867,11 +867,15 @@ public sealed class GpuParticleRenderer : IDisposable
 
     /// <summary>
     /// Creates every buffer, view, shader and state the renderer uses, loading the compiled shaders
-    /// from shaderDirectory; File.ReadAllBytes throws if a shader file is missing. The offscreen
-    /// blur targets are created later, on first use.
+    /// from shaderDirectory. With a shader file missing it creates nothing and the renderer stays
+    /// unloaded, so Update draws nothing. The offscreen blur targets are created later, on first use.
     /// </summary>
     public void LoadContent(ID3D11Device device, string shaderDirectory)
     {
+        if (!new[] { "ParticleUpdate.cso", "ParticleRender.vs.cso", "ParticleRender.ps.cso", "PostProcess.vs.cso", "PostProcess.blur.ps.cso",
+                "PostProcess.composite.ps.cso", "PostProcess.copy.ps.cso", "ModuleWarning.vs.cso", "ModuleWarning.ps.cso" }
+            .All(name => File.Exists(Path.Combine(shaderDirectory, name))))
+            return;
         _device = device;
 
         // Structured particle buffer bindable as both UAV and SRV; Default usage keeps it
@@ -1169,6 +1173,8 @@ public sealed class GpuParticleRenderer : IDisposable
         // Cleared to transparent black every frame, since the particles are redrawn from GPU state
         // and nothing is kept in the target.
         context.ClearRenderTargetView(colorView, new Color4(0f, 0f, 0f, 0f));
+        // Unloaded (LoadContent found no shaders): there are no buffers to simulate or draw with.
+        if (_computeShader is null) return;
         // A quality change clears every particle and restarts the cursor, so no particle outlives
         // a switch to a new, possibly smaller, capacity.
         if (_qualityChanged)
