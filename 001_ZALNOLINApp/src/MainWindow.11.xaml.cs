@@ -377,6 +377,9 @@ public partial class MainWindow
         // The status is cleared once the show is in place; the audio steps below may set it again.
         UpdateBluetoothWarningVisibility();
         StatusText.Text = "";
+        // With a show in place the Start screen gives way to the editor.
+        StartScreenHost.Visibility = Visibility.Collapsed;
+        SyncFloatingWindowsWithStartScreen();
 
         // Without audio the show stays loaded and editable. This return skips both player creation
         // and peak extraction.
@@ -467,6 +470,8 @@ public partial class MainWindow
     /// returns to the blank-start state.</summary>
     private void CloseCurrentShow()
     {
+        // The blank-start state is the Start screen, brought back also when no show is open.
+        ShowStartView(_startView);
         // With no show loaded there is nothing to save or tear down.
         if (_show is null) return;
 

@@ -484,6 +484,8 @@ public partial class MainWindow : Window
         {
             return;
         }
+        // The preview sits on the Start screen's Available page (BuildStartScreen), also for the palette's rows.
+        ShowStartView(StartView.AvailableSongs);
         CatalogPreviewPlaceholder.Visibility = Visibility.Collapsed;
         CatalogPreviewWebView.Visibility = Visibility.Visible;
         CatalogPreviewWebView.DefaultBackgroundColor = System.Drawing.Color.Transparent;
@@ -560,8 +562,9 @@ public partial class MainWindow : Window
             return;
         }
         // The catalog is refreshed so this entry's MyRequestStatus comes back set and the Request
-        // badge turns into a status badge.
+        // badge turns into a status badge, on the Start page's cards as well.
         await RefreshCatalogListAsync();
+        await LoadStartCatalogAsync();
     }
 
     // ---- Library tab (admin only; server-hosted archive packages) ----

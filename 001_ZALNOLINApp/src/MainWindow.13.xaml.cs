@@ -118,7 +118,9 @@ namespace ZALNOLIN.App
             grid.MouseLeftButtonUp += (_, e) =>
             {
                 e.Handled = true;
-                OpenTestingVideoPlayer(video);
+                // The player sits on the Start screen's Testing page, so the row opens it there as its cards do.
+                ShowStartView(StartView.TestingVideos);
+                PlayStartVideo(video);
             };
             return grid;
         }

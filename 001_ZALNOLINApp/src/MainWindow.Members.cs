@@ -235,12 +235,14 @@ public partial class MainWindow
 
     private int ColumnNearestPlayhead() => (int)Math.Round(_grid.PlayheadColumn ?? 0);
 
-    /// <summary>Shows one Start-screen page and hides the others.</summary>
+    /// <summary>Shows the Start screen on one page and hides the others.</summary>
     private void ShowStartView(StartView view)
     {
         _startView = view;
         foreach (var (key, page) in _startViews)
             page.Visibility = key == view ? Visibility.Visible : Visibility.Collapsed;
+        StartScreenHost.Visibility = Visibility.Visible;
+        SyncFloatingWindowsWithStartScreen();
     }
 
     private int _wave2TimelineSignature;

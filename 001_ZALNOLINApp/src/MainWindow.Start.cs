@@ -84,6 +84,7 @@ public partial class MainWindow : Window
             ApplyAiButtonAccess();
             WarnIfRunningOnBattery();
             CheckForScatteredSongs();
+            RefreshMusicLibraryList();
             BuildStartScreen();
             ApplyMusicSourceTab();
             RefreshServerCardsIfKeyConfigured();

@@ -180,6 +180,13 @@ public partial class MainWindow
         foreach (var (view, status, cards) in new[] { (StartView.AvailableSongs, _startCatalogStatus, _startCatalogCards), (StartView.SharedSongs, _startSharedStatus, _startSharedCards) })
         {
             var list = new StackPanel { Margin = new Thickness(16) };
+            // As with the testing player, the catalog's preview is taken over onto the page whose cards it plays.
+            if (view == StartView.AvailableSongs)
+                foreach (var preview in new UIElement[] { CatalogPreviewPlaceholder, CatalogPreviewWebView })
+                {
+                    CatalogBodyPanel.Children.Remove(preview);
+                    list.Children.Add(preview);
+                }
             list.Children.Add(status);
             list.Children.Add(cards);
             var page = new ScrollViewer { Content = list, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
