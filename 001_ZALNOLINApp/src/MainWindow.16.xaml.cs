@@ -747,7 +747,7 @@ public partial class MainWindow
             FlushPerfLog();
             DockPlayIcon.Source = new BitmapImage(new Uri("/Assets/play.png", UriKind.Relative));
             _grid.IsPlaying = false;
-            _waveform.IsPlaying = false;
+            _waveform.IsPlaying = _nativeWaveform.IsPlaying = false;
             // The editable grid and waveform go back into their hosts in place of the native
             // playback controls.
             GridHost.Child = _grid;
@@ -808,7 +808,7 @@ public partial class MainWindow
             CompositionTarget.Rendering += OnRenderingFrame;
             DockPlayIcon.Source = new BitmapImage(new Uri("/Assets/pause.png", UriKind.Relative));
             _grid.IsPlaying = true;
-            _waveform.IsPlaying = true;
+            _waveform.IsPlaying = _nativeWaveform.IsPlaying = true;
             // Rearrange mode is closed before the native grid takes over the host.
             _grid.CloseRearrangeMode();
             // The native grid is given the current show, row visibility, collapsed sections and

@@ -964,6 +964,8 @@ namespace ZALNOLIN.App
             SparkleModule6Button.Click += SparkleModuleButton_Click;
             SparkleModule7Button.Click += SparkleModuleButton_Click;
             var sparkleModuleAllButton = CreateActionButton(SparkleModuleAllButton_Click);
+            // The mode keys in their own order, the index the handler and OpenSparklePanelForEdit use.
+            foreach (var mode in SparkleModeKeys) SparkleModeCombo.Items.Add(new ComboBoxItem { Content = mode });
             SparkleModeCombo.SelectionChanged += SparkleModeCombo_SelectionChanged;
             SparkleBackgroundChip.MouseLeftButtonDown += SparkleBackgroundChip_MouseLeftButtonDown;
             SparkleBackgroundChip.Drop += SparkleBackgroundChip_Drop;
@@ -1015,6 +1017,8 @@ namespace ZALNOLIN.App
             BounceModule6Button.Click += BounceModuleButton_Click;
             BounceModule7Button.Click += BounceModuleButton_Click;
             var bounceModuleAllButton = CreateActionButton(BounceModuleAllButton_Click);
+            // In OpenBouncePanelForEdit's index order: Flow (shown as "Solid"), Blend Loop, Blend OffEnd, Single.
+            foreach (var option in new[] { "Solid", "Blend Loop", "Blend Once", "Single" }) BounceFillTypeCombo.Items.Add(new ComboBoxItem { Content = option });
             BounceFillTypeCombo.SelectionChanged += BounceFillTypeCombo_SelectionChanged;
             // The add-colour button takes both a Click and a Drop, so a colour can arrive by
             // either path, and the Drop path only where AllowDrop is true.
@@ -1047,6 +1051,8 @@ namespace ZALNOLIN.App
             ScrollModule6Button.Click += ScrollModuleButton_Click;
             ScrollModule7Button.Click += ScrollModuleButton_Click;
             var scrollModuleAllButton = CreateActionButton(ScrollModuleAllButton_Click);
+            // In OpenScrollPanelForEdit's index order.
+            foreach (var option in new[] { "Solid Loop", "Solid Once", "Blend Loop", "Blend Once" }) ScrollFillTypeCombo.Items.Add(new ComboBoxItem { Content = option });
             ScrollFillTypeCombo.SelectionChanged += ScrollFillTypeCombo_SelectionChanged;
             AddScrollColorButton.Click += AddScrollColorButton_Click;
             AddScrollColorButton.Drop += AddScrollColorButton_Drop;
@@ -1076,6 +1082,10 @@ namespace ZALNOLIN.App
             FlashModule6Button.Click += FlashModuleButton_Click;
             FlashModule7Button.Click += FlashModuleButton_Click;
             var flashModuleAllButton = CreateActionButton(FlashModuleAllButton_Click);
+            // In OpenFlashPanelForEdit's index order (ResetFlashDefaults selects Strobe at 1); the EQ style's text is the stored style.
+            foreach (var option in new[] { "Quick Ramp", "Strobe", "Sound Strobe", "Pulsate", "VU Meter Left", "VU Meter Right", "Fire" })
+                FlashEffectCombo.Items.Add(new ComboBoxItem { Content = option });
+            foreach (var style in new[] { "Fade", "Solid" }) FlashEqStyleCombo.Items.Add(new ComboBoxItem { Content = style });
             // Both flash combos run their handlers on programmatic selection changes as well as
             // user picks.
             FlashEffectCombo.SelectionChanged += FlashEffectCombo_SelectionChanged;

@@ -52,6 +52,14 @@ public partial class MainWindow : Window
         ColorControlsCardBody.Child = _colorPanel;
         _colorPanel.EyedropperToggled += on => _grid.EyedropperActive = on;
         _colorPanel.ColorSelected += hex => _grid.CurrentColor = hex;
+        // A chip clicked to wait for a colour takes the choice (and stops waiting); else the choice paints the selection.
+        _colorPanel.ColorSelected += hex =>
+        {
+            if (_armedGradientSlot is { } gradientSlot) AssignGradientSlot(gradientSlot, hex);
+            else if (_armedSparkleSlot is { } sparkleSlot) AssignSparkleSlot(sparkleSlot, hex);
+            else if (_armedGroupsSlot is { } groupsSlot) AssignGroupsSlot(groupsSlot, hex);
+            else _grid.PaintSelectionColorFromPalette(hex);
+        };
         _colorPanel.FillRequested += _grid.PaintSelectionColor;
         _colorPanel.FadeRequested += _grid.ApplyFadeToSelection;
         _colorPanel.GradientApplyRequested += (start, end, center) =>
@@ -65,6 +73,10 @@ public partial class MainWindow : Window
         _grid.ColorPicked += _colorPanel.OnColorPicked;
         _waveform.SeekRequested += SeekToColumn;
         _ruler.SeekRequested += SeekToColumn;
+        // The playback grid and waveform, shown while a song plays, share the viewport, note clicks and seeks.
+        _nativePlaybackGrid.Viewport = _viewport;
+        _nativePlaybackGrid.NoteCellClicked += Grid_NoteCellClicked;
+        _nativeWaveform.SeekRequested += SeekToColumn;
         _grid.EditBlocked += message => StatusText.Text = message;
         _grid.WaveStartMarkerClicked += OpenWaveForEdit;
         _grid.WaveSelectionCompleted += OpenWaveBuilderForNewSelection;
@@ -89,6 +101,9 @@ public partial class MainWindow : Window
             RefreshServerCardsIfKeyConfigured();
             RefreshShowStatisticsAccessAsync();
             RefreshUserNameAsync();
+            // The manual chase starts with its one default step, and the saved presets are listed.
+            ResetChaseDefaults();
+            RefreshChaseSelectCombo();
             await RefreshChorusCutoffsAsync();
             await ReportCpuIfDueAsync();
         };

@@ -254,11 +254,12 @@ public partial class MainWindow
         }
     }
 
-    /// <summary>Any edit counts as work activity and refreshes the recovery snapshot.</summary>
+    /// <summary>Any edit counts as work activity, refreshes the recovery snapshot and ends the Coach's highlighted stretch.</summary>
     private void OnEditActivity()
     {
         _lastWorkActivityUtc = DateTime.UtcNow;
         WriteRecoverySnapshot();
+        CoachNoticeEdit();
     }
 
     /// <summary>The SplashPad stage is open over the editor.</summary>
