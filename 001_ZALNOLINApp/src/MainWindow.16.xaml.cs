@@ -418,8 +418,10 @@ public partial class MainWindow
             UpdateScrollBarRange();
         }
 
-        // The side is saved even when it did not change.
-        new Persistence.DockBarSettings { Side = newSide }.Save();
+        // The side is saved even when it did not change, beside the hidden icons.
+        var settings = Persistence.DockBarSettings.Load();
+        settings.Side = newSide;
+        settings.Save();
     }
 
 

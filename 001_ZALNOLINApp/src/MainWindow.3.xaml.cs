@@ -31,6 +31,17 @@ namespace ZALNOLIN.App;
 
 public partial class MainWindow : Window
 {
+	/// <summary>The one-second tick: the editing notes and the CPU panel take the process's CPU % and the memory in use.</summary>
+	private void RecordSystemSecond()
+	{
+		var cpuPercent = Diagnostics.SystemStats.SampleProcessCpuPercent();
+		var memory = Diagnostics.SystemStats.SampleMemory();
+		RecordEditingSecond(cpuPercent, memory?.UsedGb);
+		CpuPercentText.Text = $"CPU {cpuPercent:0}%";
+		RamUsageText.Text = $"RAM {memory?.UsedGb:0.0} / {memory?.TotalGb:0.0} GB";
+		CpuModelText.Text = Diagnostics.SystemStats.ProcessorDescription;
+	}
+
 	private void RecordEditingSecond(double? cpuPercent, double? ramUsedGb)
 	{
 		// The frame counter is read and cleared in one step, so every call starts a fresh

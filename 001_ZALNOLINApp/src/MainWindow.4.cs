@@ -129,8 +129,8 @@ namespace ZALNOLIN.App
         // Timeline and dock bar
         internal DockPanel TimelineArea = new();
         /// <summary>
-        /// Each of the sixteen named dock buttons has a Click handler of its own. The open, save
-        /// and switches actions use unnamed buttons from CreateActionButton instead of fields.
+        /// Each of the sixteen named dock buttons has a Click handler of its own. The open, save,
+        /// switches and settings actions use unnamed buttons from CreateActionButton instead of fields.
         /// </summary>
         internal Border DockBar = new();
         internal StackPanel DockBarPanel = new();
@@ -723,9 +723,10 @@ namespace ZALNOLIN.App
             LyricsDockButton.Click += LyricsDockButton_Click;
             TipsDockButton.Click += TipsDockButton_Click;
             var switchesDockButton = CreateActionButton(SwitchesDockButton_Click);
+            var settingsDockButton = CreateActionButton(SettingsDockButton_Click);
             SimulatorSideDockButton.Click += SimulatorSideDockButton_Click;
             AiDockButton.Click += AiDockButton_Click;
-            Place(DockBarPanel, (dockOpenButton, "Open"), (dockSaveButton, "Save"), (switchesDockButton, "Switches"));
+            Place(DockBarPanel, (dockOpenButton, "Open"), (dockSaveButton, "Save"), (switchesDockButton, "Switches"), (settingsDockButton, "Settings"));
 
             // Timeline grid
             GridSimulatorSplit.SizeChanged += GridSimulatorSplit_SizeChanged;

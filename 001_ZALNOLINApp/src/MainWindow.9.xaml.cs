@@ -556,6 +556,7 @@ namespace ZALNOLIN.App
             RefreshServerCardsIfKeyConfigured();
             RefreshAdvancedSweepsGrid();
             RefreshShowStatisticsAccessAsync();
+            RefreshUserNameAsync();
         }
 
         private void RegisterApiKeyButton_Click(object sender, RoutedEventArgs e)
@@ -572,8 +573,7 @@ namespace ZALNOLIN.App
                 return;
             }
             if (!registered) return;
-            // On success the same refreshes as saving a key run, and the user name is reloaded as
-            // well.
+            // On success the same refreshes run as after saving a key, the user name included.
             ApplyMusicSourceTab();
             RefreshServerCardsIfKeyConfigured();
             RefreshAdvancedSweepsGrid();

@@ -30,6 +30,7 @@ public partial class MainWindow : Window
         Content = BuildLayout();
 
         ConnectLayout();
+        ApplySavedSettings();
         InitAdvancedSweepsCard();
         InitWave2Card();
         WireAdvancedSweepsGrid();
@@ -72,9 +73,9 @@ public partial class MainWindow : Window
         _grid.NotesChanged += () => { OnEditActivity(); RefreshNoteDisplays(); };
         _grid.DoveFixtureChanged += OnEditActivity;
 
-        // Once a second the editing performance notes take the second's frame rate and memory use.
+        // Once a second the editing performance notes take the second's frame rate, CPU and memory use.
         var editingSecondTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
-        editingSecondTimer.Tick += (_, _) => RecordEditingSecond(null, Diagnostics.SystemStats.SampleMemory()?.UsedGb);
+        editingSecondTimer.Tick += (_, _) => RecordSystemSecond();
         editingSecondTimer.Start();
 
         SourceInitialized += MainWindow_SourceInitialized;
@@ -89,6 +90,7 @@ public partial class MainWindow : Window
             RefreshServerCardsIfKeyConfigured();
             RefreshShowStatisticsAccessAsync();
             RefreshUserNameAsync();
+            RunStartupFollowUps();
             await RefreshChorusCutoffsAsync();
             await ReportCpuIfDueAsync();
         };

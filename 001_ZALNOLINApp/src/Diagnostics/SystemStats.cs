@@ -1,4 +1,5 @@
-/* Machine facts for the CPU usage report: processor name, Windows version and memory. */
+/* Machine facts for the CPU usage report and the CPU panel: processor name, Windows version, memory and this process's CPU share. */
+using System.Diagnostics;
 using Microsoft.Win32;
 
 namespace ZALNOLIN.App.Diagnostics;
@@ -28,5 +29,18 @@ internal static class SystemStats
         if (info.TotalAvailableMemoryBytes <= 0) return null;
         const double gb = 1024d * 1024 * 1024;
         return (info.MemoryLoadBytes / gb, info.TotalAvailableMemoryBytes / gb);
+    }
+
+    private static (DateTime At, TimeSpan Cpu)? _lastCpuSample;
+
+    /// <summary>This process's share of all cores since the previous call, in percent; null on the first call.</summary>
+    public static double? SampleProcessCpuPercent()
+    {
+        using var process = Process.GetCurrentProcess();
+        var last = _lastCpuSample;
+        var now = (At: DateTime.UtcNow, Cpu: process.TotalProcessorTime);
+        _lastCpuSample = now;
+        // Processor time over elapsed time on all cores: one busy core of four reads 25 %.
+        return last is { } l ? (now.Cpu - l.Cpu) / ((now.At - l.At) * Environment.ProcessorCount) * 100 : null;
     }
 }
