@@ -62,7 +62,8 @@ public sealed class SongLibraryTests : IDisposable
         await client.RequestSongAsync(entry.Id);
         var mine = Assert.Single(await client.GetMyMusicAsync());
         Assert.True(mine.IsDownloadable);
-        Assert.Equal("Pending", mine.RequestStatus);
+        // "Download Ready" is a status that the App's My Music list accepts for a pending request.
+        Assert.Equal(("Pending", "Download Ready"), (mine.RequestStatus, mine.Status));
 
         string path = Path.Combine(_dir, "Rain", "Rain.mp3");
         await client.DownloadSongAsync(entry.Id, path);
