@@ -39,7 +39,6 @@ public partial class MainWindow : Window
 		RecordEditingSecond(cpuPercent, memory?.UsedGb);
 		CpuPercentText.Text = $"CPU {cpuPercent:0}%";
 		RamUsageText.Text = $"RAM {memory?.UsedGb:0.0} / {memory?.TotalGb:0.0} GB";
-		CpuModelText.Text = Diagnostics.SystemStats.ProcessorDescription;
 	}
 
 	private void RecordEditingSecond(double? cpuPercent, double? ramUsedGb)

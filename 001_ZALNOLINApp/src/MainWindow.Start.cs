@@ -52,10 +52,10 @@ public partial class MainWindow : Window
         _colorPanel = new Dialogs.CurrentColorPanel(PaletteSettings.Load());
         ColorControlsCardBody.Child = _colorPanel;
         _colorPanel.EyedropperToggled += on => _grid.EyedropperActive = on;
-        _colorPanel.ColorSelected += hex => _grid.CurrentColor = hex;
-        // A chip clicked to wait for a colour takes the choice (and stops waiting); else the choice paints the selection.
+        // The choice becomes the grid's colour; a chip clicked to wait for a colour takes it (and stops waiting), else it paints the selection.
         _colorPanel.ColorSelected += hex =>
         {
+            _grid.CurrentColor = hex;
             if (_armedGradientSlot is { } gradientSlot) AssignGradientSlot(gradientSlot, hex);
             else if (_armedSparkleSlot is { } sparkleSlot) AssignSparkleSlot(sparkleSlot, hex);
             else if (_armedGroupsSlot is { } groupsSlot) AssignGroupsSlot(groupsSlot, hex);
@@ -88,6 +88,8 @@ public partial class MainWindow : Window
         // Once a second the editing performance notes take the second's frame rate, CPU and memory use.
         var editingSecondTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
         editingSecondTimer.Tick += (_, _) => RecordSystemSecond();
+        // The processor does not change, so its name is read once.
+        CpuModelText.Text = Diagnostics.SystemStats.ProcessorDescription;
         editingSecondTimer.Start();
 
         SourceInitialized += MainWindow_SourceInitialized;
