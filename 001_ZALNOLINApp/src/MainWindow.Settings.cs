@@ -48,6 +48,8 @@ public partial class MainWindow : Window
         MasterVolumeSlider.Value = _appSettings.MasterVolume;
         BlackLevelSlider.Value = _appSettings.BlackLevel * 100;
         TestingVideoVolumeSlider.Value = TestingVideoPlayer.Volume;
+        // A scroll chunk is at least one step wide (the preview divides by it; an edited scroll opens at 1 or more).
+        ScrollWidthSlider.Minimum = 1;
     }
 
     /// <summary>Called when the window has loaded.</summary>
