@@ -378,8 +378,7 @@ public partial class MainWindow
         UpdateBluetoothWarningVisibility();
         StatusText.Text = "";
         // With a show in place the Start screen gives way to the editor.
-        StartScreenHost.Visibility = Visibility.Collapsed;
-        SyncFloatingWindowsWithStartScreen();
+        HideStartScreen();
 
         // Without audio the show stays loaded and editable. This return skips both player creation
         // and peak extraction.

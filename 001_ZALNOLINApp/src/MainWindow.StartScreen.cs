@@ -204,11 +204,7 @@ public partial class MainWindow
             nav.Children.Add(button);
         }
         var close = new Button { Content = "Close" };
-        close.Click += (_, _) =>
-        {
-            StartScreenHost.Visibility = Visibility.Collapsed;
-            SyncFloatingWindowsWithStartScreen();
-        };
+        close.Click += (_, _) => HideStartScreen();
         nav.Children.Add(close);
         DockPanel.SetDock(nav, Dock.Left);
         var screen = new DockPanel { Background = Brushes.Black };
@@ -259,6 +255,13 @@ public partial class MainWindow
         {
             UpdateStatusText.Text = "Update failed: " + error.Message;
         }
+    }
+
+    /// <summary>Closes the Start screen over the editor, the floating windows in step.</summary>
+    private void HideStartScreen()
+    {
+        StartScreenHost.Visibility = Visibility.Collapsed;
+        SyncFloatingWindowsWithStartScreen();
     }
 
     /// <summary>Any edit counts as work activity, refreshes the recovery snapshot and ends the Coach's highlighted stretch.</summary>
