@@ -589,6 +589,7 @@ public sealed class Wave2Card : Border
         _block = existing?.Clone() ?? Wave2Block.Default(Wave2Effect.LeftToRight, _layer, 0, 0);
         // Forces the block onto the clamped layer, even if the passed block named another.
         _block.Layer = _layer;
+        _rangeCentre2 = 2 * _block.RangeStart + _block.RangeWidth - 1;
         _applyText.Text = existing == null ? "Add Wave" : "Apply Changes";
         // Delete only makes sense for an existing block, so it is hidden when adding.
         _delete.Visibility = existing == null ? Visibility.Collapsed : Visibility.Visible;
