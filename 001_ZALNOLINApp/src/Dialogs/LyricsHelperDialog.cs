@@ -238,6 +238,7 @@ public partial class LyricsHelperWindow : Window
         string chosen = LyricsTextBox.Text;
         string title = System.IO.Path.GetFileNameWithoutExtension(audioPath);
         string artist = _show.Artist;
+        Show show = _show;
         bool bypass = AudioLoadPolicy.IsUnencryptedBypassHeld();
 
         using var cancel = new CancellationTokenSource();
@@ -284,10 +285,10 @@ public partial class LyricsHelperWindow : Window
 
             // A successful run replaces every note and clears ManualNoteColumns; an empty result
             // above keeps the old notes.
-            _show.Notes.Clear();
-            _show.ManualNoteColumns.Clear();
+            show.Notes.Clear();
+            show.ManualNoteColumns.Clear();
             // Columns run from 0 to TotalCols - 1; a show with no columns maps every word to 0.
-            int lastColumn = Math.Max(0, _show.TotalCols - 1);
+            int lastColumn = Math.Max(0, show.TotalCols - 1);
             foreach (var note in sung)
             {
                 // Seconds become tenths: a word at 12.34 s lands in column 123, and anything past
@@ -295,7 +296,7 @@ public partial class LyricsHelperWindow : Window
                 int column = Math.Clamp(
                     (int)Math.Round(note.StartSeconds * 10.0),
                     0, lastColumn);
-                _show.Notes[column] = _show.Notes.TryGetValue(column, out string? existing)
+                show.Notes[column] = show.Notes.TryGetValue(column, out string? existing)
                     ? existing + " " + note.Text
                     : note.Text;
             }
