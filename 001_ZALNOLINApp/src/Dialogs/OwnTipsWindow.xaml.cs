@@ -193,6 +193,10 @@ namespace ZALNOLIN.App.Dialogs
             // With an empty list nothing is shown and TipShown is not raised.
             if (_tips.Count == 0)
             {
+                StopVideo();
+                PositionText.Text = TitleText.Text = TipText.Text = "";
+                ShowVideoNote(null);
+                PreviousButton.IsEnabled = NextButton.IsEnabled = false;
                 return;
             }
 
