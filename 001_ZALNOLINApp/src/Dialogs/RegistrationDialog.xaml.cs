@@ -283,8 +283,9 @@ namespace ZALNOLIN.App.Dialogs
 
         private void Window_Closing(object? sender, System.ComponentModel.CancelEventArgs e)
         {
-            // Closing is always allowed when not mandatory or once a request or key has succeeded.
-            if (!_mandatory || RequestSent || _keySaved)
+            // Closing is always allowed once a key has succeeded, and, when no network call is in
+            // progress, when not mandatory or once a request has succeeded.
+            if ((!_busy && (!_mandatory || RequestSent)) || _keySaved)
             {
                 return;
             }
