@@ -378,8 +378,8 @@ static class LyricsTranscriber
             if (best >= 0)
             {
                 var w = snapped[best];
-                // Only the start moves; the word keeps its end and text.
-                snapped[best] = new HeardWord(start, w.End, w.Text);
+                // The start moves; the word keeps its text, and its end unless that would fall before the new start.
+                snapped[best] = new HeardWord(start, Math.Max(start, w.End), w.Text);
             }
         }
 
