@@ -25,6 +25,8 @@ namespace ZALNOLIN.App;
 
 public partial class MainWindow : Window
 {
+    private readonly HashSet<string> _myMusicDownloadsInFlight = new(StringComparer.OrdinalIgnoreCase);
+
     /// <summary>
     /// Rebuilds the My Music tab from the Song Library — this user's requests that are
     /// Pending / Song Approved / Download Ready and ready on the production side, plus
@@ -191,6 +193,10 @@ public partial class MainWindow : Window
     /// </summary>
     private async void DownloadMyMusicTrack(SongRecord track)
     {
+        string downloadKey = MyMusicLocalPath(track);
+        if (!_myMusicDownloadsInFlight.Add(downloadKey)) return;
+        try
+        {
         // Three steps are tried in order: the production zip, the single audio file, then a CTL
         // Review package. The production failure reason only reaches the user if both later steps
         // fail through the missing-audio route.
@@ -250,6 +256,11 @@ public partial class MainWindow : Window
         // before this point.
         await RefreshMyMusicListAsync();
         RefreshMusicLibraryList();
+        }
+        finally
+        {
+            _myMusicDownloadsInFlight.Remove(downloadKey);
+        }
     }
 
     /// <summary>
