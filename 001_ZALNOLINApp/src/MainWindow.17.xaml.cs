@@ -93,6 +93,7 @@ public partial class MainWindow : Window
             // the frame handler is attached, so the first frame already measures from zero with
             // fresh GC baselines.
             _syntheticPlaybackStopwatch.Restart();
+            _lastDisplayedPlayheadSeconds = 0d;
             _syntheticPlaybackActive = true;
             StartPerfSession();
             CompositionTarget.Rendering += OnRenderingFrame;
