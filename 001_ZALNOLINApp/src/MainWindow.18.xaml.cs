@@ -357,10 +357,11 @@ public partial class MainWindow : Window
         _simDiagDragStartOffset = _simRenderer.PositionOffsetX[index];
         var handle = _simDiagHandles[index];
         // Mouse capture keeps move and release events coming even when the pointer leaves the
-        // narrow handle. The handlers are attached per drag and removed on release.
+        // narrow handle. The handlers are attached per drag and removed when the drag ends.
         handle.CaptureMouse();
         handle.MouseMove += SimulatorDiagnosticHandle_MouseMove;
         handle.MouseLeftButtonUp += SimulatorDiagnosticHandle_MouseUp;
+        handle.LostMouseCapture += SimulatorDiagnosticHandle_LostMouseCapture;
         e.Handled = true;
     }
 
@@ -386,11 +387,24 @@ public partial class MainWindow : Window
         if (_simDiagDragIndex < 0)
             return;
         var handle = _simDiagHandles[_simDiagDragIndex];
+        handle.LostMouseCapture -= SimulatorDiagnosticHandle_LostMouseCapture;
         handle.ReleaseMouseCapture();
         handle.MouseMove -= SimulatorDiagnosticHandle_MouseMove;
         handle.MouseLeftButtonUp -= SimulatorDiagnosticHandle_MouseUp;
         _simDiagDragIndex = -1;
         // Calibration is saved once per drag, on release, not on every mouse move.
+        SaveSimulatorCalibration();
+    }
+
+    private void SimulatorDiagnosticHandle_LostMouseCapture(object sender, MouseEventArgs e)
+    {
+        if (_simDiagDragIndex < 0)
+            return;
+        var handle = _simDiagHandles[_simDiagDragIndex];
+        handle.MouseMove -= SimulatorDiagnosticHandle_MouseMove;
+        handle.MouseLeftButtonUp -= SimulatorDiagnosticHandle_MouseUp;
+        handle.LostMouseCapture -= SimulatorDiagnosticHandle_LostMouseCapture;
+        _simDiagDragIndex = -1;
         SaveSimulatorCalibration();
     }
 
