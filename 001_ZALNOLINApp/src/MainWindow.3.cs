@@ -312,8 +312,8 @@ public partial class MainWindow
     {
         // Negative and NaN times display as zero.
         if (totalSeconds < 0 || double.IsNaN(totalSeconds)) totalSeconds = 0;
-        int minutes = (int)(totalSeconds / MaxPixelsPerColumn);
-        double seconds = totalSeconds - minutes * RecordFps;
+        int minutes = (int)(totalSeconds / 60);
+        double seconds = totalSeconds - minutes * 60;
         // Seconds are padded to two integer digits with one decimal, such as 05.3.
         return $"{minutes}:{seconds:00.0}";
     }
