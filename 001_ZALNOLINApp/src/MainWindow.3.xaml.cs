@@ -184,6 +184,8 @@ public partial class MainWindow : Window
 			if (_fdRelay != null)
 			{
 				ShutdownFdRelay();
+				// The window is still open, so the idle check resumes for a later re-enable.
+				_fdRelayTimer?.Start();
 			}
 			return;
 		}
