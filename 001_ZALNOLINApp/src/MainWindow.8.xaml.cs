@@ -303,7 +303,7 @@ namespace ZALNOLIN.App
                 _flashAudioPlayer = new AudioPlayer(path) { Position = TimeSpan.FromSeconds(startT) };
                 _flashAudioPlayer.Play();
             }
-            catch { _flashAudioPlayer = null; return; }
+            catch { _flashAudioPlayer?.Dispose(); _flashAudioPlayer = null; return; }
 
             // The range is kept so the tick still follows the range that was played, even if the
             // grid selection changes meanwhile.
