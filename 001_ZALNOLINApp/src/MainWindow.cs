@@ -132,7 +132,15 @@ public partial class MainWindow
             // Marking the song expanded makes the just-sent message visible once the list is drawn
             // again.
             _startSharedExpanded.Add(song.Id);
-            _startSharedFeedback[song.Id] = await client.GetShareFeedbackAsync(song.Id);
+            try
+            {
+                _startSharedFeedback[song.Id] = await client.GetShareFeedbackAsync(song.Id);
+            }
+            catch (Exception)
+            {
+                // The message was sent; only the fetch failed, so the row is not left open empty.
+                _startSharedExpanded.Remove(song.Id);
+            }
         }
         catch (Exception error)
         {
