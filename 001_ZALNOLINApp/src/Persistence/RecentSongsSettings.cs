@@ -35,7 +35,14 @@ public sealed class RecentSongsSettings
             {
                 var json = File.ReadAllText(FilePath);
                 var data = JsonSerializer.Deserialize<RecentSongsSettings>(json);
-                if (data is not null) return data;
+                if (data is not null)
+                {
+                    var opened = new Dictionary<string, DateTime>(StringComparer.OrdinalIgnoreCase);
+                    if (data.OpenedUtc is not null)
+                        foreach (var kv in data.OpenedUtc) opened[kv.Key] = kv.Value;
+                    data.OpenedUtc = opened;
+                    return data;
+                }
             }
         }
         catch { }
