@@ -210,6 +210,7 @@ public sealed class SimulatorVideoWriter : IDisposable {
                 writer.Finalize();
             } finally {
                 writer?.Dispose();
+                (audio as MediaFoundationResampler)?.Dispose();
                 MediaFactory.MFShutdown();
             }
         } catch (Exception exception) {
