@@ -87,7 +87,7 @@ public static class GridBenchmark
         var show = new Show
         {
             TotalCols = totalCols,
-            DurationSec = totalCols / 10,
+            DurationSec = totalCols / 10.0,
         };
         string[] waterRows = { "Ring 1 -> A", "Ring 1 -> B", "Ring 3 -> A", "Ring 4 -> B", "Candelabra -> A", "Peacock" };
         string[] lightRows = { "Light 1", "Light 2", "Module 1 - Left Side", "Back Row" };
