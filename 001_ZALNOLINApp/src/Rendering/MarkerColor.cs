@@ -82,6 +82,8 @@ public static class MarkerColor
         var pen = new Media.Pen(brush, 3d);
         pen.Freeze();
         Wpf = pen;
+        Gdi.Pen? previous = Drawing;
         Drawing = new Gdi.Pen(Gdi.Color.FromArgb(r, g, b), 3f);
+        previous?.Dispose();
     }
 }
