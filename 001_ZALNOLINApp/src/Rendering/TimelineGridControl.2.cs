@@ -29,7 +29,17 @@ public sealed partial class TimelineGridControl : FrameworkElement
     {
         // The rows are rebuilt before the layout and render passes are invalidated, so those
         // passes see the Coach header row, or its absence.
+        bool hadCoach = _visibleRows.Count > 0 && _visibleRows[0].Label == "Coach";
         RecomputeVisibleRows();
+        // A stored selection moves with its rows when the Coach header appears or goes away.
+        int shift = (_visibleRows.Count > 0 && _visibleRows[0].Label == "Coach" ? 1 : 0) - (hadCoach ? 1 : 0);
+        if (shift != 0 && _selection is { } s)
+        {
+            // A selection that began on the Coach row itself starts at row 0 once that row goes.
+            int first = Math.Max(0, s.FirstRow + shift);
+            _selectionAnchorRow = Math.Max(0, _selectionAnchorRow + shift);
+            SetSelection(new GridSelection(first, Math.Max(first, s.LastRow + shift), s.FirstCol, s.LastCol));
+        }
         InvalidateMeasure();
         InvalidateVisual();
     }
