@@ -67,7 +67,7 @@ public sealed partial class TimelineGridControl : FrameworkElement
         }
 
         // Evaluated against the selection as it stood before this click, because SetSelection
-        // below replaces it with the clicked cell. True only when a palette colour is pending,
+        // below can replace it with the clicked cell. True only when a palette colour is pending,
         // Ctrl is up and the click lands inside that range: with rows 2 to 4 and columns 10 to 20
         // selected, a click at row 3, column 15 qualifies.
         bool applyPaletteToExistingSelection =
@@ -81,9 +81,12 @@ public sealed partial class TimelineGridControl : FrameworkElement
             && col >= existingSel.FirstCol
             && col <= existingSel.LastCol;
 
-        // Every click that gets this far first selects just the clicked cell, before any painting
-        // or event.
-        SetSelection(new GridSelection(row, row, col, col));
+        // Every click that gets this far, except one painting the existing selection, first
+        // selects just the clicked cell, before any painting or event.
+        if (!applyPaletteToExistingSelection)
+        {
+            SetSelection(new GridSelection(row, row, col, col));
+        }
         InvalidateVisual();
 
         // The pending palette flag is consumed only on this path.
