@@ -271,9 +271,9 @@ public sealed partial class TimelineGridControl : FrameworkElement
         // selection covers several of its cells. clearedLightingRefs is also passed to the
         // module-clear helpers, so a lighting cell already cleared by a cascade, a sweep or an
         // effect is skipped.
-        var visitedWaveStarts    = new HashSet<int>();
-        var visitedEffectsStarts = new HashSet<int>();
-        var visitedChaseStarts   = new HashSet<int>();
+        var visitedWaveStarts    = new HashSet<(string label, int start)>();
+        var visitedEffectsStarts = new HashSet<(string label, int start)>();
+        var visitedChaseStarts   = new HashSet<(string label, int start)>();
         var clearedLightingRefs  = new HashSet<(string label, int col)>();
         bool notesDirty = false;
 
@@ -335,7 +335,7 @@ public sealed partial class TimelineGridControl : FrameworkElement
                     }
                     // The whole wave block, from its start to its end, is cleared the first time
                     // any of its cells is met.
-                    if (!visitedWaveStarts.Add(wStart)) continue;
+                    if (!visitedWaveStarts.Add((label, wStart))) continue;
                     for (int wc = wStart; wc <= wEnd; wc++)
                     {
                         var wCell = Show.GetCell(label, wc);
@@ -348,7 +348,7 @@ public sealed partial class TimelineGridControl : FrameworkElement
                 else if (isEffectsRow)
                 {
                     if (cell.LightingEffectsStart is not int lStart || cell.LightingEffectsEnd is not int lEnd) continue;
-                    if (!visitedEffectsStarts.Add(lStart)) continue;
+                    if (!visitedEffectsStarts.Add((label, lStart))) continue;
                     // The config is read from the start cell before the loop nulls it, because the
                     // module-clear helpers below need it to find which module cells the block
                     // wrote.
@@ -371,7 +371,7 @@ public sealed partial class TimelineGridControl : FrameworkElement
                 else if (isChaseRow)
                 {
                     if (cell.ChaseStart is not int cStart || cell.ChaseEnd is not int cEnd) continue;
-                    if (!visitedChaseStarts.Add(cStart)) continue;
+                    if (!visitedChaseStarts.Add((label, cStart))) continue;
                     // As with effects, the chase config is saved before clearing so that its water
                     // cells can be removed afterwards.
                     var chaseConfig = Show.GetCell(label, cStart)?.ChaseConfig;
