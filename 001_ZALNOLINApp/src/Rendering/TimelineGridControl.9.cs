@@ -554,7 +554,7 @@ public sealed partial class TimelineGridControl : FrameworkElement
 			DisplayRow row = _visibleRows[r];
 			double y = r * rowH;
 
-			if (row.Kind == DisplayRowKind.GroupHeader)
+			if (row.Kind == DisplayRowKind.GroupHeader && row.GroupKey is null)
 			{
 				var headerBrush = row.HeaderStyle switch
 				{
@@ -563,7 +563,7 @@ public sealed partial class TimelineGridControl : FrameworkElement
 					RowHeaderStyle.Yellow => CoachBand,
 					_ => FunctionsBandPurple,
 				};
-				// Group headers span the full width, covering any cells drawn on that row, so
+				// Group headers without a group key span the full width, covering any cells drawn on that row, so
 				// their vertical grid lines and column 0 hatching are redrawn inside the band.
 				dc.DrawRectangle(headerBrush, null, new Rect(0, y, width, rowH - 1));
 
