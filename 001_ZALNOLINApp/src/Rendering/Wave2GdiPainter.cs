@@ -188,7 +188,7 @@ internal static class Wave2GdiPainter
             // The name is measured against the remaining width, vertically centred, and
             // trimmed with an ellipsis on a single line when it does not fit.
             var availW = Math.Max(1, nameRemaining - 8);
-            var fmt = new StringFormat(StringFormat.GenericTypographic) { Trimming = StringTrimming.EllipsisCharacter, FormatFlags = StringFormatFlags.NoWrap };
+            using var fmt = new StringFormat(StringFormat.GenericTypographic) { Trimming = StringTrimming.EllipsisCharacter, FormatFlags = StringFormatFlags.NoWrap };
             // Measuring uses the untrimmed typographic format only to get the height for vertical
             // centring; the trimming format applies when drawing.
             var nameSize = g.MeasureString(b.Name, NameFont, (int)availW, StringFormat.GenericTypographic);
