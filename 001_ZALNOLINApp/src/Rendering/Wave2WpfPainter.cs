@@ -212,20 +212,21 @@ internal static class Wave2WpfPainter
         if (!Wave2View.IsLayerRow(label, out var index)) return;
         foreach (var block in view.BlocksInLayer(index))
         {
-            // Here only the body decides visibility; the tail is not counted.
-            if (block.EndCol < firstCol || block.StartCol > lastCol) continue;
-            // A block that ends under the header is not drawn.
+            // The visible-range test counts the tail, as in the wave row.
+            if (block.EndCol + block.TailCells < firstCol || block.StartCol > lastCol) continue;
+            // A block that ends, tail included, under the header is not drawn.
             var x = Math.Max(headerWidth, X(block.StartCol));
             var far = X(block.EndCol + 1);
-            if (far <= headerWidth) continue;
+            if (X(block.EndCol + 1 + block.TailCells) <= headerWidth) continue;
 
             // Conflict takes priority and gives red; physical protection gives purple; any other
             // block gets teal.
             var dark = block.Conflict ? 0xFFD32F2Fu
                      : block.Block.Protection == Wave2Protection.Retain ? 0xFF7B4FC9u
                      : 0xFF0F7C8Fu;
-            dc.DrawRectangle(BrushOf(dark), null,
-                new System.Windows.Rect(x, y, Math.Max(1, far - x), rowHeight - pad));
+            if (far > headerWidth)
+                dc.DrawRectangle(BrushOf(dark), null,
+                    new System.Windows.Rect(x, y, Math.Max(1, far - x), rowHeight - pad));
 
             // The tail on top, hatched, clipped at the header.
             if (block.TailCells > 0)
