@@ -239,6 +239,11 @@ public sealed class WaveformControl : FrameworkElement {
         ReleaseMouseCapture();
     }
 
+    protected override void OnLostMouseCapture(MouseEventArgs e) {
+        base.OnLostMouseCapture(e);
+        _draggingMarker = null;
+    }
+
     protected override void OnMouseRightButtonDown(MouseButtonEventArgs e) {
         base.OnMouseRightButtonDown(e);
         var point = e.GetPosition(this);
@@ -267,7 +272,7 @@ public sealed class WaveformControl : FrameworkElement {
         }
 
         // A finished prefetch becomes the cached geometry before this render decides whether to prefetch again
-        if (_prefetchReady) {
+        if (_prefetchReady && !_forceRebuild) {
             _cachedGeometry = _prefetchGeometry;
             _bufferOriginCol = _prefetchOriginCol;
             _bufferWidthCols = _prefetchWidthCols;
@@ -299,6 +304,7 @@ public sealed class WaveformControl : FrameworkElement {
         if (_cachedGeometry is null || _forceRebuild || zoomChanged) {
             _cachedGeometry = null;
             _forceRebuild = false;
+            _prefetchReady = false;
             // Built off-thread; a build already running is left to land instead of starting a second one
             if (!_prefetchInFlight) StartPrefetch(visibleColumnCount, height);
         } else if (outsideCoveredRange) {
@@ -378,9 +384,11 @@ public sealed class WaveformControl : FrameworkElement {
             // writes these fields on the thread that reads them. A failed build is dropped, and a
             // later render can start another.
             _prefetchInFlight = false;
+            // Built for peaks or a height that have since been replaced: render again to start a new build
+            if (!ReferenceEquals(peaks, Peaks) || height != _lastHeight) { InvalidateVisual(); return; }
             if (t.Exception is not null) return;
-            // Nothing built, or built for peaks that have since been replaced
-            if (t.Result is not { } geometry || !ReferenceEquals(peaks, Peaks)) return;
+            // Nothing built
+            if (t.Result is not { } geometry) return;
             _prefetchGeometry = geometry;
             _prefetchOriginCol = originCol;
             _prefetchWidthCols = widthCols;
