@@ -1222,7 +1222,7 @@ public sealed class GpuParticleRenderer : IDisposable
         // before the sharp particles are drawn over it.
         if (MistBlurEnabled)
         {
-            ID3D11Device device = context.Device;
+            using ID3D11Device device = context.Device;
             EnsureOffscreenTargets(device, viewportWidth, viewportHeight);
             int blurWidth = Math.Max(1, viewportWidth / BlurDownscale);
             int blurHeight = Math.Max(1, viewportHeight / BlurDownscale);
