@@ -73,11 +73,24 @@ public partial class SimulatorDiagnosticsWindow : Window
             if (!_suppressElementEvents)
                 this.ElementAnimateChanged?.Invoke(false);
         };
-        ShowAllElementsCheckBox.Checked += (_, _) => this.ShowAllElementsChanged?.Invoke(true);
-        ShowAllElementsCheckBox.Unchecked += (_, _) => this.ShowAllElementsChanged?.Invoke(false);
+        ShowAllElementsCheckBox.Checked += (_, _) =>
+        {
+            if (!_suppressElementEvents)
+                this.ShowAllElementsChanged?.Invoke(true);
+        };
+        ShowAllElementsCheckBox.Unchecked += (_, _) =>
+        {
+            if (!_suppressElementEvents)
+                this.ShowAllElementsChanged?.Invoke(false);
+        };
     }
 
-    public void SetShowAllElementsDisplay(bool value) => ShowAllElementsCheckBox.IsChecked = value;
+    public void SetShowAllElementsDisplay(bool value)
+    {
+        _suppressElementEvents = true;
+        ShowAllElementsCheckBox.IsChecked = value;
+        _suppressElementEvents = false;
+    }
 
     public event Action? ResetPositionsRequested;
     public event Action<int, double>? ModuleOffsetEdited;
