@@ -202,7 +202,7 @@ public partial class ShowStatisticsPanel : UserControl
         {
             // Rows whose attendance text does not parse as an integer are left out. Each month's
             // attendance is summed as a long.
-            var totals = season.Where(r => r.AttendanceValue is not null).GroupBy(
+            var totals = season.Where(r => r.AttendanceValue is not null && r.Date is not null).GroupBy(
                     r => (r.Date!.Value.Year, r.Date!.Value.Month)).OrderBy(g => g.Key)
                 .Select(g => (Month: new DateTime(g.Key.Year, g.Key.Month, 1), Total: g.Sum(r =>
                     (long)r.AttendanceValue!.Value))).ToList();
@@ -255,7 +255,7 @@ public partial class ShowStatisticsPanel : UserControl
         // Groups only the rows whose measure parsed, one group per year and month in ascending
         // order. For example, June shows at 70 and 75 °F make one slice with value 72.5, labelled
         // "72.5°F".
-        var months = season.Where(r => measure(r) is not null).GroupBy(
+        var months = season.Where(r => measure(r) is not null && r.Date is not null).GroupBy(
             r => (r.Date!.Value.Year, r.Date!.Value.Month)).OrderBy(g => g.Key).ToList();
         // The total number of shows that contributed to any slice.
         counted = months.Sum(g => g.Count());
