@@ -560,9 +560,9 @@ public static class AdvancedSweepsEngine
 
             double approach = runs.Max(r => r.ApproachSeconds);
             _plan.ApproachSeconds = approach;
-            // Oscillation needs only one second after planning; for example, with 0.5 s cells that
-            // rounds to 2 cells.
-            SetMinimum(1d);
+            // Oscillation needs at least one second, and a cell past the approach so the swings
+            // start inside the block; for example, one second with 0.5 s cells rounds to 2 cells.
+            SetMinimum(Math.Max(1d, approach + _cal.CellSeconds));
             if (!CheckLongEnough()) return;
 
             // Swings start together once the slowest valve reaches its starting end.
@@ -929,8 +929,9 @@ public static class AdvancedSweepsEngine
             var approach = order.ToDictionary(v => v, v => Approach(CurrentAngle(v), 0d));
             double arrival = approach.Values.Max();
             _plan.ApproachSeconds = arrival;
-            // The steady variant needs only one second; the others need the arrival plus one leg.
-            SetMinimum(variant == 0 ? 1d : arrival + leg);
+            // The steady variant needs at least one second and a cell past the arrival; the
+            // others need the arrival plus one leg.
+            SetMinimum(variant == 0 ? Math.Max(1d, arrival + _cal.CellSeconds) : arrival + leg);
             if (!CheckLongEnough()) return;
 
             double blockEnd = _blockSeconds;
