@@ -390,6 +390,9 @@ public static class ChoreographyApplier
         if (o.Lights)
             foreach (var row in ModuleRows.Concat(AccentRows))
                 s.Color[row] = show.BackwardScanColor(row, first, 0);
+        if (o.Lights && (o.Mode == ChoreographyMode.CreateNew || o.AdvancedLighting))
+            foreach (var row in ModuleRows.SelectMany(m => new[] { $"{m} - Left Side", $"{m} - Right Side" }))
+                s.Color[row] = show.BackwardScanColor(row, first, 0);
         // Extra clear rows are captured only when their names carry one of these light-row
         // prefixes; other extra rows are cleared but not restored.
         foreach (var row in o.ExtraClearRows.Where(l => l.StartsWith("Module ", StringComparison.Ordinal)
