@@ -97,7 +97,7 @@ public static class CoachEngine
             // 10 of 0.
             foreach (int c in slice.Lights.Where(l => l.Row.StartsWith("Module ", StringComparison.Ordinal))
                          .Select(l => l.Col).Distinct().OrderBy(c => c))
-                if (c - changeLast > 10) { changeBlocks++; changeLast = c; }
+                if ((long)c - changeLast > 10) { changeBlocks++; changeLast = c; }
             // Each effect span counts as one more change.
             double lightRate = (changeBlocks + slice.FxSpans.Count) / sectionMinutes;
             // Several water rows changing in the same column count as a single change.
