@@ -25,7 +25,7 @@ public static class IdeaAssistRunner
     /// </summary>
     public static int RemainingCols(IdeaAssistReport report)
         => (int)Math.Clamp(((long)Math.Floor(0.4 * report.TotalCols)
-                           - report.AiCols) * 2L, 0L, MaxCols);
+                           - report.AiCols), 0L, MaxCols);
 
     /// <summary>No limit on the columns a selection may span.</summary>
     public const int MaxCols = int.MaxValue;
