@@ -42,7 +42,7 @@ public static class IdeaAssistTracker
             // The timer keeps at most three decimals, so 1.2504 and 1.25 hash alike.
             AppendAction(sb, cfg.Action1);
             AppendAction(sb, cfg.Action2);
-            sb.Append('t').Append(cfg.Timer.ToString("0.###"));
+            sb.Append('t').Append(cfg.Timer.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture));
         }
         else if (row is "Lighting Effects" or "Peacock FX")
         {
@@ -84,7 +84,7 @@ public static class IdeaAssistTracker
     /// </summary>
     private static void AppendAction(System.Text.StringBuilder sb, Model.WaveAction a) =>
         sb.Append('[').Append(a.Group).Append('|').Append(string.Join(",", a.Individual)).Append('|').Append(a.Direction)
-          .Append('|').Append(a.Action).Append('|').Append(a.Pulsate.ToString("0.###")).Append(']');
+          .Append('|').Append(a.Action).Append('|').Append(a.Pulsate.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture)).Append(']');
 
     // Stable across runs and platforms (string.GetHashCode is randomized per process).
     private static int Fnv1a(string s)
@@ -261,8 +261,8 @@ public static class IdeaAssistTracker
     // the peacock lights; Lighting Effects lays colour over every natural lights row.
     private static bool SitsUnder(string effectRow, string row)
     {
-        // "Light 3" and "Peacock Lights" sit under Peacock FX only. Other lights rows that are not
-        // effect rows sit under Lighting Effects.
+        // "Peacock Lights" and its "Light N" rows sit under Peacock FX only. Other lights rows that
+        // are not effect rows sit under Lighting Effects.
         bool peacock = row == "Peacock Lights" || row.StartsWith("Light ", StringComparison.Ordinal);
         return effectRow == "Peacock FX" ? peacock : Editing.RearrangeEditing.IsLightsRow(row) && !peacock && !IsEffectRow(row);
     }
