@@ -41,8 +41,8 @@ internal sealed class LightPlanner
     /// </summary>
     private readonly Dictionary<string, List<LightEvent>> _rows = new();
     /// <summary>
-    /// Each colour moment's start column and its two hues. WriteMoment and SeedMoments append to
-    /// it. MomentAt and WriteAdvanced read it in insertion order.
+    /// Each colour moment's start column and its two hues. WriteMoment inserts in column order and
+    /// SeedMoments appends to it. MomentAt and WriteAdvanced read it in list order.
     /// </summary>
     private readonly List<(int Col, Hue Primary, Hue Secondary)> _moments = [];
     /// <summary>
@@ -272,7 +272,8 @@ internal sealed class LightPlanner
         _prevPrimary = primary;
         // The moment is recorded before any effect is tried, so effects, accents and WriteAdvanced
         // see the same colours.
-        _moments.Add((m.Col, primary, secondary));
+        var insertAt = _moments.FindIndex(x => x.Col > m.Col);
+        _moments.Insert(insertAt < 0 ? _moments.Count : insertAt, (m.Col, primary, secondary));
         // When TryFx places an effect, that effect replaces the plain colour change entirely.
         if (primary != Dark
             && TryFx(m, nextCol, primary, secondary, quiet, 1)) return;
@@ -754,13 +755,14 @@ internal sealed class LightPlanner
     {
         if (!_fxEnabled || !_fxExplicit) return;
         var n = _a.Cols;
+        var own = new List<(int From, int To)>();
         foreach (var kind in new[] { FxKind.Gradient, FxKind.Sparkle, FxKind.Scroll, FxKind.Bounce })
         {
             if (!FxAllowed(kind) || _used.Contains(kind)) continue;
-            // The busy ranges are the caller's ranges plus every recorded block, including blocks
+            // The busy ranges are the caller's ranges plus every recorded block and every window
             // placed for earlier kinds in this loop.
             var busy = taken.Select(t => (From: t.From, To: t.To))
-                .Concat(Fx.Select(f => (From: f.FirstCol, To: f.LastCol))).ToList();
+                .Concat(Fx.Select(f => (From: f.FirstCol, To: f.LastCol))).Concat(own).ToList();
             var placed = false;
             foreach (var len in new[] { 70, 50, 34 })
             {
@@ -795,6 +797,7 @@ internal sealed class LightPlanner
                     // makes TryFx end at last, unless the end gap cuts it shorter.
                     if (TryFx(scene, last + 2, primary, secondary, false, 1, true, kind))
                     {
+                        own.Add((first, last + 1));
                         placed = true;
                         break;
                     }
