@@ -86,7 +86,7 @@ public static class PersonalStyleLearner
         // Water, from levels. A level held from one script onto the next stays
         // one thing; a repeated state is not a second change.
         var levels = new Dictionary<string, int[]>();
-        int waterCues = 0;
+        int waterCues = 0, waterChanges = 0;
         foreach (string row in TrackedWaterRows)
         {
             if (!show.Grid.TryGetValue(row, out var cells)) continue;
@@ -107,6 +107,7 @@ public static class PersonalStyleLearner
                 // fills nothing.
                 int from = Math.Clamp(col, 0, cols);
                 for (int x = lastEnd; x < from; x++) levelline[x] = over;
+                if (col == assigned[0].Key || (cell.Water ?? 0) != over) waterChanges++;
                 over = cell.Water ?? 0;
                 lastEnd = Math.Max(lastEnd, from);
             }
@@ -138,7 +139,7 @@ public static class PersonalStyleLearner
                 share[unit] = (double)n / cols;
             }
             m.MeanFixtures = lit / cols;
-            m.WaterChangesPerMin = waterCues / minutes;
+            m.WaterChangesPerMin = waterChanges / minutes;
             // The three shares are read by unit id from the per-unit dictionary.
             m.HelixShare = share["Hx"];
             m.DovesShare = share["Dv"];
