@@ -156,8 +156,6 @@ public static class SplashPad
             }
         }
 
-        // Cleared only after stillCols has served the gap splitting above.
-        plan.Lights.Clear();
         plan.Summary.Add($"Conductor: {plan.Water.Count} water cues at level 0, {plan.Wave2Blocks.Count} wave stretches, {plan.SweepBlocks.Count} chorus line stretches, white lights");
     }
 
