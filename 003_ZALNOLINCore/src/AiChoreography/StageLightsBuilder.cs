@@ -704,8 +704,13 @@ internal static class StageLightsBuilder
                     var c = background;
                     if (pick[g] == i)
                         c = up ? Mix(background, colour, Math.Min(1, (tt + 1) / (double)Math.Min(life, run))) : colour;
-                    else if (g > 0 && pick[g - 1] == i)
-                        c = Mix(colour, background, Math.Min(1, (tt + 1) / (double)life));
+                    else
+                        for (var k = 1; k <= g && t - (g - k + 1) * run < life; k++)
+                            if (pick[g - k] == i)
+                            {
+                                c = Mix(colour, background, Math.Min(1, (t - (g - k + 1) * run + 1) / (double)life));
+                                break;
+                            }
                     grid[i][t] = c;
                 }
         }
