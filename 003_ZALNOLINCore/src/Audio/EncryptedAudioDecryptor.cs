@@ -75,7 +75,7 @@ public static class AudioDecryptor
             using var aesGcm = new AesGcm(key, TagSizeBytes);
             aesGcm.Decrypt(nonce, cipherBytes, tag, plainBytes);
         }
-        catch (CryptographicException) { return null; }   // wrong key/iv, tampered-with ciphertext, or both
+        catch (Exception e) when (e is CryptographicException or ArgumentException) { return null; }   // wrong key/iv, tampered-with ciphertext, or both
 
         return new DecryptedAudio(plainBytes, metadata.OriginalName);
     }
