@@ -113,7 +113,7 @@ public static class CtlTables
         ["Module 6 - Right Side"] = "414",
         ["Module 7 - Left Side"] = "407",
         ["Module 7 - Right Side"] = "415",
-        ["Peacock"] = "027",
+        ["Peacock"] = "127",
         ["Peacock Lights"] = "127",
         ["Spout/Helix Left"] = "642",
         ["Spout/Helix Right"] = "643",
