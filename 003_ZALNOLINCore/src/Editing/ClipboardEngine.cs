@@ -186,13 +186,17 @@ public static class ClipboardEngine
             // block before applying it.
             if (row.Kind == ClipRowKind.Lighting)
             {
-                // This pass covers the full block width without the column-0 or callback checks,
-                // so gradient and fade fields are removed even at columns the next loop then
+                // This pass covers the full block width with the same column-0 and callback checks
+                // as the next loop, so gradient and fade fields are kept at columns that loop
                 // skips.
                 for (int blockCol = 0; blockCol < block.Width; blockCol++)
                 {
                     int c = anchorCol + blockCol;
                     if (c < 0 || c >= show.TotalCols) continue;
+                    if (c == 0 && !allowColumnZero) continue;
+                    ClipCellEntry? clearEntry = null;
+                    cellsByOffset?.TryGetValue(blockCol, out clearEntry);
+                    if (clearEntry is not null && isGradientMiddleOrEnd?.Invoke(target, c) == true) continue;
                     var t = show.GetCell(target, c);
                     if (t is null) continue;
                     if (t.GradientStart || t.GradientData is not null)
