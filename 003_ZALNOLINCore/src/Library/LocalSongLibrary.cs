@@ -206,15 +206,22 @@ public static class LocalSongLibrary
 
     /// <summary>The files that belong to a non-owning song: the audio plus any sidecar files under its base name.</summary>
     private static IEnumerable<string> SongFiles(LocalSong song)
-        => Directory.GetFiles(song.Directory)
+    {
+        // Another song in the folder whose name extends this one, as "Track.v2" does "Track", keeps
+        // its own files.
+        var longer = Directory.GetFiles(song.Directory, "*.mp3").Select(Path.GetFileNameWithoutExtension)
+            .Where(n => n!.StartsWith(song.Name + ".", StringComparison.OrdinalIgnoreCase)).ToList();
+        return Directory.GetFiles(song.Directory)
             .Where(f =>
             {
                 // Name is the file name without its extension, so for "Track" both "Track.mp3" and
                 // "Track.txt" match, but "Track 2.mp3" does not.
                 var fn = Path.GetFileName(f);
-                return fn.Equals(song.Name, StringComparison.OrdinalIgnoreCase)
-                    || fn.StartsWith(song.Name + ".", StringComparison.OrdinalIgnoreCase);
+                return (fn.Equals(song.Name, StringComparison.OrdinalIgnoreCase)
+                    || fn.StartsWith(song.Name + ".", StringComparison.OrdinalIgnoreCase))
+                    && !longer.Any(n => fn.StartsWith(n + ".", StringComparison.OrdinalIgnoreCase));
             });
+    }
 
     // ---------------------------------------------------------------------------------------------
 
