@@ -36,7 +36,8 @@ public sealed class SimulatorQualityAutoTuner
     public int WindowsSettleAfterChange { get; init; } = 2;
 
     /// <summary>Fast windows required for the first step up.</summary>
-    public int InitialUpWaitWindows { get; init; } = 12;
+    public int InitialUpWaitWindows { get => _initialUpWait; init { _initialUpWait = value; _upWait = value; } }
+    int _initialUpWait = 12;
 
     /// <summary>Cap on the step-up wait, so a hard limit is re-tested occasionally.</summary>
     public int MaxUpWaitWindows { get; init; } = 180;
@@ -78,7 +79,7 @@ public sealed class SimulatorQualityAutoTuner
     {
         Level = start;
         // Object initializers set init properties after the constructor body runs, so a custom
-        // InitialUpWaitWindows only reaches _upWait after Reset.
+        // InitialUpWaitWindows also sets _upWait from its init accessor.
         _upWait = InitialUpWaitWindows;
     }
 
