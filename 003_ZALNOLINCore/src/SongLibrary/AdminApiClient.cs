@@ -1648,7 +1648,7 @@ public sealed class AdminApiClient : IDisposable
     {
         // Both dates use the year-month-day pattern, and the table name is escaped. A fromDate
         // later than toDate is not checked here.
-        string path = $"fd-telemetry-list.php?table={Uri.EscapeDataString(table)}&from_date={fromDate:yyyy-MM-dd}&to_date={toDate:yyyy-MM-dd}";
+        string path = string.Create(CultureInfo.InvariantCulture, $"fd-telemetry-list.php?table={Uri.EscapeDataString(table)}&from_date={fromDate:yyyy-MM-dd}&to_date={toDate:yyyy-MM-dd}");
         using var request = new HttpRequestMessage(HttpMethod.Get, new Uri(_baseUrl, path));
         request.Headers.Add("X-ZALNOLIN-Api-Key", _apiKey);
         using var response = await _http.SendAsync(request, ct);
