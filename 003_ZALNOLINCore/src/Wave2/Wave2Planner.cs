@@ -309,7 +309,7 @@ public static class Wave2Planner
         double StartOf(long j) => fill ? j * length / steps : j * pop;
         // Loop keeps cycling through the steps until the block ends; other repeat modes play them
         // once.
-        var total = block.Repeat == Wave2Repeat.Loop ? long.MaxValue : steps;
+        var total = block.Repeat == Wave2Repeat.Loop && (fill || pop > 0) ? long.MaxValue : steps;
         for (long pass = 0; pass < total; pass++)
         {
             var start = StartOf(pass);
