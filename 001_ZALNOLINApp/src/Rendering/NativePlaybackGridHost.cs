@@ -941,8 +941,7 @@ namespace ZALNOLIN.App.Rendering
             for (int rowIndex = firstRow; rowIndex <= lastRow; rowIndex++)
             {
                 var row = rows[rowIndex];
-                // Group headers get no cell content here; the header overlay pass paints them as
-                // full-width banners.
+                // Group headers get no cell content here.
                 if (row.Kind == DisplayRowKind.GroupHeader)
                 {
                     continue;
@@ -1349,7 +1348,7 @@ namespace ZALNOLIN.App.Rendering
                 var row = rows[rowIndex];
                 float rowY = (float)(rowIndex * rowHeight);
 
-                if (row.Kind == DisplayRowKind.GroupHeader)
+                if (row.Kind == DisplayRowKind.GroupHeader && row.GroupKey is null)
                 {
                     // Band banners span the full grid width (content and header alike) —
                     // they mark the major functional groups.
