@@ -226,6 +226,7 @@ public partial class MainWindow : Window
         _simScaleHandle.CaptureMouse();
         _simScaleHandle.MouseMove += SimScaleHandle_MouseMove;
         _simScaleHandle.MouseLeftButtonUp += SimScaleHandle_MouseUp;
+        _simScaleHandle.LostMouseCapture += SimScaleHandle_LostMouseCapture;
         e.Handled = true;
     }
 
@@ -256,9 +257,21 @@ public partial class MainWindow : Window
     /// </summary>
     private void SimScaleHandle_MouseUp(object sender, System.Windows.Input.MouseButtonEventArgs e)
     {
+        _simScaleHandle.LostMouseCapture -= SimScaleHandle_LostMouseCapture;
         _simScaleHandle.ReleaseMouseCapture();
         _simScaleHandle.MouseMove -= SimScaleHandle_MouseMove;
         _simScaleHandle.MouseLeftButtonUp -= SimScaleHandle_MouseUp;
+        SaveSimulatorCalibration();
+    }
+
+    /// <summary>
+    /// Capture lost mid-drag, as when the window is switched away, ends the drag as a release does.
+    /// </summary>
+    private void SimScaleHandle_LostMouseCapture(object sender, System.Windows.Input.MouseEventArgs e)
+    {
+        _simScaleHandle.MouseMove -= SimScaleHandle_MouseMove;
+        _simScaleHandle.MouseLeftButtonUp -= SimScaleHandle_MouseUp;
+        _simScaleHandle.LostMouseCapture -= SimScaleHandle_LostMouseCapture;
         SaveSimulatorCalibration();
     }
 
@@ -313,6 +326,7 @@ public partial class MainWindow : Window
         _simPositionHandle.CaptureMouse();
         _simPositionHandle.MouseMove += SimPositionHandle_MouseMove;
         _simPositionHandle.MouseLeftButtonUp += SimPositionHandle_MouseUp;
+        _simPositionHandle.LostMouseCapture += SimPositionHandle_LostMouseCapture;
         e.Handled = true;
     }
 
@@ -342,9 +356,21 @@ public partial class MainWindow : Window
     /// </summary>
     private void SimPositionHandle_MouseUp(object sender, System.Windows.Input.MouseButtonEventArgs e)
     {
+        _simPositionHandle.LostMouseCapture -= SimPositionHandle_LostMouseCapture;
         _simPositionHandle.ReleaseMouseCapture();
         _simPositionHandle.MouseMove -= SimPositionHandle_MouseMove;
         _simPositionHandle.MouseLeftButtonUp -= SimPositionHandle_MouseUp;
+        SaveSimulatorCalibration();
+    }
+
+    /// <summary>
+    /// Capture lost mid-drag, as when the window is switched away, ends the drag as a release does.
+    /// </summary>
+    private void SimPositionHandle_LostMouseCapture(object sender, System.Windows.Input.MouseEventArgs e)
+    {
+        _simPositionHandle.MouseMove -= SimPositionHandle_MouseMove;
+        _simPositionHandle.MouseLeftButtonUp -= SimPositionHandle_MouseUp;
+        _simPositionHandle.LostMouseCapture -= SimPositionHandle_LostMouseCapture;
         SaveSimulatorCalibration();
     }
 
