@@ -509,9 +509,9 @@ public partial class MainWindow : Window
 	private static string Clock(int col)
 	{
 		var centisecond = col / 10;
-		// The column is divided by 10, then split by RecordFps into the two fields, with the
-		// second padded to two digits.
-		return $"{centisecond / RecordFps}:{centisecond % RecordFps:D2}";
+		// The column is divided by 10, then split into minutes and seconds, with the second padded
+		// to two digits.
+		return $"{centisecond / 60}:{centisecond % 60:D2}";
 	}
 
 	/// <summary>
