@@ -59,7 +59,7 @@ public partial class MainWindow
         {
             // CreatedAt is read as a UTC stamp in exactly this pattern and shown in local time. A
             // stamp that doesn't parse gives an empty time part instead of throwing.
-            var date = DateTime.TryParseExact(message.CreatedAt, "yyyy-MM-dd HH:mm:ss", null,
+            var date = DateTime.TryParseExact(message.CreatedAt, "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture,
                                               DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out var when)
                 ? when.ToLocalTime().ToString("MMM d, h:mm tt") : "";
             var item = new StackPanel { Margin = new Thickness(0, 0, 0, 8) };
