@@ -155,19 +155,20 @@ internal static class Wave2GdiPainter
         var blockH = rowHeight - 1;
         foreach (var b in view.BlocksInLayer(layer))
         {
-            // Unlike DrawWaveRow, visibility here uses only the body, so a block whose body lies
-            // before firstCol or behind the header draws no tail either.
-            if (b.EndCol < firstCol || b.StartCol > lastCol) continue;
+            // As in DrawWaveRow, visibility counts the tail, so a block whose body lies before
+            // firstCol or behind the header still draws its tail.
+            if (b.EndCol + b.TailCells < firstCol || b.StartCol > lastCol) continue;
             var left = Math.Max(headerWidth, X(b.StartCol));
             var right = X(b.EndCol + 1);
-            if (right <= headerWidth) continue;
+            if (X(b.EndCol + 1 + b.TailCells) <= headerWidth) continue;
             // Conflict red takes precedence over SoulsLocked purple, which takes precedence over
             // the default teal.
             uint fill = b.Conflict ? 0xFFD32F2Fu
                 : b.Block.Protection == Wave2Protection.Retain
                     ? 0xFF7B4FC9u
                     : 0xFF0F7C8Fu;
-            g.FillRectangle(BrushOf(fill), (float)left, (float)y, (float)Math.Max(1, right - left), (float)blockH);
+            if (right > headerWidth)
+                g.FillRectangle(BrushOf(fill), (float)left, (float)y, (float)Math.Max(1, right - left), (float)blockH);
             if (b.TailCells > 0)
             {
                 var tailLeft = Math.Max(headerWidth, right);
