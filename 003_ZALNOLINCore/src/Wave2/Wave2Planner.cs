@@ -346,6 +346,8 @@ public static class Wave2Planner
             foreach (var valve in lit.Where(v => !previous.Contains(v)).OrderBy(v => v))
                 ops.Add(new Wave2Op(at, valve, Wave2OpKind.On));
             previous = lit;
+            // With no speed every step falls at zero, so one draw stands for the whole block.
+            if (block.SpeedTenths <= 0) break;
         }
         // Whatever is still lit closes when the block ends.
         foreach (var valve in previous.OrderBy(v => v))
