@@ -42,5 +42,9 @@ public class AudioDecryptTests
         Assert.Null(AudioDecryptor.TryDecrypt(file[..^20]));
         file[^1] ^= 1;
         Assert.Null(AudioDecryptor.TryDecrypt(file));
+
+        // An iv of the wrong length is refused like a wrong one.
+        var meta = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(new { iv = new int[8], originalName = "song.mp3" }));
+        Assert.Null(AudioDecryptor.TryDecrypt([.. BitConverter.GetBytes((uint)meta.Length), .. meta, .. new byte[80]]));
     }
 }

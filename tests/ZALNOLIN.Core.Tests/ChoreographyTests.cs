@@ -69,4 +69,26 @@ public class ChoreographyTests
         // Column 300 is the state restored just past the stretch.
         Assert.All(applied.Changes, c => Assert.InRange(c.Col, 100, 300));
     }
+
+    [Fact]
+    public void Coach_notes_lights_that_change_every_second_in_a_quiet_part()
+    {
+        var show = new Show { TotalCols = Cols };
+        for (var c = 0; c < Cols; c += 11)
+            show.GetOrCreateCell("Module 1", c).Color = c % 22 == 0 ? "#FF0000" : "#0000FF";
+
+        var review = CoachEngine.Review(Song(), ExistingChoreography.Capture(show));
+        Assert.Contains(review.Notes, n => n.Text.Contains("lights change about"));
+    }
+
+    [Fact]
+    public void Region_apply_keeps_the_side_light_colour_past_the_region()
+    {
+        var show = new Show { TotalCols = Cols };
+        show.GetOrCreateCell("Module 1 - Left Side", 150).Color = "#FF0000";
+        var options = new ChoreographyOptions { Mode = ChoreographyMode.CreateNew };
+
+        ChoreographyApplier.ApplyAll(show, new ChoreographyPlan(), options, (100, 299));
+        Assert.Equal("#FF0000", show.BackwardScanColor("Module 1 - Left Side", 400, 0));
+    }
 }

@@ -71,4 +71,21 @@ public sealed class LocalLibraryTests : IDisposable
         Assert.False(result.Success);
         Assert.True(File.Exists(stray));
     }
+
+    [Fact]
+    public void Archiving_a_song_takes_its_sidecars_but_not_a_song_whose_name_extends_it()
+    {
+        var lib = Path.Combine(_dir, "Music");
+        var dump = Path.Combine(lib, "Dump");
+        Mp3(Path.Combine(dump, "Song.mp3"), null);
+        Mp3(Path.Combine(dump, "Song.v2.mp3"), null);
+        foreach (var f in new[] { "Song.fountain", "Song.fountain.collab", "Song.v2.fountain" })
+            File.WriteAllText(Path.Combine(dump, f), "show");
+        var song = LocalSongLibrary.Enumerate(lib).Single(s => s.Name == "Song");
+
+        var zip = LocalSongLibrary.Archive(song, lib, Path.Combine(_dir, "Archive"));
+        using (var archive = System.IO.Compression.ZipFile.OpenRead(zip))
+            Assert.Equal(["Song.fountain", "Song.fountain.collab", "Song.mp3"], archive.Entries.Select(e => e.Name).Order());
+        Assert.Equal(["Song.v2.fountain", "Song.v2.mp3"], Directory.GetFiles(dump).Select(Path.GetFileName).Order());
+    }
 }
