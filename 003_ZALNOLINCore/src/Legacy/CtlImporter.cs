@@ -221,9 +221,9 @@ public static class CtlImporter
         var consumedIndices = new HashSet<int>();
         // Set by a 089 token and held until the next one, so it only affects WAVE groups later in
         // the token order. For example, data 2500 gives 2.5 s.
-        var timerSeconds = 0d;
-        // Set by a 090 token in hundredths. For example, data 150 gives 1.5 s.
         var fireworkPulsateSeconds = 0d;
+        // Set by a 090 token in hundredths. For example, data 150 gives 1.5 s.
+        var timerSeconds = 0d;
 
         for (var i = 0; i < tokens.Count; i++)
         {
@@ -237,13 +237,13 @@ public static class CtlImporter
 
             if (token.Address == 89)
             {
-                timerSeconds = token.Data / 1000d;
+                fireworkPulsateSeconds = token.Data / 1000d;
                 continue;
             }
 
             if (token.Address == 90)
             {
-                fireworkPulsateSeconds = token.Data / 100d;
+                timerSeconds = token.Data / 100d;
                 continue;
             }
 
@@ -262,7 +262,7 @@ public static class CtlImporter
             // tokens become one cue.
             if (IsWaveGroupAddress(token.Address))
             {
-                var endColumn = DecodeWaveGroupBatch(show, result, tokens, i, fireworkPulsateSeconds, timerSeconds, consumedIndices);
+                var endColumn = DecodeWaveGroupBatch(show, result, tokens, i, timerSeconds, fireworkPulsateSeconds, consumedIndices);
                 maxUsedColumn = Math.Max(maxUsedColumn, endColumn);
                 continue;
             }
