@@ -62,32 +62,21 @@ public sealed partial class TimelineGridControl : FrameworkElement
 				// whatever its contents.
 				if (AdvancedSweepsView.IsSweepsRow(row.Label))
 				{
-					DrawingContext dcSweeps = dc;
-					AdvancedSweepsView sv = _sweepsView;
-					string sweepLabel = row.Label;
 					string? groupKey = row.GroupKey;
 					bool sweepCollapsed = groupKey != null && _collapsedGroups.Contains(groupKey);
-					double sweepRowY = r * rowH;
-					double sweepRowH = rowH;
-					double sweepHeaderW = headerW;
-					double sweepPxPerCol = pxPerCol;
-					double sweepScrollCol = Viewport.ScrollColumn;
-					int sweepFirstCol = firstCol;
-					int sweepLastCol = lastCol;
-					DpiScale sweepDpi = VisualTreeHelper.GetDpi(this);
 					AdvancedSweepsWpfPainter.DrawRow(
-						dcSweeps,
-						sv,
-						sweepLabel,
+						dc,
+						_sweepsView,
+						row.Label,
 						sweepCollapsed,
-						sweepRowY,
-						sweepRowH,
-						sweepHeaderW,
-						sweepPxPerCol,
-						sweepScrollCol,
-						sweepFirstCol,
-						sweepLastCol,
-						sweepDpi.PixelsPerDip);
+						r * rowH,
+						rowH,
+						headerW,
+						pxPerCol,
+						Viewport.ScrollColumn,
+						firstCol,
+						lastCol,
+						VisualTreeHelper.GetDpi(this).PixelsPerDip);
 					drawn++;
 					continue;
 				}
@@ -439,29 +428,18 @@ public sealed partial class TimelineGridControl : FrameworkElement
 				continue;
 			if (AdvancedSweepsView.IsLaneRow(row.Label, out _))
 			{
-				DrawingContext dc2 = dc;
-				AdvancedSweepsView sv = _sweepsView;
-				string label = row.Label;
-				double rowY = r * rowH;
-				double rowH2 = rowH;
-				double headerW2 = headerW;
-				double pxPerCol2 = pxPerCol;
-				double scrollCol = Viewport.ScrollColumn;
-				int fc = firstCol;
-				int lc = lastCol;
-				DpiScale dpi = VisualTreeHelper.GetDpi(this);
 				AdvancedSweepsWpfPainter.DrawLaneBlocks(
-					dc2,
-					sv,
-					label,
-					rowY,
-					rowH2,
-					headerW2,
-					pxPerCol2,
-					scrollCol,
-					fc,
-					lc,
-					dpi.PixelsPerDip);
+					dc,
+					_sweepsView,
+					row.Label,
+					r * rowH,
+					rowH,
+					headerW,
+					pxPerCol,
+					Viewport.ScrollColumn,
+					firstCol,
+					lastCol,
+					VisualTreeHelper.GetDpi(this).PixelsPerDip);
 			}
 			else if (AdvancedSweepsView.IsValveRow(row.Label, out _, out _))
 			{
@@ -479,25 +457,16 @@ public sealed partial class TimelineGridControl : FrameworkElement
 			}
 			else if (AdvancedSweepsView.IsLegendRow(row.Label))
 			{
-				DrawingContext dc3 = dc;
-				string legendLabel = row.Label;
-				double legendY = r * rowH;
-				double legendH = rowH;
-				double legendHeaderW = headerW;
-				double legendPx = pxPerCol;
-				double legendScroll = Viewport.ScrollColumn;
-				int legendLc = lastCol;
-				DpiScale legendDpi = VisualTreeHelper.GetDpi(this);
 				AdvancedSweepsWpfPainter.DrawLegend(
-					dc3,
-					legendLabel,
-					legendY,
-					legendH,
-					legendHeaderW,
-					legendPx,
-					legendScroll,
-					legendLc,
-					legendDpi.PixelsPerDip);
+					dc,
+					row.Label,
+					r * rowH,
+					rowH,
+					headerW,
+					pxPerCol,
+					Viewport.ScrollColumn,
+					lastCol,
+					VisualTreeHelper.GetDpi(this).PixelsPerDip);
 			}
 		}
 
@@ -518,29 +487,18 @@ public sealed partial class TimelineGridControl : FrameworkElement
 
 				if (row.Kind != DisplayRowKind.GroupHeader && Wave2View.IsLayerRow(row.Label))
 				{
-					DrawingContext dc4 = dc;
-					Wave2View w = _wave2Layers;
-					string label = row.Label;
-					double rowY = r * rowH;
-					double rowH2 = rowH;
-					double headerW2 = headerW;
-					double pxPerCol2 = pxPerCol;
-					double scrollCol = Viewport.ScrollColumn;
-					int fc = firstCol;
-					int lc = lastCol;
-					DpiScale dpi = VisualTreeHelper.GetDpi(this);
 					Wave2WpfPainter.DrawLayerBlocks(
-						dc4,
-						w,
-						label,
-						rowY,
-						rowH2,
-						headerW2,
-						pxPerCol2,
-						scrollCol,
-						fc,
-						lc,
-						dpi.PixelsPerDip);
+						dc,
+						_wave2Layers,
+						row.Label,
+						r * rowH,
+						rowH,
+						headerW,
+						pxPerCol,
+						Viewport.ScrollColumn,
+						firstCol,
+						lastCol,
+						VisualTreeHelper.GetDpi(this).PixelsPerDip);
 				}
 			}
 		}
