@@ -473,7 +473,7 @@ public partial class MainWindow : Window
             // then redrawn.
             config.FxRow = rowLabel;
             _grid.ApplyLightingEffectsConfig(config, start, end);
-            ((UIElement)_grid).InvalidateVisual();
+            _grid.InvalidateVisual();
         }
     }
 

@@ -563,10 +563,10 @@ public partial class MainWindow : Window
         // Only claim the message when the pointer is actually over the
         // timeline grid itself, so other controls keep their own tilt-wheel
         // handling.
-        int xPx = unchecked((int)(short)(lParam.ToInt64() & 0xFFFF));
+        int xPx = unchecked((short)(lParam.ToInt64() & 0xFFFF));
         // lParam packs screen x in the low 16 bits and y in the high 16 bits. Casting through
         // short keeps negative coordinates on monitors left of or above the primary display.
-        int yPx = unchecked((int)(short)((lParam.ToInt64() >> 16) & 0xFFFF));
+        int yPx = unchecked((short)((lParam.ToInt64() >> 16) & 0xFFFF));
         var screen = new Point(xPx, yPx);
         var clientPoint = PointFromScreen(screen);
         // Both points are now in this window's coordinates, so their difference is the pointer's

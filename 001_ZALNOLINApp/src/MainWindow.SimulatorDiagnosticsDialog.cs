@@ -585,7 +585,7 @@ public partial class MainWindow : Window
             // the start column, or with no wave, the renderer is left unpinned.
             _simRenderer.PinActiveWaveElapsed(
                 !playing && activeWave.HasValue && col > activeWave.Value.StartCol
-                    ? (float?)((col - activeWave.Value.StartCol) / 10f)
+                    ? (col - activeWave.Value.StartCol) / 10f
                     : null);
         }
         // Per-valve overrides come from the show only when neither a preview nor forced-off is

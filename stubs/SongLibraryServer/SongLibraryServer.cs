@@ -308,7 +308,7 @@ public sealed class SongLibraryServer : IDisposable
         return reply;
     }
 
-    private static JsonArray Rows(IEnumerable<JsonObject> rows) => new(rows.Select(r => (JsonNode)r.DeepClone()).ToArray());
+    private static JsonArray Rows(IEnumerable<JsonObject> rows) => new(rows.Select(r => r.DeepClone()).ToArray());
 
     private static JsonObject With(JsonObject row, params (string Key, JsonNode? Value)[] fields)
     {

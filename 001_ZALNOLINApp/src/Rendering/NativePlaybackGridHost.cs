@@ -1711,8 +1711,8 @@ namespace ZALNOLIN.App.Rendering
         /// WS_CHILD makes the window a child of the host's parent; WS_VISIBLE shows it as soon as
         /// it is created.
         /// </summary>
-        private const int WS_CHILD = unchecked((int)0x40000000);
-        private const int WS_VISIBLE = unchecked((int)0x10000000);
+        private const int WS_CHILD = 0x40000000;
+        private const int WS_VISIBLE = 0x10000000;
 
         [DllImport("user32.dll", EntryPoint = "RegisterClassW", CharSet = CharSet.Unicode, SetLastError = true)]
         private static extern ushort RegisterClassW(ref WNDCLASS lpWndClass);

@@ -258,7 +258,7 @@ public sealed partial class TimelineGridControl : FrameworkElement
         // Without a selection, the hovered cell becomes a one-cell selection. With neither a
         // selection nor a hover, nothing is cleared.
         var target = _selection ?? (_hoverRow >= 0 && _hoverCol >= 0
-            ? (GridSelection?)new GridSelection(_hoverRow, _hoverRow, _hoverCol, _hoverCol) : null);
+            ? new GridSelection(_hoverRow, _hoverRow, _hoverCol, _hoverCol) : null);
         if (target is { } sel)
             ClearCells(sel, allowColumnZero: (Keyboard.Modifiers & ModifierKeys.Control) != ModifierKeys.None);
     }

@@ -362,7 +362,7 @@ public sealed partial class TimelineGridControl : FrameworkElement
     {
         if (!_advancedSweepsEnabled || IsReadOnly) return false;
         if ((_selection ?? (_hoverRow >= 0 && _hoverCol >= 0
-            ? new GridSelection(_hoverRow, _hoverRow, _hoverCol, _hoverCol) : (GridSelection?)null)) is not { } s
+            ? new GridSelection(_hoverRow, _hoverRow, _hoverCol, _hoverCol) : null)) is not { } s
             || s.FirstRow != s.LastRow || s.FirstRow < 0 || s.FirstRow >= _visibleRows.Count)
             return false;
         string label = _visibleRows[s.FirstRow].Label;

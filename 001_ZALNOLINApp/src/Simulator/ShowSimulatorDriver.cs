@@ -91,7 +91,7 @@ public sealed class ShowSimulatorDriver
         // The speed index is clamped into the table's 0..7 range before lookup: null reads as 0
         // (still), and 9 becomes 7 (1 s edge to edge).
         _sim.SweepEdgeToEdgeSecondsLong = SweepSpeedEdgeToEdgeSecondsLong[
-            Math.Clamp((int)(show.LastSweepSpeedAtOrBefore(col) ?? 0), 0, SweepSpeedEdgeToEdgeSecondsLong.Length - 1)];
+            Math.Clamp(show.LastSweepSpeedAtOrBefore(col) ?? 0, 0, SweepSpeedEdgeToEdgeSecondsLong.Length - 1)];
         // Only "S" selects the short amplitude; any other value, including null, uses the long
         // one.
         _sim.SweepAmplitudeDegrees = show.LastSweepDistanceAtOrBefore(col) == "S"
