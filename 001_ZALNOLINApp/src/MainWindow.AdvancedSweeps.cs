@@ -443,11 +443,11 @@ public partial class MainWindow
             // Once the praise dialog is confirmed, the card opens on the first note.
             var praiseOk = new CoachPraiseDialog(review.Praise, review.Notes.Count)
                 { Owner = this }.ShowDialog() == true;
-            if (praiseOk && show.Coach?.Notes is { Count: > 0 } drained)
+            if (praiseOk && show.Coach?.Notes is { Count: > 0 } notes)
             {
                 // The first note by anchor column is opened, and playback seeks to the start of
                 // its stretch.
-                var first = drained.OrderBy(n => n.Col).First();
+                var first = notes.OrderBy(n => n.Col).First();
                 ShowCoachNote(first);
                 SeekToColumn(first.First);
             }

@@ -424,7 +424,7 @@ public sealed class Wave2Card : Border
 
         _skipSection = new StackPanel();
         AddTitle(_skipSection, "Direction");
-        var skipDiscription = new WrapPanel();
+        var directionGrid = new WrapPanel();
         foreach (var (direction, label) in new (Wave2Direction, string)[]
                  { (Wave2Direction.Left, "Left"), (Wave2Direction.Right, "Right"), (Wave2Direction.Both, "Both") })
         {
@@ -439,9 +439,9 @@ public sealed class Wave2Card : Border
             };
             button.Click += (_, _) => { _block.Direction = value; Pushed(); };
             _directions[direction] = button;
-            skipDiscription.Children.Add(button);
+            directionGrid.Children.Add(button);
         }
-        _skipSection.Children.Add(skipDiscription);
+        _skipSection.Children.Add(directionGrid);
 
         AddTitle(_skipSection, "Skip Spacing");
         var spacingGrid = new WrapPanel();

@@ -259,16 +259,16 @@ internal static class AdvancedSweepsGdiPainter
             g.FillRectangle(brush, (float)x0, (float)yy, (float)w, (float)hh);
 
         // True for every valve row, including continuation and water rows.
-        var removeSpare2Legend = AdvancedSweepsView.IsValveRow(label, out int valveVideo, out _);
-        var removeChorusContinuationContent = removeSpare2Legend && AdvancedSweepsView.IsValveContinuationRow(label);
+        var isValveRow = AdvancedSweepsView.IsValveRow(label, out _, out _);
+        var isContinuationRow = isValveRow && AdvancedSweepsView.IsValveContinuationRow(label);
 
         // Column 0 is greyed on every row except valve rows.
-        if (firstCol == 0 && !removeSpare2Legend)
+        if (firstCol == 0 && !isValveRow)
             Fill(ColumnZeroBrush, X(0), y, Math.Max(1, pxPerCol), h);
 
         // Valve rows (not continuation or water rows): a dark backing under the trace band and
         // under the water strip, with column 0 greyed in each.
-        if (removeSpare2Legend && !removeChorusContinuationContent && !AdvancedSweepsView.IsValveWaterRow(label))
+        if (isValveRow && !isContinuationRow && !AdvancedSweepsView.IsValveWaterRow(label))
         {
             // Two backings: the trace band from the row top, then the water strip starting at
             // waterTop.

@@ -907,7 +907,7 @@ namespace ZALNOLIN.App.Rendering
         {
             // Logical x of a column's left edge. For example, with origin 100, a 200 px header and
             // 20 px per column, column 103 sits at x = 260.
-            float ColumnToX(double dje) => (float)(headerWidth + (dje - scrollColumn) * pxPerCol);
+            float ColumnToX(double col) => (float)(headerWidth + (col - scrollColumn) * pxPerCol);
 
             // Paint of the in-between/undrawn regions.
             g.FillRectangle(EmptyCellBrush, 0, 0, (float)width, (float)height);

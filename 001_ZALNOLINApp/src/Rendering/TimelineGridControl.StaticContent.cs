@@ -633,9 +633,9 @@ public sealed partial class TimelineGridControl : FrameworkElement
 					}
 				}
 				// Labels are bold for every row except group children.
-				bool heroHeader = row.Kind != DisplayRowKind.GroupChild;
+				bool bold = row.Kind != DisplayRowKind.GroupChild;
 				string label = GridLayout.HeaderText(row, Show?.UsesCyclone == true);
-				DrawCached(dc, GetCachedText(label, heroHeader ? BoldTypeface : HeaderTypeface, 11, labelColor), labelX, y, rowH);
+				DrawCached(dc, GetCachedText(label, bold ? BoldTypeface : HeaderTypeface, 11, labelColor), labelX, y, rowH);
 
 				// The Rearrange row's header also gets a white rounded Done badge, with its label
 				// centred on the rect from GetRearrangeDoneBadgeRect.

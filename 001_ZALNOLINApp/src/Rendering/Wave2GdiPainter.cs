@@ -161,7 +161,7 @@ internal static class Wave2GdiPainter
             var left = Math.Max(headerWidth, X(b.StartCol));
             var right = X(b.EndCol + 1);
             if (X(b.EndCol + 1 + b.TailCells) <= headerWidth) continue;
-            // Conflict red takes precedence over SoulsLocked purple, which takes precedence over
+            // Conflict red takes precedence over Retain purple, which takes precedence over
             // the default teal.
             uint fill = b.Conflict ? 0xFFD32F2Fu
                 : b.Block.Protection == Wave2Protection.Retain

@@ -1385,16 +1385,16 @@ public sealed class GpuParticleRenderer : IDisposable
         // Raw sweep position in −1..1: a quarter-sine rise from 0 to 1 during the seek, then a
         // cosine that swings from 1 to −1 and back, taking edgeToEdgeSeconds per pass. A zero edge
         // time holds at 1.
-        static float ComputeSweepMotionRaw(float dnf, float seekSeconds, float edgeToEdgeSeconds)
+        static float ComputeSweepMotionRaw(float activeSeconds, float seekSeconds, float edgeToEdgeSeconds)
         {
-            if (dnf < seekSeconds)
+            if (activeSeconds < seekSeconds)
             {
-                float t = seekSeconds > 1e-4f ? Math.Clamp(dnf / seekSeconds, 0f, 1f) : 1f;
+                float t = seekSeconds > 1e-4f ? Math.Clamp(activeSeconds / seekSeconds, 0f, 1f) : 1f;
                 return MathF.Sin(t * MathF.PI / 2f);
             }
             if (edgeToEdgeSeconds <= 1e-4f) return 1f;
-            float tcont = dnf - seekSeconds;
-            return MathF.Cos(MathF.PI * tcont / edgeToEdgeSeconds);
+            float secondsSinceSeek = activeSeconds - seekSeconds;
+            return MathF.Cos(MathF.PI * secondsSinceSeek / edgeToEdgeSeconds);
         }
 
         float raw;

@@ -211,7 +211,7 @@ public static class CoachEngine
 
         // Marks where the per-unit water checks begin, so that unitNotes can count only the notes
         // that follow.
-        int tips = notes.Count;
+        int unitNotesStart = notes.Count;
         // Events for each row are sorted by column so that Level can stop at the first event past
         // the column it is asked about.
         var waterGroups = existing.Water.GroupBy(w => w.Row).ToDictionary(g => g.Key, g => g.OrderBy(e => e.Col).ToList());
@@ -387,7 +387,7 @@ public static class CoachEngine
 
         // Counts the notes from the per-unit water checks onward; none of them may exist for the
         // clean-water praise.
-        int unitNotes = notes.Count - tips;
+        int unitNotes = notes.Count - unitNotesStart;
 
         double durationSeconds = cols / 10.0;
         bool usedFeature = false, usedWaves = false;

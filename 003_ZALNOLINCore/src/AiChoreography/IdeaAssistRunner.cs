@@ -406,13 +406,13 @@ public static class IdeaAssistRunner
     {
         // The show is captured before the plan is written, so the check below sees the stretch as
         // the user left it.
-        var whoseSong = ExistingChoreography.Capture(show);
+        var existing = ExistingChoreography.Capture(show);
         // Whether the stretch already held choreography feeds the quarter count.
-        var ignores = StretchHasChoreography(whoseSong, firstCol, lastCol);
+        var stretchHadChoreography = StretchHasChoreography(existing, firstCol, lastCol);
         var result = ChoreographyApplier.ApplyAll(show, plan, options, (firstCol, lastCol));
         // maxQuarters only lowers the count. ApplySegments passes 2 when there are several
         // stretches.
-        var quarters = Math.Min(maxQuarters, Originality.IdeaAssistQuarters(options.Mode == ChoreographyMode.Enhance, ignores));
+        var quarters = Math.Min(maxQuarters, Originality.IdeaAssistQuarters(options.Mode == ChoreographyMode.Enhance, stretchHadChoreography));
         // The record is written into the show itself, so a later Measure or Apply on the same show
         // counts this stretch.
         IdeaAssistTracker.Record(show, result.Changes, firstCol, lastCol,

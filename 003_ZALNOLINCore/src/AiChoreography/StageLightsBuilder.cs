@@ -670,11 +670,11 @@ internal static class StageLightsBuilder
             for (var gi = 0; gi * run < len; gi++)
             {
                 // Each run shuffles the rows; the first ones in the shuffle glint.
-                var decks = sel.OrderBy(_ => rng.Next()).ToArray();
+                var shuffled = sel.OrderBy(_ => rng.Next()).ToArray();
                 for (var t = gi * run; t < Math.Min(len, (gi + 1) * run); t++)
                     foreach (var i in sel)
                     {
-                        var turn = Array.IndexOf(decks, i);
+                        var turn = Array.IndexOf(shuffled, i);
                         grid[i][t] = turn < glints.Count ? glints[turn] : background;
                     }
             }
