@@ -80,7 +80,7 @@ public partial class MainWindow
                 Tilt = ripple || bloom ? 0 : block.Tilt,
                 Pulsate = ripple || bloom ? TiltPulsate.None : SweepFormation.PulsateOf(block.Variant),
                 RippleDirection = ripple ? SweepFormation.DirectionOf(block.Variant) : RippleDirection.Right,
-                Spacing = SweepFormation.SpacingOf(valves) is var spcg && spcg != RippleSpacing.Custom ? spcg : RippleSpacing.All,
+                Spacing = SweepFormation.SpacingOf(valves) is var spacing && spacing != RippleSpacing.Custom ? spacing : RippleSpacing.All,
                 FormationSpeedTenths = SweepFormation.IsValidSpeed(block.Variant, block.LegTenths) ? block.LegTenths : 10,
             };
         }
@@ -145,7 +145,7 @@ public partial class MainWindow
                 Effect = SweepEffect.Fan,
                 EffectChosen = true,
                 FanSine = true,
-                Style = SweepFan.StyleOf(block) is var fst && fst is FanStyle.TwoToSix or FanStyle.ThreeToFive ? fst : FanStyle.Full,
+                Style = SweepFan.StyleOf(block) is var fanStyle && fanStyle is FanStyle.TwoToSix or FanStyle.ThreeToFive ? fanStyle : FanStyle.Full,
                 Variant = SweepSine.MovesRight(block.Variant) ? 0 : 1,
                 SinePulse = SweepSine.IsPulse(block.Variant),
                 Width = block.Width == 0 ? SweepWidth.Wide : block.Width,

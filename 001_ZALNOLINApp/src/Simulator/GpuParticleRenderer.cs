@@ -1718,11 +1718,11 @@ public sealed class GpuParticleRenderer : IDisposable
             // r scales the fan's horizontal spread, so a turning fan narrows to a vertical line
             // and widens again.
             float r = MathF.Cos(_dovesRotationPhase[unit]);
-            float donx = unit == 0 ? centerX + DovesOffsetX - dovesHalfGap : centerX + DovesOffsetX + dovesHalfGap;
+            float unitCenterX = unit == 0 ? centerX + DovesOffsetX - dovesHalfGap : centerX + DovesOffsetX + dovesHalfGap;
 
             for (int n = 0; n < 7; n++)
             {
-                float nzX = donx;
+                float nzX = unitCenterX;
                 // Seven directions spaced evenly across the fan; at 37.93° the step is about
                 // 6.32°.
                 float fanAngle = -dovesHalfAngle + n * (2f * dovesHalfAngle) / 6f;
@@ -1858,11 +1858,11 @@ public sealed class GpuParticleRenderer : IDisposable
         // override, the configured wave, the free-running chase, or a steady height.
         for (int i = 0; i < WaveCount; i++)
         {
-            var overrideValve1 = _individualValveOverrides is not null && i < _individualValveOverrides.Length ? _individualValveOverrides[i] : null;
-            var overrideValve2 = _wave2ValveStates is not null && i < _wave2ValveStates.Length ? _wave2ValveStates[i] : null;
+            var individualOverride = _individualValveOverrides is not null && i < _individualValveOverrides.Length ? _individualValveOverrides[i] : null;
+            var wave2State = _wave2ValveStates is not null && i < _wave2ValveStates.Length ? _wave2ValveStates[i] : null;
             // When Wave2 takes over a valve, its level starts from the fraction the valve had last
             // frame, so it moves on from there without a jump.
-            if (!overrideValve2.HasValue)
+            if (!wave2State.HasValue)
             {
                 _wave2ValveLevel[i] = 0f;
                 _wave2WasInControl[i] = false;
@@ -1873,37 +1873,37 @@ public sealed class GpuParticleRenderer : IDisposable
                 _wave2WasInControl[i] = true;
             }
             float thisWaveH;
-            if (overrideValve2 is { } isOnAnim)
+            if (wave2State is { } wave2On)
             {
                 // Wave2 valves move linearly, covering full travel in the rise or fall time; with
                 // a 0.2 s rise and dt 1/60 they gain about 0.083 per frame.
                 float rate1 = (float)dt / MathF.Max(0.02f, WaveRiseSeconds);
                 float rate2 = (float)dt / MathF.Max(0.02f, WaveFallSeconds);
                 ref float current = ref _wave2ValveLevel[i];
-                current = isOnAnim ? MathF.Min(1f, current + rate1) : MathF.Max(0f, current - rate2);
+                current = wave2On ? MathF.Min(1f, current + rate1) : MathF.Max(0f, current - rate2);
                 thisWaveH = waveFullHeight * current;
             }
-            else if (overrideValve1 is { } isOn)
+            else if (individualOverride is { } isOn)
                 thisWaveH = isOn ? waveFullHeight : 0f;
             else if (ActiveWaveConfig is not null && WaveAnimate)
             {
                 WaveAction? action = null;
-                int ell = 0, minusOne = 0;
+                int stepPosition = 0, lastStep = 0;
                 float stepBetween = 0f;
 
                 // A valve listed in both maps follows Action1.
                 if (posMap1!.TryGetValue(i, out int pos1))
                 {
                     action = ActiveWaveConfig.Action1;
-                    ell = pos1;
-                    minusOne = step1Minus1;
+                    stepPosition = pos1;
+                    lastStep = step1Minus1;
                     stepBetween = stepBetween1;
                 }
                 else if (posMap2!.TryGetValue(i, out int pos2))
                 {
                     action = ActiveWaveConfig.Action2;
-                    ell = pos2;
-                    minusOne = step2Minus1;
+                    stepPosition = pos2;
+                    lastStep = step2Minus1;
                     stepBetween = stepBetween2;
                 }
 
@@ -1913,7 +1913,7 @@ public sealed class GpuParticleRenderer : IDisposable
                 }
                 else
                 {
-                    float tauY = 0f, tauX = 0f;
+                    float ltrHeight = 0f, rtlHeight = 0f;
                     // A missing direction behaves as "none", which steps left to right.
                     string dir = action.Direction ?? "none";
 
@@ -1921,21 +1921,21 @@ public sealed class GpuParticleRenderer : IDisposable
                     // delays by its distance from the last step, so "both" makes two fronts.
                     if (dir == "ltr" || dir == "both" || dir == "none")
                     {
-                        float tY = ell * stepBetween;
-                        tauY = WaveActionHeight(action.Action, _activeWaveElapsedSeconds - tY, waveFullHeight, WaveRiseSeconds, WaveHoldDuration, WaveFallSeconds);
+                        float ltrDelay = stepPosition * stepBetween;
+                        ltrHeight = WaveActionHeight(action.Action, _activeWaveElapsedSeconds - ltrDelay, waveFullHeight, WaveRiseSeconds, WaveHoldDuration, WaveFallSeconds);
                     }
                     if (dir == "rtl" || dir == "both")
                     {
-                        float tX = (minusOne - ell) * stepBetween;
-                        tauX = WaveActionHeight(action.Action, _activeWaveElapsedSeconds - tX, waveFullHeight, WaveRiseSeconds, WaveHoldDuration, WaveFallSeconds);
+                        float rtlDelay = (lastStep - stepPosition) * stepBetween;
+                        rtlHeight = WaveActionHeight(action.Action, _activeWaveElapsedSeconds - rtlDelay, waveFullHeight, WaveRiseSeconds, WaveHoldDuration, WaveFallSeconds);
                     }
 
                     // Two fronts combine by taking the higher height, except a two-way
                     // wave-remove, which takes the lower, so the water goes as soon as either
                     // front reaches the valve.
                     thisWaveH = (action.Action == "wave-remove" && dir == "both")
-                        ? MathF.Min(tauY, tauX)
-                        : MathF.Max(tauY, tauX);
+                        ? MathF.Min(ltrHeight, rtlHeight)
+                        : MathF.Max(ltrHeight, rtlHeight);
 
                     // Pulsate blanks the valve in the second half of each period; with 1 s,
                     // heights show from 0 to 0.5 s of each second and are zero from 0.5 to 1 s.
