@@ -361,7 +361,7 @@ public partial class MainWindow : Window
         }
     }
 
-    // §5.30-§5.31 Lyric & Notes toolbar
+    // Lyric & Notes toolbar
     private void LyricsDockButton_Click(object sender, RoutedEventArgs e)
     {
         // Keep the popup's label states in sync each time it opens.
@@ -443,7 +443,7 @@ public partial class MainWindow : Window
     }
 
     // ==================================================================
-    // §5.37-§5.40 Audio toolbar button
+    // Audio toolbar button
     // ==================================================================
 
     private void AudioDockButton_Click(object sender, RoutedEventArgs e)
@@ -497,7 +497,7 @@ public partial class MainWindow : Window
         _audioPlayer.SetPlaybackRate(next);
     }
 
-    // §5.40.1-5.40.2 Right-clicking the Play button opens Playback Mode.
+    // Right-clicking the Play button opens Playback Mode.
     private void DockPlayButton_RightClick(object sender, System.Windows.Input.MouseButtonEventArgs e)
     {
         PlaybackModePopup.Placement = PlacementAwayFromDock();
@@ -651,7 +651,7 @@ public partial class MainWindow : Window
     }
 
     // =====================================================================
-    // §8 Dock-bar repositioning
+    // Dock-bar repositioning
     // =====================================================================
 
     private void ApplyDockSide(DockBarSide side)
@@ -814,7 +814,7 @@ public partial class MainWindow : Window
 
     private void SimulatorHost_SizeChanged(object sender, SizeChangedEventArgs e)
     {
-        // §5.72.2a: max height = exactly enough for 16:9 content at the host's
+        // Max height = exactly enough for 16:9 content at the host's
         // current width.
         if (e.NewSize.Width <= 0) return;
         // A host 1600 wide limits the row to 900 high. Zero or negative widths are ignored so the

@@ -280,7 +280,7 @@ public sealed partial class TimelineGridControl : FrameworkElement
         int anchorRow = keepAnchor ? _selectionAnchorRow : current.FirstRow;
         int anchorCol = keepAnchor ? _selectionAnchorCol : current.FirstCol;
         int col = System.Math.Clamp(ColAt(p.X), 0, System.Math.Max(0, Show.TotalCols - 1));
-        //lighting_duration_bars_plan.md [RANGE-CLIP] – within a lighting row the
+        // Within a lighting row the
         // column is clamped to the anchor's own effect's bounds (same rule the
         // drag-select `ExtendDragSelectionTo` below applies).
         if (anchorRow >= 0 && anchorRow < _visibleRows.Count && IsLightingEffectsRow(_visibleRows[anchorRow].Label))
@@ -312,7 +312,7 @@ public sealed partial class TimelineGridControl : FrameworkElement
         // past the last column is left for SetSelection to handle.
         int row = System.Math.Clamp(RowAt(p.Y), 0, System.Math.Max(0, _visibleRows.Count - 1));
         int col = System.Math.Max(0, ColAt(p.X));
-        //lighting_duration_bars_plan.md [RANGE-CLIP] – within a lighting row the
+        // Within a lighting row the
         // column is clamped to the anchor's own effect's bounds.
         if (_dragAnchorRow >= 0 && _dragAnchorRow < _visibleRows.Count
             && IsLightingEffectsRow(_visibleRows[_dragAnchorRow].Label))
@@ -417,7 +417,7 @@ public sealed partial class TimelineGridControl : FrameworkElement
 
     /// <summary>Resolves the hover tooltip for the cell under the cursor:
     /// the color on a lighting cell, or wave-block timing on a multi-column wave
-    /// segment (docs/06-timeline-grid.md "3.4").</summary>
+    /// segment.</summary>
     private void UpdateHoverTooltip()
     {
         // The first branch whose row test matches picks the tooltip. Lighting rows are checked
@@ -467,7 +467,7 @@ public sealed partial class TimelineGridControl : FrameworkElement
                 if (show.GetCell(label, _hoverCol) is { LightingEffectsStart: int les, LightingEffectsEnd: int lee })
                 {
                     tip = FormatWaveDuration(lee - les + 1);
-                    // lighting_effects_config.md (Phase 8 §C5): name the effect, since
+                    // Name the effect, since
                     // the (color, left %, right %) triple no longer identifies a
                     // specific file-format effect type.
                     string? effectDescription = show.GetCell(label, _hoverCol)!.LightingEffectsConfig?.Description;
@@ -512,7 +512,7 @@ public sealed partial class TimelineGridControl : FrameworkElement
         _hoverToolTip.IsOpen = true;
     }
 
-    /// <summary>The ZALNOLIN color name (from <c>docs/04-track-tables.md</c> "Colors")
+    /// <summary>The ZALNOLIN color name
     /// followed by the hex code it resolves to, or just the bare hex for a code we
     /// can't resolve to a name.</summary>
     private string FormatColorTooltip(string hex)

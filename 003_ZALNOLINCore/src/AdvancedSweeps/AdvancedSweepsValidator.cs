@@ -8,7 +8,7 @@
  */
 namespace ZALNOLIN.Core.AdvancedSweeps;
 
-/// <summary>Validates sweep blocks (spec §8). Empty list = valid. Every returned
+/// <summary>Validates sweep blocks. Empty list = valid. Every returned
 /// conflict is shown the same way an overlap is.</summary>
 public static class AdvancedSweepsValidator
 {
@@ -21,7 +21,7 @@ public static class AdvancedSweepsValidator
                                   Func<AdvancedSweepBlock, int>? returnHomeCells = null)
         => block.EndCol;
 
-    /// <summary>Fan-vs-Oscillating exclusion note (spec §9).</summary>
+    /// <summary>Fan-vs-Oscillating exclusion note.</summary>
     public const string OscillatingNote =
         "an Oscillating effect cannot run at the same time as another kind of effect.";
 
@@ -62,7 +62,7 @@ public static class AdvancedSweepsValidator
         return conflicts;
     }
 
-    /// <summary>Valves held by any existing block that overlaps a run — spec §25.3.
+    /// <summary>Valves held by any existing block that overlaps a run.
     /// <paramref name="ignoreBlock"/> is left out.</summary>
     public static ValveSet BusyValves(IEnumerable<AdvancedSweepBlock> blocks,
                                       int startCol, int endCol,
@@ -83,12 +83,12 @@ public static class AdvancedSweepsValidator
         return busy;
     }
 
-    /// <summary>Whether a target's valves can all be allocated given the busy set
-    /// (spec §11.3a): the target has valves and none of them is busy.</summary>
+    /// <summary>Whether a target's valves can all be allocated given the busy set:
+    /// the target has valves and none of them is busy.</summary>
     public static bool IsTargetSelectable(SweepTarget target, ValveSet busy)
         => !target.Valves.IsEmpty && !target.Valves.Overlaps(busy);
 
-    /// <summary>True when exactly one of the two blocks is Oscillating (spec §9).</summary>
+    /// <summary>True when exactly one of the two blocks is Oscillating.</summary>
     public static bool IsOscillatingExclusionPair(AdvancedSweepBlock a, AdvancedSweepBlock b)
         => (a.Effect == SweepEffect.Legacy) != (b.Effect == SweepEffect.Legacy);
 
@@ -113,7 +113,7 @@ public static class AdvancedSweepsValidator
             if (vsStart <= vsEnd)
                 return new SweepConflict(a, b, shared, vsStart, vsEnd);
         }
-        // Oscillating exclusion (§9): work cells only.
+        // Oscillating exclusion: work cells only.
         if (!fanVsOsc) return null;
         var oStart = Math.Max(a.StartCol, b.StartCol);
         var oEnd = Math.Min(a.EndCol, b.EndCol);
@@ -121,7 +121,7 @@ public static class AdvancedSweepsValidator
     }
 
     /// <summary>The other block that makes <paramref name="effect"/> inadmissible on
-    /// a run — mirrors the exclusion in <see cref="Between"/> (spec §9.3). Null when
+    /// a run — mirrors the exclusion in <see cref="Between"/>. Null when
     /// the effect is admissible there.</summary>
     public static AdvancedSweepBlock? OscillatingBlocker(
         SweepEffect effect,
@@ -134,7 +134,7 @@ public static class AdvancedSweepsValidator
         // its StartCol..EndCol overlaps startCol..endCol inclusively; only the first such block in
         // enumeration order is returned.
         var placingOscillating = effect == SweepEffect.Legacy;
-        // Exclusion on the work extent (spec §9.3).
+        // Exclusion on the work extent.
         return blocks.FirstOrDefault(b =>
             (b.Effect == SweepEffect.Legacy) != placingOscillating &&
             b.StartCol <= endCol && b.EndCol >= startCol);

@@ -9,7 +9,7 @@ using System.Text.Json;
 namespace ZALNOLIN.Core.AdvancedSweeps;
 
 /// <summary>
-/// Chorus / End-of-Water-Effect cutoff angles (spec §3a–§3c, AD6): the edge valves
+/// Chorus / End-of-Water-Effect cutoff angles: the edge valves
 /// 1 2 3 19 20 21 may carry a limit angle. Left-end valves (1–3) cut water at or
 /// below; right-end valves (19–21) cut at or above. A cut valve is force-closed
 /// (water off).
@@ -111,7 +111,7 @@ public sealed class ChorusCutoffs
 
     /// <summary>Compact JSON:
     /// {"cutoffs":{"1":-30,"21":15}} (keys as valve numbers; degrees).
-    /// Deterministic valve order (spec §28.6).</summary>
+    /// Deterministic valve order.</summary>
     public string ToJson() => System.Text.Json.JsonSerializer.Serialize(new
     {
         cutoffs = Valves.Where(v => Get(v) is not null)

@@ -24,12 +24,12 @@ public sealed partial record BuilderEvaluation(
     public string? ExpandBlockedReason { get; init; }
 
     /// <summary>The effective selected-cell count shown by every selection-relative
-    /// warning (AD7).</summary>
+    /// warning.</summary>
     public int SelectedCells { get; init; }
 }
 
 /// <summary>
-/// A speed adjustment's edits (spec §7.6): leg length, pause, fan style and the
+/// A speed adjustment's edits: leg length, pause, fan style and the
 /// cells it requires.
 /// </summary>
 public sealed record SpeedAdjustment(int LegTenths, int? PauseTenths = null,
