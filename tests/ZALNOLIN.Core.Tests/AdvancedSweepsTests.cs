@@ -55,4 +55,14 @@ public class AdvancedSweepsTests
         Assert.Contains(conflict.ToString(), ex.Errors);
         Assert.False(AdvancedSweepsEditing.Add(show, Sweep(SweepGroup.Module1, 50, 70), SweepCalibration.Assumed).Ok);
     }
+
+    [Fact]
+    public void A_block_right_after_another_waits_for_its_return_home_on_the_layer()
+    {
+        var first = Sweep(SweepGroup.Module1, 10, 59);
+        var layout = AdvancedSweepsLayers.Layout([first, Sweep(SweepGroup.Module2, 60, 99)], SweepCalibration.Assumed, 300);
+
+        Assert.True(layout[0].ReturnCells > 0);
+        Assert.Equal([0, 1], layout.Select(l => l.Lane));
+    }
 }

@@ -2,7 +2,7 @@
  * Assigns each block to a lane, in start order with Id breaking ties, by tracking in layerEnd the
  * column from which each lane is free again. A block gets the lane it asks for if that lane is
  * free, else the lowest-numbered free lane, else a newly appended lane. The chosen lane is then
- * marked busy up to one past EndCol. Blocks whose effect does not return home also get a hold end:
+ * marked busy up to one past EndCol plus the cells a valid plan needs to return home. Blocks whose effect does not return home also get a hold end:
  * the start of the next later block that shares a valve.
  */
 using System.Linq;
@@ -40,7 +40,8 @@ public static class AdvancedSweepsLayers
         var result = new List<LaneBlock>();
         foreach (var block in ordered)
         {
-            int returnCells = 0;
+            int returnCells = planned.TryGetValue(block.Id, out var p) && p.Plan.IsValid
+                ? AdvancedSweepsEngine.CeilCells(p.Plan.ReturnHomeSeconds, calibration) : 0;
             int end = block.EndCol + 1 + returnCells;
             int lane = -1;
             // a block asking for a layer gets it when that layer is free
