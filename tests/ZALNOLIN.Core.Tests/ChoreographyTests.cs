@@ -71,6 +71,14 @@ public class ChoreographyTests
     }
 
     [Fact]
+    public void A_stretch_sees_its_blocks_in_its_own_columns()
+    {
+        var show = new Show { TotalCols = Cols, Wave2 = new() { Blocks = [ZALNOLIN.Core.Wave2.Wave2Block.Default(ZALNOLIN.Core.Wave2.Wave2Effect.Off, 1, 150, 159)] } };
+        var block = ExistingChoreography.Capture(show).Slice(100, 299).Wave2Blocks.Single();
+        Assert.Equal((50, 59), (block.StartCol, block.EndCol));
+    }
+
+    [Fact]
     public void Coach_notes_lights_that_change_every_second_in_a_quiet_part()
     {
         var show = new Show { TotalCols = Cols };

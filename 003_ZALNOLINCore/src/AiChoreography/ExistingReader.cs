@@ -165,11 +165,14 @@ public sealed class ExistingChoreography
                 for (int c = Math.Max(w.Col, first); c <= Math.Min(end, last); c++)
                     s.WaveCtlCols.Add(c - first); // clipped: keep its columns off-limits
         }
-        // Any block that touches the window is cloned whole, with its columns as stored.
+        // Any block that touches the window is cloned whole and shifted down by first, so one
+        // that began before the window starts below 0.
         foreach (var b in Wave2Blocks)
-            if (b.OccupiedEndCol >= first && b.StartCol <= last) s.Wave2Blocks.Add(b.Clone());
+            if (b.OccupiedEndCol >= first && b.StartCol <= last)
+            { var c = b.Clone(); c.StartCol -= first; c.EndCol -= first; s.Wave2Blocks.Add(c); }
         foreach (var b in SweepBlocks)
-            if (b.EndCol >= first && b.StartCol <= last) s.SweepBlocks.Add(b.Clone());
+            if (b.EndCol >= first && b.StartCol <= last)
+            { var c = b.Clone(); c.StartCol -= first; c.EndCol -= first; s.SweepBlocks.Add(c); }
         // Spans are clipped to the window, then rebased: (90, 120) in a window of 100..199 becomes
         // (0, 20).
         foreach (var (a, b) in FxSpans)
