@@ -15,7 +15,7 @@ public class ChoreographyTests
 {
     const int Rate = 8000, Seconds = 70, Cols = Seconds * 10;
 
-    static MusicAnalysis Song()
+    static MusicAnalysis Song(int cols = Cols)
     {
         var s = new float[Rate * Seconds];
         for (var i = 0; i < s.Length; i++)
@@ -24,7 +24,7 @@ public class ChoreographyTests
             var loud = t % 20 < 10 ? 0.2 : 0.6;
             s[i] = (float)(loud * Math.Sin(2 * Math.PI * 220 * t) + (t % 0.5 < 0.02 ? 0.8 : 0));
         }
-        return MusicAnalyzer.Analyze(s, Rate, Cols);
+        return MusicAnalyzer.Analyze(s, Rate, cols);
     }
 
     [Fact]
@@ -52,6 +52,14 @@ public class ChoreographyTests
 
         history.Undo();
         Assert.Empty(show.Grid.Values.SelectMany(r => r.Values));
+    }
+
+    [Fact]
+    public void Planner_closes_an_accent_that_opens_in_the_last_columns()
+    {
+        // With this show length and seed, the doves open on a hit three columns before the end.
+        var plan = ChoreographyPlanner.Plan(Song(627), new ChoreographyOptions { Seed = 8 }, false, null);
+        Assert.All(plan.Water.GroupBy(w => w.Row), g => Assert.Equal(0, g.MaxBy(w => w.Col)!.Level));
     }
 
     [Fact]

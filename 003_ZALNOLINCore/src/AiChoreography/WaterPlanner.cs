@@ -819,14 +819,15 @@ internal sealed class WaterPlanner
     }
 
     /// <summary>Writes one nozzle row change. A repeat of the row's current level is skipped,
-    /// each row's columns stay strictly increasing, and no change lands in the last columns.</summary>
+    /// a change asked for in the last two columns moves back to the third from last, and each
+    /// row's columns stay strictly increasing, even when that puts a change after it.</summary>
     private void Set(string row, int col, int level)
     {
         // A row with no events yet counts as level 0, so an opening close is skipped.
         if (_rowLevel.GetValueOrDefault(row, 0) == level) { return; }
+        if (col >= _a.Cols - 2) { col = _a.Cols - 3; }
         // A change on the same or an earlier column moves to one past that row's last change.
         if (_rowLastCol.TryGetValue(row, out int last) && col <= last) { col = last + 1; }
-        if (col >= _a.Cols - 2) { col = _a.Cols - 3; }
         Events.Add(new WaterEvent(row, col, level));
         _rowLevel[row] = level; _rowLastCol[row] = col;
     }
