@@ -378,16 +378,16 @@ namespace ZALNOLIN.App.Rendering
             // Dispose GDI objects before destroying the window.
             if (_staticDc != nint.Zero)
             {
-                DeleteObject(_staticBmp);
                 DeleteDC(_staticDc);
+                DeleteObject(_staticBmp);
                 _staticDc = nint.Zero;
             }
             DisposeFrameBuffer();
             // Frees a standby buffer that finished but was never swapped in.
             if (_prefetchReady && _prefetchDc != nint.Zero)
             {
-                DeleteObject(_prefetchBmp);
                 DeleteDC(_prefetchDc);
+                DeleteObject(_prefetchBmp);
                 _prefetchDc = nint.Zero;
             }
 
@@ -573,8 +573,8 @@ namespace ZALNOLIN.App.Rendering
             }
             if (_frameDc != nint.Zero)
             {
-                DeleteObject(_frameBmp);
                 DeleteDC(_frameDc);
+                DeleteObject(_frameBmp);
             }
             _frameDc = CreateCompatibleDC(hdc);
             _frameBmp = CreateCompatibleBitmap(hdc, width, height);
@@ -594,8 +594,8 @@ namespace ZALNOLIN.App.Rendering
             {
                 return;
             }
-            DeleteObject(_frameBmp);
             DeleteDC(_frameDc);
+            DeleteObject(_frameBmp);
             _frameDc = nint.Zero;
             _frameWidth = _frameHeight = 0;
         }
@@ -718,7 +718,7 @@ namespace ZALNOLIN.App.Rendering
                     var oldBmp = _staticBmp;
                     // Dispose the old GDI objects on another thread to keep this one free
                     // to draw the next frame.
-                    _ = Task.Run(() => { DeleteObject(oldBmp); DeleteDC(oldDc); });
+                    _ = Task.Run(() => { DeleteDC(oldDc); DeleteObject(oldBmp); });
                 }
                 _staticDc = _prefetchDc;
                 _staticBmp = _prefetchBmp;
@@ -775,8 +775,8 @@ namespace ZALNOLIN.App.Rendering
                 // hands disposal to a task.
                 if (_staticDc != nint.Zero)
                 {
-                    DeleteObject(_staticBmp);
                     DeleteDC(_staticDc);
+                    DeleteObject(_staticBmp);
                 }
 
                 (var newDc, var newBmp) = BuildBuffer(origin, rowH, headerWidth, pxPerCol, dpiScale,
