@@ -2,8 +2,9 @@
  * Assigns each block to a lane, in start order with Id breaking ties, by tracking in layerEnd the
  * column from which each lane is free again. A block gets the lane it asks for if that lane is
  * free, else the lowest-numbered free lane, else a newly appended lane. The chosen lane is then
- * marked busy up to one past EndCol plus the cells a valid plan needs to return home. Blocks whose effect does not return home also get a hold end:
- * the start of the next later block that shares a valve.
+ * marked busy up to one past EndCol plus the cells a valid plan needs to return home. Blocks
+ * whose effect does not return home also get a hold end: the start of the next later block that
+ * shares a valve.
  */
 using System.Linq;
 
